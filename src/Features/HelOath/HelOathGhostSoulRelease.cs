@@ -1,0 +1,51 @@
+using UnityEngine;
+
+namespace HaldorExpansion.Features.HelOath
+{
+    internal sealed class HelOathGhostSoulRelease : MonoBehaviour
+    {
+        private HelOathGhostAura aura;
+        private Transform owner;
+        private Vector3 origin;
+        private float elapsed;
+
+        internal void Initialize(HelOathGhostAura effect, Transform player)
+        {
+            aura = effect;
+            owner = player;
+            origin = transform.position;
+        }
+
+        private void Update()
+        {
+            if (aura == null)
+                return;
+            if (owner == null || !owner.gameObject.activeInHierarchy)
+            {
+                aura.DestroyResources();
+                return;
+            }
+
+            elapsed += Time.deltaTime;
+            float duration = Mathf.Max(0.1f, 6f);
+            float t = Mathf.Clamp01(elapsed / duration);
+            float rise = Mathf.Max(0f, 7f) * (0.35f * t + 0.65f * t * t);
+            float waver = Mathf.Sin(t * Mathf.PI) * 0.22f;
+            transform.position = origin + new Vector3(waver * Mathf.Sin(t * 5f), rise, waver * Mathf.Sin(t * 3f));
+
+            float fadeDelay = Mathf.Clamp(0.35f, 0f, 0.95f);
+            float effectAlpha = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - fadeDelay) / (1f - fadeDelay)));
+            float residentFade = Mathf.Clamp(0.45f, 0.01f, 1f);
+            float residentAlpha = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / residentFade));
+            aura.UpdateRelease(effectAlpha, residentAlpha);
+            if (t >= 1f)
+                aura.DestroyResources();
+        }
+
+        private void OnDestroy()
+        {
+            aura?.DestroyResources();
+            aura = null;
+        }
+    }
+}
