@@ -66,8 +66,8 @@ namespace HaldorExpansion.Compatibility
         internal static void Shutdown()
         {
             if (harmony == null) return;
-            // UnpatchSelf removes only the patches made under this instance's Harmony ID.
-            harmony.UnpatchSelf();
+            // UnpatchAll with this instance's Harmony ID removes only the patches made under it.
+            harmony.UnpatchAll(harmony.Id);
             harmony = null;
         }
 

@@ -17,7 +17,6 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Extensions;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,27 +1,29 @@
 /*
- * Lists the idol prefabs: sixteen Upgrader ids, paired by tier into battle and protection, plus
- * the two ids defined here. Each has an English name and a combined Russian and English label. A
- * set built from the list answers the membership checks used for shop sorting and for blocking
- * custom entries, and Label finds the display text by a linear scan.
+ * Holds a fixed table of upgrade idols with their prices, and answers membership and label queries
+ * by prefab name. Each Entry pairs a prefab id with an English name and a "Russian / English"
+ * display label that is built once in its constructor. Ids is a set built from Items when the type
+ * initializes, so IsIdol is an exact-case hashed lookup. Label instead scans Items in order, and
+ * both return a negative result (false or null) for an unknown or null name.
  */
 using System;
 using System.Collections.Generic;
 
 namespace HaldorExpansion.Trading
 {
+    /// <summary>Valheim upgrader idols sold in the Haldor trade board.</summary>
     internal static class HaldorIdolCatalog
     {
+        /// <summary>Custom Haldor idol.</summary>
         internal const string CustomId = "valrator_he_idol";
-        internal const string AdamantineId = "valrator_he_adamantine_idol";
-        internal const int AdamantineBuyPrice = 3000;
-        internal const int AdamantineSellPrice = 2500;
-        internal const int BuyPrice = 700;
-        internal const int SellPrice = 400;
 
-        /// <summary>
-        /// Name keeps the English text alone, while DisplayLabel puts the Russian name first, so
-        /// the first entry reads "Деревянный идол битвы / Wooden Battle Idol".
-        /// </summary>
+        /// <summary>Adamantine upgrade idol.</summary>
+        internal const string AdamantineId = "valrator_he_adamantine_idol";
+        internal const int AdamantineBuyPrice = 4000;
+        internal const int AdamantineSellPrice = 2500;
+
+        internal const int BuyPrice = 1000;
+        internal const int SellPrice = 300;
+
         internal sealed class Entry
         {
             internal readonly string Id;
@@ -32,13 +34,16 @@ namespace HaldorExpansion.Trading
             {
                 Id = id;
                 Name = englishName;
+                // Example: ("Upgrader1Weapon", "Bronze Battle Idol", "Бронзовый идол битвы") gives
+                // DisplayLabel "Бронзовый идол битвы / Bronze Battle Idol", while Name keeps only
+                // the English text.
                 DisplayLabel = russianName + " / " + englishName;
             }
         }
 
         /// <summary>
-        /// Label returns the first match, so if an id were repeated, its first label would be used
-        /// and Ids would count it once.
+        /// Ordered as Weapon/Armor pairs from tier 0 to 7, then the two custom idols; if an id were
+        /// repeated, Label would return the first entry and the id set would keep a single copy.
         /// </summary>
         internal static readonly Entry[] Items =
         {
@@ -59,37 +64,40 @@ namespace HaldorExpansion.Trading
             new Entry("Upgrader7Weapon", "Bloodgold Battle Idol", "Идол битвы из кровавого золота"),
             new Entry("Upgrader7Armor", "Bloodgold Protection Idol", "Идол защиты из кровавого золота"),
             new Entry(CustomId, "Haldor Idol", "Идол Хальдора"),
-            new Entry(AdamantineId, "Haldor's Adamantine Idol", "Адамантиновый идол Хальдора")
+            new Entry(AdamantineId, "Haldor's Adamantine Idol", "Адамантиновый идол Хальдора"),
         };
 
         /// <summary>
-        /// Static fields initialise in textual order, so Items is already filled when BuildIds
-        /// runs.
+        /// Static initializers run in textual order, so Items must stay declared above this line;
+        /// otherwise BuildIds would read a null array.
         /// </summary>
         private static readonly HashSet<string> Ids = BuildIds();
 
         private static HashSet<string> BuildIds()
         {
-            HashSet<string> result = new HashSet<string>(StringComparer.Ordinal);
-            foreach (Entry entry in Items) result.Add(entry.Id);
-            return result;
+            // Ordinal comparison makes membership case-sensitive, so "upgrader0weapon" is not
+            // treated as an idol.
+            var set = new HashSet<string>(StringComparer.Ordinal);
+            foreach (Entry e in Items)
+                set.Add(e.Id);
+            return set;
         }
 
-        /// <summary>
-        /// Ordinal, case-sensitive match; null is never an idol.
-        /// </summary>
         internal static bool IsIdol(string prefabName)
         {
+            // A null name is answered with false before the set is consulted.
             return prefabName != null && Ids.Contains(prefabName);
         }
 
-        /// <summary>
-        /// Returns null for any name not listed, including null.
-        /// </summary>
         internal static string Label(string prefabName)
         {
-            foreach (Entry entry in Items)
-                if (entry.Id == prefabName) return entry.DisplayLabel;
+            foreach (Entry e in Items)
+            {
+                // Ordinal string equality; a null or unknown name matches no entry and falls
+                // through to null.
+                if (e.Id == prefabName)
+                    return e.DisplayLabel;
+            }
             return null;
         }
     }

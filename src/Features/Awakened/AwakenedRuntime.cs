@@ -4,7 +4,6 @@ using System.Reflection;
 using HaldorExpansion.Configuration;
 using HaldorExpansion.Features.Cestus;
 using HaldorExpansion.Features.DelayedDoom;
-using HaldorExpansion.Services;
 using HarmonyLib;
 using Jotunn.Extensions;
 using UnityEngine;

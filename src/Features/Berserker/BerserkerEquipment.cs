@@ -4,31 +4,13 @@ using Jotunn.Managers;
 using System;
 using System.Reflection;
 using UnityEngine;
-using HaldorExpansion.Bootstrap;
 using HaldorExpansion.Integration;
 
 using Jotunn.Configs;
-using HaldorExpansion.Features.Natural;
 using HaldorExpansion.Features.DelayedDoom;
 using HaldorExpansion.Features.NornThread;
 using HaldorExpansion.Features.Cestus;
-using HaldorExpansion.Features.RaidLoot;
-using HaldorExpansion.Features.RaidCommand;
-using HaldorExpansion.Features.Production;
-using HaldorExpansion.Features.RareResources;
-using HaldorExpansion.Features.TribalBonus;
-using HaldorExpansion.Features.Jobs;
-using HaldorExpansion.Features.Armory;
 using HaldorExpansion.Features.Berserker;
-using HaldorExpansion.Features.RaidMapMarker;
-using HaldorExpansion.Features.Dungeon;
-using HaldorExpansion.Features.Resurrection;
-using HaldorExpansion.Features.Dispute;
-using HaldorExpansion.Features.NornChaos.Runtime;
-using HaldorExpansion.Features.NornChaos;
-using HaldorExpansion.Features.FollowPlayer;
-using HaldorExpansion.Integration.Gaett;
-using HaldorExpansion.Ui;
 using HaldorExpansion.Presentation;
 namespace HaldorExpansion.Features.Berserker
 {

@@ -1,5 +1,4 @@
 using System.Linq;
-using HaldorExpansion.Core;
 using HarmonyLib;
 using UnityEngine;
 

@@ -4,9 +4,7 @@
  */
 using BepInEx.Configuration;
 using HarmonyLib;
-using HaldorExpansion.Persistence;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace HaldorExpansion.Features.HelOath;

@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using HaldorExpansion.Features.IdolOfLostures;
 using HaldorExpansion.Features.Upgrades;
 using Jotunn.Configs;
 using Jotunn.Entities;

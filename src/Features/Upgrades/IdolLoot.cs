@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using HaldorExpansion.Configuration;
-using HaldorExpansion.Services;
 using UnityEngine;
 
 namespace HaldorExpansion.Features.Upgrades;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using HaldorExpansion.Services;
 using UnityEngine;
 
 namespace HaldorExpansion.Features.Upgrades;

@@ -1,0 +1,590 @@
+// Plain stand-in of the Unity engine for this project: rendering, particles, lights, audio,
+// animation, physics and asset bundles. They hold what they are given and draw or play nothing;
+// textures keep real pixels; physics queries find no colliders.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public class Shader : Object
+    {
+        private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
+        public bool isSupported => true;
+        public int renderQueue { get; set; } = 2000;
+        public static Shader Find(string name) => new Shader { name = name };
+        public static int PropertyToID(string name) { if (!Ids.TryGetValue(name, out var id)) Ids[name] = id = Ids.Count + 1; return id; }
+        internal static string NameOf(int id) => Ids.FirstOrDefault(p => p.Value == id).Key;
+        public static void SetGlobalFloat(string name, float value) { }
+        public static void SetGlobalColor(string name, Color value) { }
+    }
+
+    public class Material : Object
+    {
+        private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
+        private readonly HashSet<string> keywords = new HashSet<string>();
+        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
+        public Material(Material source)
+        {
+            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            foreach (var p in source.properties) properties[p.Key] = p.Value;
+            foreach (var k in source.keywords) keywords.Add(k);
+        }
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = 2000;
+        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); foreach (var k in value) keywords.Add(k); } }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureScale { get; set; } = Vector2.one;
+        public Vector2 mainTextureOffset { get; set; }
+        public bool enableInstancing { get; set; }
+        public bool HasProperty(string name) => properties.ContainsKey(name) || name == "_Color" || name == "_MainTex" || name == "_EmissionColor";
+        public bool HasProperty(int id) => HasProperty(Shader.NameOf(id) ?? "");
+        private T Get<T>(string name, T fallback) => properties.TryGetValue(name, out var v) && v is T t ? t : fallback;
+        public Color GetColor(string name) => Get(name, Color.white);
+        public Color GetColor(int id) => GetColor(Shader.NameOf(id) ?? "");
+        public void SetColor(string name, Color value) => properties[name] = value;
+        public void SetColor(int id, Color value) => SetColor(Shader.NameOf(id) ?? id.ToString(), value);
+        public float GetFloat(string name) => Get(name, 0f);
+        public float GetFloat(int id) => GetFloat(Shader.NameOf(id) ?? "");
+        public void SetFloat(string name, float value) => properties[name] = value;
+        public void SetFloat(int id, float value) => SetFloat(Shader.NameOf(id) ?? id.ToString(), value);
+        public int GetInt(string name) => (int)GetFloat(name);
+        public void SetInt(string name, int value) => SetFloat(name, value);
+        public Vector4 GetVector(string name) => Get(name, Vector4.zero);
+        public void SetVector(string name, Vector4 value) => properties[name] = value;
+        public Texture GetTexture(string name) => Get<Texture>(name, null);
+        public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id) ?? "");
+        public void SetTexture(string name, Texture value) => properties[name] = value;
+        public void SetTexture(int id, Texture value) => SetTexture(Shader.NameOf(id) ?? id.ToString(), value);
+        public string[] GetTexturePropertyNames() => properties.Where(p => p.Value is Texture).Select(p => p.Key).ToArray();
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+        public void SetOverrideTag(string tag, string value) { }
+        public void CopyPropertiesFromMaterial(Material m) { foreach (var p in m.properties) properties[p.Key] = p.Value; }
+    }
+
+    public class MaterialPropertyBlock
+    {
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        public void SetColor(string name, Color value) => values[name] = value;
+        public void SetColor(int id, Color value) => values[id.ToString()] = value;
+        public void SetFloat(string name, float value) => values[name] = value;
+        public void SetFloat(int id, float value) => values[id.ToString()] = value;
+        public void Clear() => values.Clear();
+    }
+
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+        public int anisoLevel { get; set; } = 1;
+    }
+
+    public class Texture2D : Texture
+    {
+        private Color[] pixels;
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            this.width = width; this.height = height; format = textureFormat; pixels = new Color[Math.Max(0, width * height)];
+        }
+        public TextureFormat format { get; private set; }
+        public bool isReadable => true;
+        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; } }
+        public static Texture2D blackTexture => new Texture2D(4, 4);
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
+        public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
+        public void SetPixels32(Color32[] colors) => pixels = colors.Select(c => (Color)c).ToArray();
+        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * width), (int)(v * height));
+        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public bool Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; return true; }
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            var from = RenderTexture.active?.pixels;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, from != null && y * RenderTexture.active.width + x < from.Length ? from[y * RenderTexture.active.width + x] : Color.clear);
+        }
+        public bool LoadImage(byte[] data) { if (data == null || data.Length == 0) return false; width = Math.Max(width, 1); height = Math.Max(height, 1); pixels = new Color[width * height]; return true; }
+        internal Color[] RawPixels => pixels;
+    }
+
+    public class RenderTexture : Texture
+    {
+        internal Color[] pixels;
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { }
+        public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) => new RenderTexture(width, height, depthBuffer);
+        public static void ReleaseTemporary(RenderTexture temp) { }
+        public bool Create() => true;
+        public void Release() { }
+    }
+
+    public static class Graphics
+    {
+        /// <summary>Copies the source pixels, scaled by nearest sampling, into the target.</summary>
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            if (dest == null) return;
+            var from = source as Texture2D;
+            for (int y = 0; y < dest.height; y++)
+                for (int x = 0; x < dest.width; x++)
+                    dest.pixels[y * dest.width + x] = from != null && from.width > 0 && from.height > 0 ? from.GetPixel(x * from.width / dest.width, y * from.height / dest.height) : Color.clear;
+        }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / 100f, rect.height / 100f, 0f));
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture?.name ?? "" };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
+    }
+
+    public class Mesh : Object
+    {
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public int[] triangles { get; set; } = new int[0];
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        public Color[] colors { get; set; } = new Color[0];
+        public Bounds bounds { get; set; }
+        public int vertexCount => vertices.Length;
+        public int subMeshCount { get; set; } = 1;
+        public bool isReadable => true;
+        public void MarkDynamic() { }
+        public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; }
+        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetTriangles(int[] t, int submesh) => triangles = t;
+        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
+        public void SetColors(List<Color> c) => colors = c.ToArray();
+        public void SetUVs(int channel, List<Vector2> u) => uv = u.ToArray();
+        public void RecalculateNormals() { }
+        public void RecalculateTangents() { }
+        public void RecalculateBounds()
+        {
+            if (vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(vertices[0], Vector3.zero); foreach (var v in vertices) b.Encapsulate(v); bounds = b;
+        }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+        public Mesh mesh { get => sharedMesh ?? (sharedMesh = new Mesh()); set => sharedMesh = value; }
+    }
+
+    public class Renderer : Component
+    {
+        private Material[] shared = new Material[0];
+        public bool enabled { get; set; } = true;
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public int sortingOrder { get; set; }
+        public Bounds bounds => new Bounds(transform.position, Vector3.one);
+        public Material[] sharedMaterials { get => (Material[])shared.Clone(); set => shared = (Material[])(value ?? new Material[0]).Clone(); }
+        public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { if (shared.Length == 0) shared = new Material[1]; shared[0] = value; } }
+        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
+        public void SetPropertyBlock(MaterialPropertyBlock block) { }
+        public void GetPropertyBlock(MaterialPropertyBlock block) { }
+    }
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } public Transform[] bones { get; set; } = new Transform[0]; public Transform rootBone { get; set; } public bool updateWhenOffscreen { get; set; } }
+    public class SpriteRenderer : Renderer { public Sprite sprite { get; set; } public Color color { get; set; } = Color.white; }
+    public enum LineAlignment { View, TransformZ }
+    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public class LineRenderer : Renderer
+    {
+        private Vector3[] positions = new Vector3[0];
+        public int positionCount { get => positions.Length; set => Array.Resize(ref positions, Math.Max(0, value)); }
+        public void SetPosition(int index, Vector3 position) => positions[index] = position;
+        public Vector3 GetPosition(int index) => positions[index];
+        public void SetPositions(Vector3[] values) { positions = (Vector3[])values.Clone(); }
+        public int GetPositions(Vector3[] values) { Array.Copy(positions, values, Math.Min(values.Length, positions.Length)); return positions.Length; }
+        public float widthMultiplier { get; set; } = 1f;
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public Gradient colorGradient { get; set; } = new Gradient();
+        public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public LineAlignment alignment { get; set; }
+        public LineTextureMode textureMode { get; set; }
+    }
+    public class TrailRenderer : Renderer { public float time { get; set; } = 5f; public float startWidth { get; set; } = 1f; public float endWidth { get; set; } = 1f; public bool emitting { get; set; } = true; public Gradient colorGradient { get; set; } = new Gradient(); public void Clear() { } }
+
+    public struct Keyframe { public float time, value; public Keyframe(float time, float value) { this.time = time; this.value = value; } }
+    public class AnimationCurve
+    {
+        public Keyframe[] keys { get; set; } = new Keyframe[0];
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public static AnimationCurve Linear(float t0, float v0, float t1, float v1) => new AnimationCurve(new Keyframe(t0, v0), new Keyframe(t1, v1));
+        public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1) => Linear(t0, v0, t1, v1);
+        public float Evaluate(float time)
+        {
+            if (keys.Length == 0) return 0f; if (time <= keys[0].time) return keys[0].value;
+            for (int i = 1; i < keys.Length; i++) if (time <= keys[i].time) return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time));
+            return keys[keys.Length - 1].value;
+        }
+        public int AddKey(float time, float value) { keys = keys.Concat(new[] { new Keyframe(time, value) }).OrderBy(k => k.time).ToArray(); return Array.FindIndex(keys, k => k.time == time); }
+    }
+    public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
+    public struct GradientAlphaKey { public float alpha, time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
+    public class Gradient
+    {
+        public GradientColorKey[] colorKeys { get; set; } = new GradientColorKey[0];
+        public GradientAlphaKey[] alphaKeys { get; set; } = new GradientAlphaKey[0];
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+        public Color Evaluate(float time) => colorKeys.Length == 0 ? Color.white : colorKeys.OrderBy(k => Mathf.Abs(k.time - time)).First().color;
+    }
+
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
+    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public class ParticleSystemRenderer : Renderer { public ParticleSystemRenderMode renderMode { get; set; } public float lengthScale { get; set; } = 2f; public float velocityScale { get; set; } public Mesh mesh { get; set; } public float maxParticleSize { get; set; } = 0.5f; }
+
+    public sealed class ParticleSystem : Component
+    {
+        public struct MinMaxCurve
+        {
+            public ParticleSystemCurveMode mode; public float constant, constantMin, constantMax, curveMultiplier; public AnimationCurve curve;
+            public MinMaxCurve(float constant) : this() { this.constant = constant; constantMin = constantMax = constant; }
+            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; constant = max; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+            public float Evaluate(float time) => mode == ParticleSystemCurveMode.Curve && curve != null ? curve.Evaluate(time) * curveMultiplier : constant;
+        }
+        public struct MinMaxGradient
+        {
+            public Color color, colorMin, colorMax; public Gradient gradient;
+            public MinMaxGradient(Color color) : this() { this.color = colorMin = colorMax = color; }
+            public MinMaxGradient(Color min, Color max) : this() { colorMin = min; colorMax = max; color = max; }
+            public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradient; }
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+        }
+        public struct Burst { public float time; public short count; public Burst(float time, short count) { this.time = time; this.count = count; } }
+        public class MainModule
+        {
+            public float duration { get; set; } = 5f; public bool loop { get; set; } = true; public bool playOnAwake { get; set; } = true;
+            public MinMaxCurve startLifetime { get; set; } = 5f; public MinMaxCurve startSpeed { get; set; } = 5f; public MinMaxCurve startSize { get; set; } = 1f;
+            public MinMaxCurve startRotation { get; set; } public MinMaxCurve startDelay { get; set; } public MinMaxCurve gravityModifier { get; set; }
+            public MinMaxGradient startColor { get; set; } = Color.white; public ParticleSystemSimulationSpace simulationSpace { get; set; }
+            public ParticleSystemScalingMode scalingMode { get; set; } public int maxParticles { get; set; } = 1000; public float simulationSpeed { get; set; } = 1f;
+            public ParticleSystemStopAction stopAction { get; set; }
+        }
+        public class EmissionModule
+        {
+            private Burst[] bursts = new Burst[0];
+            public bool enabled { get; set; } = true; public MinMaxCurve rateOverTime { get; set; } = 10f; public MinMaxCurve rateOverDistance { get; set; }
+            public float rateOverTimeMultiplier { get => rateOverTime.constant; set => rateOverTime = value; }
+            public int burstCount { get => bursts.Length; set => Array.Resize(ref bursts, value); }
+            public void SetBursts(Burst[] values) => bursts = (Burst[])values.Clone();
+            public void SetBurst(int index, Burst burst) => bursts[index] = burst;
+        }
+        public class ShapeModule
+        {
+            public bool enabled { get; set; } = true; public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone;
+            public float radius { get; set; } = 1f; public float angle { get; set; } = 25f; public float arc { get; set; } = 360f; public float radiusThickness { get; set; } = 1f;
+            public Vector3 scale { get; set; } = Vector3.one; public Vector3 position { get; set; } public Vector3 rotation { get; set; }
+        }
+        public class ToggleModule { public bool enabled { get; set; } }
+        public class ColorOverLifetimeModule : ToggleModule { public MinMaxGradient color { get; set; } }
+        public class SizeOverLifetimeModule : ToggleModule { public MinMaxCurve size { get; set; } }
+        public class VelocityOverLifetimeModule : ToggleModule { public MinMaxCurve x { get; set; } public MinMaxCurve y { get; set; } public MinMaxCurve z { get; set; } public ParticleSystemSimulationSpace space { get; set; } public MinMaxCurve radial { get; set; } public MinMaxCurve orbitalY { get; set; } }
+        public class NoiseModule : ToggleModule { public MinMaxCurve strength { get; set; } public float frequency { get; set; } }
+        public class TrailModule : ToggleModule { public MinMaxCurve lifetime { get; set; } }
+        public class RotationOverLifetimeModule : ToggleModule { public MinMaxCurve z { get; set; } }
+        public struct EmitParams { public Vector3 position { get; set; } public Vector3 velocity { get; set; } public float startSize { get; set; } public float startLifetime { get; set; } public Color32 startColor { get; set; } }
+        public MainModule main { get; } = new MainModule();
+        public EmissionModule emission { get; } = new EmissionModule();
+        public ShapeModule shape { get; } = new ShapeModule();
+        public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
+        public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
+        public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
+        public NoiseModule noise { get; } = new NoiseModule();
+        public TrailModule trails { get; } = new TrailModule();
+        public RotationOverLifetimeModule rotationOverLifetime { get; } = new RotationOverLifetimeModule();
+        public bool isPlaying { get; private set; }
+        public bool isEmitting => isPlaying;
+        public bool isStopped => !isPlaying;
+        public int particleCount { get; private set; }
+        public void Play() => Play(true);
+        public void Play(bool withChildren) => isPlaying = true;
+        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
+        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { isPlaying = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0; }
+        public void Clear() => particleCount = 0;
+        public void Clear(bool withChildren) => particleCount = 0;
+        public void Emit(int count) => particleCount += count;
+        public void Emit(EmitParams emitParams, int count) => particleCount += count;
+        public void Simulate(float t) { }
+        public bool IsAlive() => isPlaying || particleCount > 0;
+        public bool IsAlive(bool withChildren) => IsAlive();
+    }
+    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
+
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows2 { None }
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public float bounceIntensity { get; set; } = 1f;
+        public LightShadows shadows { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public LightRenderMode renderMode { get; set; }
+    }
+    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+
+    public sealed class AudioClip : Object
+    {
+        private float[] data;
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
+        public bool SetData(float[] values, int offsetSamples) { Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
+        public bool GetData(float[] values, int offsetSamples) { Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
+    }
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public sealed class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public float spatialBlend { get; set; }
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public float dopplerLevel { get; set; } = 1f;
+        public float time { get; set; }
+        public int priority { get; set; } = 128;
+        public AudioRolloffMode rolloffMode { get; set; }
+        public bool isPlaying { get; private set; }
+        public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
+        public void Play() => isPlaying = clip != null;
+        public void PlayDelayed(float delay) => Play();
+        public void Stop() => isPlaying = false;
+        public void Pause() => isPlaying = false;
+        public void PlayOneShot(AudioClip c) { }
+        public void PlayOneShot(AudioClip c, float volumeScale) { }
+        public static void PlayClipAtPoint(AudioClip c, Vector3 position) { }
+        public static void PlayClipAtPoint(AudioClip c, Vector3 position, float volume) { }
+    }
+
+    public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
+    public class AnimatorOverrideController : RuntimeAnimatorController
+    {
+        private readonly Dictionary<string, AnimationClip> overrides = new Dictionary<string, AnimationClip>();
+        public AnimatorOverrideController() { }
+        public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; animationClips = controller?.animationClips ?? new AnimationClip[0]; }
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public AnimationClip this[string name] { get => overrides.TryGetValue(name, out var c) ? c : null; set => overrides[name] = value; }
+        public AnimationClip this[AnimationClip clip] { get => this[clip.name]; set => this[clip.name] = value; }
+        public int overridesCount => overrides.Count;
+        public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> list) { list.Clear(); foreach (var c in animationClips) list.Add(new KeyValuePair<AnimationClip, AnimationClip>(c, this[c.name])); }
+        public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> list) { foreach (var p in list) if (p.Key != null) overrides[p.Key.name] = p.Value; }
+    }
+    public class AnimationClip : Object { public float length { get; set; } = 1f; public float frameRate { get; set; } = 30f; public bool legacy { get; set; } public AnimationEvent[] events { get; set; } = new AnimationEvent[0]; public void AddEvent(AnimationEvent e) => events = events.Concat(new[] { e }).ToArray(); }
+    public class AnimationEvent { public string functionName { get; set; } public float time { get; set; } public string stringParameter { get; set; } }
+    public struct AnimatorStateInfo { public int fullPathHash, shortNameHash, tagHash; public float normalizedTime, length, speed; public bool IsName(string name) => fullPathHash == Animator.StringToHash(name) || shortNameHash == Animator.StringToHash(name); public bool IsTag(string tag) => tagHash == Animator.StringToHash(tag); }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+    public enum HumanBodyBones { Hips = 0, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck = 9, Head = 10, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand = 17, RightHand = 18 }
+    public class Avatar : Object { public bool isHuman => true; public bool isValid => true; }
+    public class Animator : Behaviour
+    {
+        private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+        private readonly Dictionary<int, int> ints = new Dictionary<int, int>();
+        private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
+        private readonly HashSet<int> triggers = new HashSet<int>();
+        public float speed { get; set; } = 1f;
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public Avatar avatar { get; set; }
+        public bool applyRootMotion { get; set; }
+        public AnimatorCullingMode cullingMode { get; set; }
+        public AnimatorUpdateMode updateMode { get; set; }
+        public bool isHuman => avatar != null;
+        public int layerCount => 1;
+        public bool keepAnimatorStateOnDisable { get; set; }
+        public static int StringToHash(string name) { unchecked { int h = 23; foreach (var c in name ?? "") h = h * 31 + c; return h; } }
+        public void SetFloat(string name, float value) => floats[StringToHash(name)] = value;
+        public void SetFloat(int id, float value) => floats[id] = value;
+        public float GetFloat(string name) => GetFloat(StringToHash(name));
+        public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
+        public void SetInteger(string name, int value) => ints[StringToHash(name)] = value;
+        public void SetInteger(int id, int value) => ints[id] = value;
+        public int GetInteger(string name) => ints.TryGetValue(StringToHash(name), out var v) ? v : 0;
+        public int GetInteger(int id) => ints.TryGetValue(id, out var v) ? v : 0;
+        public void SetBool(string name, bool value) => bools[StringToHash(name)] = value;
+        public void SetBool(int id, bool value) => bools[id] = value;
+        public bool GetBool(string name) => bools.TryGetValue(StringToHash(name), out var v) && v;
+        public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
+        public void SetTrigger(string name) => triggers.Add(StringToHash(name));
+        public void SetTrigger(int id) => triggers.Add(id);
+        public void ResetTrigger(string name) => triggers.Remove(StringToHash(name));
+        public void ResetTrigger(int id) => triggers.Remove(id);
+        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) { }
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = 0f) { }
+        public void CrossFade(string stateName, float duration, int layer = -1, float normalizedTime = 0f) { }
+        public void CrossFadeInFixedTime(string stateName, float duration, int layer = -1, float fixedTime = 0f) { }
+        public void CrossFadeInFixedTime(int hash, float duration, int layer = -1, float fixedTime = 0f) { }
+        public void Update(float deltaTime) { }
+        public void Rebind() { }
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
+        public bool IsInTransition(int layerIndex) => false;
+        public Transform GetBoneTransform(HumanBodyBones bone) => null;
+        public float GetLayerWeight(int layerIndex) => 1f;
+        public void SetLayerWeight(int layerIndex, float weight) { }
+    }
+
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { Force, Acceleration, Impulse = 1, VelocityChange = 2 }
+    public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public class PhysicsMaterial : Object { }
+    public class Collider : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+        public Bounds bounds => new Bounds(transform.position, Vector3.one);
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        public Vector3 ClosestPoint(Vector3 position) => transform.position;
+    }
+    public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; public Vector3 center { get; set; } }
+    public class BoxCollider : Collider { public Vector3 size { get; set; } = Vector3.one; public Vector3 center { get; set; } }
+    public class CapsuleCollider : Collider { public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; public Vector3 center { get; set; } public int direction { get; set; } = 1; }
+    public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
+    public class Rigidbody : Component
+    {
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
+        public Vector3 angularVelocity { get; set; }
+        public float mass { get; set; } = 1f;
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public bool detectCollisions { get; set; } = true;
+        public RigidbodyConstraints constraints { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public void MovePosition(Vector3 p) => transform.position = p;
+        public void MoveRotation(Quaternion r) => transform.rotation = r;
+        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
+        public void AddForce(Vector3 force, ForceMode mode) => linearVelocity += mode == ForceMode.VelocityChange || mode == ForceMode.Impulse ? force / (mode == ForceMode.Impulse ? mass : 1f) : force * Time.fixedDeltaTime / mass;
+        public void WakeUp() { }
+        public void Sleep() { }
+    }
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+        public Transform transform => collider?.transform;
+        public Rigidbody rigidbody => collider?.attachedRigidbody;
+    }
+    public struct Ray { public Vector3 origin, direction; public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; } public Vector3 GetPoint(float d) => origin + direction * d; }
+    public static class Physics
+    {
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) { hitInfo = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => false;
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) { hitInfo = default; return false; }
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) { hitInfo = default; return false; }
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => new RaycastHit[0];
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask) => new RaycastHit[0];
+        public static Collider[] OverlapSphere(Vector3 position, float radius) => new Collider[0];
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => new Collider[0];
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) => new Collider[0];
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => 0;
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q) => 0;
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => 0;
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => 0;
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
+    }
+
+    public class Camera : Behaviour
+    {
+        public static Camera main { get; set; }
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public int cullingMask { get; set; } = -1;
+        public Vector3 WorldToScreenPoint(Vector3 position) => position;
+        public Vector3 ScreenToWorldPoint(Vector3 position) => position;
+        public Ray ScreenPointToRay(Vector3 position) => new Ray(transform.position, transform.forward);
+    }
+
+    public class TextAsset : Object { public TextAsset(string text) { this.text = text; } public string text { get; } public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text); }
+
+    /// <summary>Holds the assets it is given; a bundle loaded from blank bytes holds none.</summary>
+    public class AssetBundle : Object
+    {
+        private readonly List<Object> assets = new List<Object>();
+        private static readonly List<AssetBundle> loaded = new List<AssetBundle>();
+        public static AssetBundle LoadFromMemory(byte[] binary) { var b = new AssetBundle { name = "bundle" + loaded.Count }; loaded.Add(b); return b; }
+        public static AssetBundle LoadFromFile(string path) => System.IO.File.Exists(path) ? LoadFromMemory(System.IO.File.ReadAllBytes(path)) : null;
+        public static AssetBundle LoadFromStream(System.IO.Stream stream) => LoadFromMemory(new byte[0]);
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => loaded.ToArray();
+        public void Add(Object asset) => assets.Add(asset);
+        public string[] GetAllAssetNames() => assets.Select(a => a.name).ToArray();
+        public bool Contains(string name) => assets.Any(a => string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
+        public T LoadAsset<T>(string name) where T : Object => assets.OfType<T>().FirstOrDefault(a => string.Equals(a.name, System.IO.Path.GetFileNameWithoutExtension(name), StringComparison.OrdinalIgnoreCase) || string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
+        public Object LoadAsset(string name, Type type) => assets.FirstOrDefault(a => type.IsInstanceOfType(a) && string.Equals(a.name, System.IO.Path.GetFileNameWithoutExtension(name), StringComparison.OrdinalIgnoreCase));
+        public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().ToArray();
+        public Object[] LoadAllAssets(Type type) => assets.Where(type.IsInstanceOfType).ToArray();
+        public void Unload(bool unloadAllLoadedObjects) { loaded.Remove(this); }
+    }
+
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>();
+        public static T Load<T>(string path) where T : Object => null;
+    }
+}
+
+namespace UnityEngine.Audio { public class AudioMixerGroup : UnityEngine.Object { } }
