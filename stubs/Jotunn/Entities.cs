@@ -181,7 +181,7 @@ namespace Jotunn.Entities
                 {
                     var top = stack.Peek();
                     if (!top.MoveNext()) { stack.Pop(); continue; }
-                    if (top.Current is IEnumerator nested && !(nested is CustomYieldInstruction)) stack.Push(nested);
+                    if (top.Current is IEnumerator nested) stack.Push(nested);
                 }
             }
             catch (Exception e) { Main.Log.LogError("RPC " + Name + " handler failed: " + e); }

@@ -70,23 +70,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { until = Time.time + seconds; }
         internal override bool KeepWaiting => Time.time < until;
     }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float until;
-        public WaitForSecondsRealtime(float time) { until = Time.unscaledTime + time; }
-        public override bool keepWaiting => Time.unscaledTime < until;
-    }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction { private readonly Func<bool> p; public WaitUntil(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => !p(); }
-    public sealed class WaitWhile : CustomYieldInstruction { private readonly Func<bool> p; public WaitWhile(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => p(); }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -103,15 +86,14 @@ namespace UnityEngine
             while (!done)
             {
                 if (waiting is YieldInstruction y && y.KeepWaiting) return;
-                if (waiting is IEnumerator nested && !(waiting is CustomYieldInstruction)) { waiting = null; stack.Push(nested); }
-                else if (waiting is CustomYieldInstruction c && c.keepWaiting) return;
+                if (waiting is IEnumerator nested) { waiting = null; stack.Push(nested); }
                 bool wasNull = waiting == null && stack.Count > 0;
                 var top = stack.Peek(); bool moved;
                 try { moved = top.MoveNext(); }
                 catch (Exception e) { Debug.LogException(e); Finish(); return; }
                 if (!moved) { stack.Pop(); if (stack.Count == 0) { Finish(); return; } waiting = null; continue; }
                 waiting = top.Current;
-                if (waiting == null || waiting is WaitForEndOfFrame || waiting is WaitForFixedUpdate) { waiting = null; return; }
+                if (waiting == null) return;
             }
         }
         private void Finish() { done = true; owner.coroutines.Remove(this); }
@@ -144,7 +126,6 @@ namespace UnityEngine
         public static float dpi => 96f;
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, WindowsServer = 46, LinuxServer = 45 }
 
     public static class Application
     {
@@ -154,7 +135,6 @@ namespace UnityEngine
         public static bool isFocused => true;
         public static string version => "0.0.0";
         public static string productName => "Valheim";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string persistentDataPath => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-standin");
         public static string dataPath => AppDomain.CurrentDomain.BaseDirectory;
         public static int targetFrameRate { get; set; } = -1;
@@ -168,17 +148,11 @@ namespace UnityEngine
         public static int processorCount => Environment.ProcessorCount;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
-    public static class Cursor { public static bool visible { get; set; } = true; public static CursorLockMode lockState { get; set; } }
 }
 
 namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D9 = 1, Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, Metal = 16 }
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum CullMode { Off, Front, Back }
     public enum LightShadows { None, Hard, Soft }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 }

@@ -155,7 +155,6 @@ namespace UnityEngine
     }
 
     public struct Vector2Int { public int x, y; public Vector2Int(int x, int y) { this.x = x; this.y = y; } }
-    public struct Vector3Int { public int x, y, z; public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; } }
 
     public struct Quaternion : IEquatable<Quaternion>
     {
@@ -317,11 +316,6 @@ namespace UnityEngine
         public void Encapsulate(Vector3 point) { var mn = Vector3.Min(min, point); var mx = Vector3.Max(max, point); center = (mn + mx) * 0.5f; extents = (mx - mn) * 0.5f; }
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-    }
-
-    public struct Matrix4x4
-    {
-        public static Matrix4x4 identity => default;
     }
 
     public struct LayerMask

@@ -9,7 +9,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -18,7 +17,6 @@ namespace UnityEngine
         private string objectName = "";
         internal bool destroyed;
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => instanceId;
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -183,21 +181,7 @@ namespace UnityEngine
             for (var t = transform; t != null; t = t.parent) if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
             return list.ToArray();
         }
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in components.ToArray())
-            {
-                var m = c.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (m != null) m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { value });
-            }
-        }
         public static GameObject Find(string name) => All.FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && (g.name == name || name.Contains("/") && g.transform.parent == null && g.transform.Find(name.Substring(name.IndexOf('/') + 1)) != null));
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>(); go.AddComponent<MeshRenderer>(); go.AddComponent<Collider>();
-            return go;
-        }
 
         internal void DestroyTree()
         {
@@ -232,8 +216,6 @@ namespace UnityEngine
         }
     }
 
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]
     internal sealed class RequireRectTransform : Attribute { }
@@ -259,7 +241,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(methodName, value, options);
         /// <summary>Copies the component as Unity's Instantiate does: [Serializable] data, arrays and lists by value, engine objects by reference.</summary>
         internal virtual Component CloneComponent() { var c = (Component)MemberwiseClone(); CopyFieldsByValue(c, GetType()); return c; }
         private static void CopyFieldsByValue(object target, Type type)
@@ -405,9 +386,7 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public void Translate(Vector3 t) => position += rotation * t;
-        public void Translate(Vector3 t, Space relativeTo) => position += relativeTo == Space.World ? t : rotation * t;
         public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void Rotate(Vector3 euler, Space relativeTo) { if (relativeTo == Space.World) rotation = Quaternion.Euler(euler) * rotation; else Rotate(euler); }
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
         public void RotateAround(Vector3 point, Vector3 axis, float angle) { var q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation; }
@@ -430,7 +409,6 @@ namespace UnityEngine
         internal virtual void CopyFrom(Transform other) { localPosition = other.localPosition; localRotation = other.localRotation; localScale = other.localScale; }
     }
 
-    public enum Space { World, Self }
 
     public sealed class RectTransform : Transform
     {

@@ -213,7 +213,6 @@ namespace UnityEngine
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } public Transform[] bones { get; set; } = new Transform[0]; public Transform rootBone { get; set; } public bool updateWhenOffscreen { get; set; } }
-    public class SpriteRenderer : Renderer { public Sprite sprite { get; set; } public Color color { get; set; } = Color.white; }
     public enum LineAlignment { View, TransformZ }
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public class LineRenderer : Renderer
@@ -300,7 +299,6 @@ namespace UnityEngine
             public MinMaxCurve startRotation { get; set; } public MinMaxCurve startDelay { get; set; } public MinMaxCurve gravityModifier { get; set; }
             public MinMaxGradient startColor { get; set; } = Color.white; public ParticleSystemSimulationSpace simulationSpace { get; set; }
             public ParticleSystemScalingMode scalingMode { get; set; } public int maxParticles { get; set; } = 1000; public float simulationSpeed { get; set; } = 1f;
-            public ParticleSystemStopAction stopAction { get; set; }
         }
         public class EmissionModule
         {
@@ -322,9 +320,7 @@ namespace UnityEngine
         public class SizeOverLifetimeModule : ToggleModule { public MinMaxCurve size { get; set; } }
         public class VelocityOverLifetimeModule : ToggleModule { public MinMaxCurve x { get; set; } public MinMaxCurve y { get; set; } public MinMaxCurve z { get; set; } public ParticleSystemSimulationSpace space { get; set; } public MinMaxCurve radial { get; set; } public MinMaxCurve orbitalY { get; set; } }
         public class NoiseModule : ToggleModule { public MinMaxCurve strength { get; set; } public float frequency { get; set; } }
-        public class TrailModule : ToggleModule { public MinMaxCurve lifetime { get; set; } }
         public class RotationOverLifetimeModule : ToggleModule { public MinMaxCurve z { get; set; } }
-        public struct EmitParams { public Vector3 position { get; set; } public Vector3 velocity { get; set; } public float startSize { get; set; } public float startLifetime { get; set; } public Color32 startColor { get; set; } }
         public MainModule main { get; } = new MainModule();
         public EmissionModule emission { get; } = new EmissionModule();
         public ShapeModule shape { get; } = new ShapeModule();
@@ -332,7 +328,6 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
         public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
         public NoiseModule noise { get; } = new NoiseModule();
-        public TrailModule trails { get; } = new TrailModule();
         public RotationOverLifetimeModule rotationOverLifetime { get; } = new RotationOverLifetimeModule();
         public bool isPlaying { get; private set; }
         public bool isEmitting => isPlaying;
@@ -346,15 +341,12 @@ namespace UnityEngine
         public void Clear() => particleCount = 0;
         public void Clear(bool withChildren) => particleCount = 0;
         public void Emit(int count) => particleCount += count;
-        public void Emit(EmitParams emitParams, int count) => particleCount += count;
         public void Simulate(float t) { }
         public bool IsAlive() => isPlaying || particleCount > 0;
         public bool IsAlive(bool withChildren) => IsAlive();
     }
-    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
 
     public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows2 { None }
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
@@ -365,9 +357,7 @@ namespace UnityEngine
         public float bounceIntensity { get; set; } = 1f;
         public LightShadows shadows { get; set; }
         public int cullingMask { get; set; } = -1;
-        public LightRenderMode renderMode { get; set; }
     }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
 
     public sealed class AudioClip : Object
     {
@@ -396,7 +386,6 @@ namespace UnityEngine
         public int priority { get; set; } = 128;
         public AudioRolloffMode rolloffMode { get; set; }
         public bool isPlaying { get; private set; }
-        public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public void Play() => isPlaying = clip != null;
         public void PlayDelayed(float delay) => Play();
         public void Stop() => isPlaying = false;
@@ -420,13 +409,9 @@ namespace UnityEngine
         public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> list) { list.Clear(); foreach (var c in animationClips) list.Add(new KeyValuePair<AnimationClip, AnimationClip>(c, this[c.name])); }
         public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> list) { foreach (var p in list) if (p.Key != null) overrides[p.Key.name] = p.Value; }
     }
-    public class AnimationClip : Object { public float length { get; set; } = 1f; public float frameRate { get; set; } = 30f; public bool legacy { get; set; } public AnimationEvent[] events { get; set; } = new AnimationEvent[0]; public void AddEvent(AnimationEvent e) => events = events.Concat(new[] { e }).ToArray(); }
-    public class AnimationEvent { public string functionName { get; set; } public float time { get; set; } public string stringParameter { get; set; } }
+    public class AnimationClip : Object { public float length { get; set; } = 1f; public float frameRate { get; set; } = 30f; public bool legacy { get; set; } }
     public struct AnimatorStateInfo { public int fullPathHash, shortNameHash, tagHash; public float normalizedTime, length, speed; public bool IsName(string name) => fullPathHash == Animator.StringToHash(name) || shortNameHash == Animator.StringToHash(name); public bool IsTag(string tag) => tagHash == Animator.StringToHash(tag); }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
-    public enum HumanBodyBones { Hips = 0, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck = 9, Head = 10, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand = 17, RightHand = 18 }
-    public class Avatar : Object { public bool isHuman => true; public bool isValid => true; }
     public class Animator : Behaviour
     {
         private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
@@ -435,11 +420,8 @@ namespace UnityEngine
         private readonly HashSet<int> triggers = new HashSet<int>();
         public float speed { get; set; } = 1f;
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public Avatar avatar { get; set; }
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
-        public bool isHuman => avatar != null;
         public int layerCount => 1;
         public bool keepAnimatorStateOnDisable { get; set; }
         public static int StringToHash(string name) { unchecked { int h = 23; foreach (var c in name ?? "") h = h * 31 + c; return h; } }
@@ -469,17 +451,11 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
         public bool IsInTransition(int layerIndex) => false;
-        public Transform GetBoneTransform(HumanBodyBones bone) => null;
         public float GetLayerWeight(int layerIndex) => 1f;
         public void SetLayerWeight(int layerIndex, float weight) { }
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse = 1, VelocityChange = 2 }
-    public enum RigidbodyConstraints { None = 0, FreezeRotation = 112, FreezeAll = 126 }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public class PhysicsMaterial : Object { }
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
@@ -488,10 +464,6 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Vector3 ClosestPoint(Vector3 position) => transform.position;
     }
-    public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; public Vector3 center { get; set; } }
-    public class BoxCollider : Collider { public Vector3 size { get; set; } = Vector3.one; public Vector3 center { get; set; } }
-    public class CapsuleCollider : Collider { public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; public Vector3 center { get; set; } public int direction { get; set; } = 1; }
-    public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
@@ -501,15 +473,10 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
-        public RigidbodyConstraints constraints { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MovePosition(Vector3 p) => transform.position = p;
         public void MoveRotation(Quaternion r) => transform.rotation = r;
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(Vector3 force, ForceMode mode) => linearVelocity += mode == ForceMode.VelocityChange || mode == ForceMode.Impulse ? force / (mode == ForceMode.Impulse ? mass : 1f) : force * Time.fixedDeltaTime / mass;
         public void WakeUp() { }
         public void Sleep() { }
     }
@@ -522,7 +489,6 @@ namespace UnityEngine
         public Transform transform => collider?.transform;
         public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
-    public struct Ray { public Vector3 origin, direction; public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; } public Vector3 GetPoint(float d) => origin + direction * d; }
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
@@ -530,7 +496,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => false;
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) { hitInfo = default; return false; }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
@@ -556,10 +521,8 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
         public Vector3 WorldToScreenPoint(Vector3 position) => position;
         public Vector3 ScreenToWorldPoint(Vector3 position) => position;
-        public Ray ScreenPointToRay(Vector3 position) => new Ray(transform.position, transform.forward);
     }
 
-    public class TextAsset : Object { public TextAsset(string text) { this.text = text; } public string text { get; } public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text); }
 
     /// <summary>Holds the assets it is given; a bundle loaded from blank bytes holds none.</summary>
     public class AssetBundle : Object
@@ -587,4 +550,3 @@ namespace UnityEngine
     }
 }
 
-namespace UnityEngine.Audio { public class AudioMixerGroup : UnityEngine.Object { } }

@@ -15,14 +15,6 @@ namespace UnityEngine.Events
         public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
     }
-    public class UnityEvent<T>
-    {
-        private readonly List<Action<T>> listeners = new List<Action<T>>();
-        public void AddListener(Action<T> call) => listeners.Add(call);
-        public void RemoveListener(Action<T> call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
-        public void Invoke(T arg) { foreach (var l in listeners.ToArray()) l(arg); }
-    }
     public delegate void UnityAction();
 }
 
@@ -30,27 +22,11 @@ namespace UnityEngine.EventSystems
 {
     [RequireRectTransform]
     public class UIBehaviour : MonoBehaviour { public bool IsActive() => isActiveAndEnabled; }
-    public class BaseEventData { }
-    public enum PointerButton { Left, Right, Middle }
-    public class PointerEventData : BaseEventData
+    public class PointerEventData
     {
-        public PointerEventData(EventSystem eventSystem) { }
         public Vector2 position { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public PointerButton button { get; set; }
         public GameObject pointerEnter { get; set; }
-    }
-    public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public class EventSystem : UIBehaviour
-    {
-        public static EventSystem current { get; set; }
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-        public bool IsPointerOverGameObject() => false;
     }
 }
 
@@ -68,7 +44,6 @@ namespace UnityEngine
         public Canvas rootCanvas { get { var c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
         public static void ForceUpdateCanvases() { }
     }
-    public sealed class CanvasGroup : Behaviour { public float alpha { get; set; } = 1f; public bool interactable { get; set; } = true; public bool blocksRaycasts { get; set; } = true; public bool ignoreParentGroups { get; set; } }
     public class Font : Object { }
 }
 
@@ -91,7 +66,6 @@ namespace UnityEngine.UI
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
         public Sprite sprite { get; set; }
         public Sprite overrideSprite { get => sprite; set => sprite = value; }
         public Type type { get; set; }
@@ -104,7 +78,6 @@ namespace UnityEngine.UI
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public void SetNativeSize() { if (sprite != null) rectTransform.sizeDelta = sprite.rect.size; }
     }
-    public class RawImage : MaskableGraphic { public Texture texture { get; set; } public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1); }
     public class Text : MaskableGraphic
     {
         public string text { get; set; } = "";
@@ -120,9 +93,7 @@ namespace UnityEngine.UI
         public float preferredHeight => fontSize * 1.2f;
     }
     public class RectMask2D : UIBehaviour { }
-    public class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
-    public class BaseMeshEffect : UIBehaviour { }
-    public class Shadow : BaseMeshEffect { public Color effectColor { get; set; } = new Color(0, 0, 0, 0.5f); public Vector2 effectDistance { get; set; } = new Vector2(1, -1); public bool useGraphicAlpha { get; set; } = true; }
+    public class Shadow : UIBehaviour { public Color effectColor { get; set; } = new Color(0, 0, 0, 0.5f); public Vector2 effectDistance { get; set; } = new Vector2(1, -1); public bool useGraphicAlpha { get; set; } = true; }
     public class Outline : Shadow { }
     public class ContentSizeFitter : UIBehaviour
     {
@@ -130,23 +101,7 @@ namespace UnityEngine.UI
         public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
-    public class LayoutElement : UIBehaviour
-    {
-        public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1; public float minHeight { get; set; } = -1;
-        public float preferredWidth { get; set; } = -1; public float preferredHeight { get; set; } = -1;
-        public float flexibleWidth { get; set; } = -1; public float flexibleHeight { get; set; } = -1;
-    }
-    public abstract class LayoutGroup : UIBehaviour { public RectOffset padding { get; set; } = new RectOffset(); public TextAnchor childAlignment { get; set; } }
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
-    {
-        public float spacing { get; set; }
-        public bool childForceExpandWidth { get; set; } = true; public bool childForceExpandHeight { get; set; } = true;
-        public bool childControlWidth { get; set; } = true; public bool childControlHeight { get; set; } = true;
-    }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class GridLayoutGroup : LayoutGroup { public Vector2 cellSize { get; set; } = new Vector2(100, 100); public Vector2 spacing { get; set; } }
+    public abstract class LayoutGroup : UIBehaviour { public TextAnchor childAlignment { get; set; } }
     public static class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
@@ -173,7 +128,6 @@ namespace UnityEngine.UI
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-        public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
     }
     public class Button : Selectable
     {
@@ -182,9 +136,8 @@ namespace UnityEngine.UI
         /// <summary>What a click does: invokes the listeners when the button is active and interactable.</summary>
         public void Press() { if (IsActive() && interactable) onClick.Invoke(); }
     }
-    public class Toggle : Selectable { public bool isOn { get; set; } public Events.UnityEvent<bool> onValueChanged { get; } = new Events.UnityEvent<bool>(); }
     public class Scrollbar : Selectable { public float value { get; set; } public float size { get; set; } }
-    public class ScrollRect : UIBehaviour, IScrollHandler
+    public class ScrollRect : UIBehaviour
     {
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
@@ -199,8 +152,6 @@ namespace UnityEngine.UI
         public virtual void OnScroll(PointerEventData data) { verticalNormalizedPosition = Mathf.Clamp01(verticalNormalizedPosition + data.scrollDelta.y * scrollSensitivity * 0.01f); }
         public void StopMovement() => velocity = Vector2.zero;
     }
-    public class CanvasScaler : UIBehaviour { public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize } public ScaleMode uiScaleMode { get; set; } public Vector2 referenceResolution { get; set; } = new Vector2(800, 600); }
-    public class GraphicRaycaster : UIBehaviour { }
 }
 
 namespace UnityEngine
@@ -209,7 +160,6 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public class RectOffset { public int left, right, top, bottom; public RectOffset() { } public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; } public int horizontal => left + right; public int vertical => top + bottom; }
 }
 
 namespace TMPro
@@ -217,7 +167,6 @@ namespace TMPro
     using UnityEngine;
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097, Midline = 4098, CaplineLeft = 8193 }
     public class TMP_FontAsset : Object { }
     public class TMP_Text : UnityEngine.UI.MaskableGraphic
@@ -227,7 +176,6 @@ namespace TMPro
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
         public TMP_FontAsset font { get; set; }
-        public FontStyles fontStyle { get; set; }
         public bool enableAutoSizing { get; set; }
         public bool richText { get; set; } = true;
         public TextOverflowModes overflowMode { get; set; }
@@ -256,6 +204,5 @@ namespace TMPro
         public void SetText(string value) => text = value;
     }
     public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
     public class TMP_InputField : UnityEngine.UI.Selectable { public string text { get; set; } = ""; }
 }
