@@ -172,29 +172,38 @@ public class ZRoutedRpc
 {
     public const long Everybody = 0;
     public static ZRoutedRpc instance;
-    private readonly Dictionary<int, Delegate> handlers = new Dictionary<int, Delegate>();
+    private readonly RpcHandlers handlers = new RpcHandlers();
     public ZRoutedRpc(bool server) { instance = this; }
-    public void Register(string name, Action<long> f) => handlers[name.GetStableHashCode()] = f;
-    public void Register<T>(string name, Action<long, T> f) => handlers[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => handlers[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => handlers[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => handlers[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => handlers.Remove(name.GetStableHashCode());
+    public void Register(string name, Action<long> f) => handlers.Add(name, f);
+    public void Register<T>(string name, Action<long, T> f) => handlers.Add(name, f);
+    public void Register<T, U>(string name, Action<long, T, U> f) => handlers.Add(name, f);
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => handlers.Add(name, f);
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => handlers.Add(name, f);
+    public void Unregister(string name) => handlers.Remove(name);
     /// <summary>Delivers to this process's handler, whoever the target is: one process plays every part.</summary>
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
-    {
-        if (!handlers.TryGetValue(methodName.GetStableHashCode(), out var handler)) return;
-        var args = new object[] { ZNet.LocalUid }.Concat(parameters.Select(p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p)).ToArray();
-        handler.DynamicInvoke(args);
-    }
+        => handlers.Deliver(methodName, parameters);
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(ZNet.instance != null ? ZNet.instance.GetServerPeer()?.m_uid ?? ZNet.LocalUid : ZNet.LocalUid, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, methodName, parameters);
+}
+
+/// <summary>RPC handlers by name; a call runs the handler in this process with this peer as sender and fresh copies of packages.</summary>
+public sealed class RpcHandlers
+{
+    private readonly Dictionary<int, Delegate> handlers = new Dictionary<int, Delegate>();
+    public void Add(string name, Delegate handler) => handlers[name.GetStableHashCode()] = handler;
+    public void Remove(string name) => handlers.Remove(name.GetStableHashCode());
+    public void Deliver(string name, object[] parameters)
+    {
+        if (handlers.TryGetValue(name.GetStableHashCode(), out var handler))
+            handler.DynamicInvoke(new object[] { ZNet.LocalUid }.Concat(parameters.Select(p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p)).ToArray());
+    }
 }
 
 public class ZNetView : MonoBehaviour
 {
     private ZDO m_zdo;
-    private readonly Dictionary<int, Delegate> handlers = new Dictionary<int, Delegate>();
+    private readonly RpcHandlers handlers = new RpcHandlers();
     public bool m_persistent = true;
     public void Awake() { m_zdo = new ZDO { m_position = transform.position }; }
     public ZDO GetZDO() => m_zdo;
@@ -203,18 +212,15 @@ public class ZNetView : MonoBehaviour
     public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
     public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.LocalUid);
     public void Destroy() { m_zdo = null; UnityEngine.Object.Destroy(gameObject); }
-    public void Register(string name, Action<long> f) => handlers[name.GetStableHashCode()] = f;
-    public void Register<T>(string name, Action<long, T> f) => handlers[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => handlers[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => handlers[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => handlers[name.GetStableHashCode()] = f;
-    public void Unregister(string name) => handlers.Remove(name.GetStableHashCode());
+    public void Register(string name, Action<long> f) => handlers.Add(name, f);
+    public void Register<T>(string name, Action<long, T> f) => handlers.Add(name, f);
+    public void Register<T, U>(string name, Action<long, T, U> f) => handlers.Add(name, f);
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => handlers.Add(name, f);
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => handlers.Add(name, f);
+    public void Unregister(string name) => handlers.Remove(name);
     /// <summary>Runs the handler here: this process owns every object and hears every broadcast.</summary>
     public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (!handlers.TryGetValue(method.GetStableHashCode(), out var handler)) return;
-        handler.DynamicInvoke(new object[] { ZNet.LocalUid }.Concat(parameters.Select(p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p)).ToArray());
-    }
+        => handlers.Deliver(method, parameters);
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo?.GetOwner() ?? ZNet.LocalUid, method, parameters);
 }
 
