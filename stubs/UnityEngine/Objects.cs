@@ -57,8 +57,7 @@ namespace UnityEngine
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null) { var copy = (Object)original.MemberwiseClone(); copy.objectName = original.name; return copy; }
-            var clone = source.CloneTree(parent, original is Component ? null : source.name + "(Clone)");
-            if (original is Component && source != null) clone.name = source.name + "(Clone)";
+            var clone = source.CloneTree(parent, source.name + "(Clone)");
             if (position.HasValue) clone.transform.position = position.Value;
             if (rotation.HasValue) clone.transform.rotation = rotation.Value;
             clone.RunAwakeTree();
@@ -200,10 +199,9 @@ namespace UnityEngine
             clone.layer = layer; clone.tag = tag; clone.activeSelfFlag = activeSelfFlag;
             clone.transform.CopyFrom(transform);
             if (parent != null) clone.transform.SetParent(parent, false);
-            var map = new Dictionary<Component, Component>();
             foreach (var c in components.Skip(1))
             {
-                var copy = c.CloneComponent(); copy.gameObjectRef = clone; clone.components.Add(copy); map[c] = copy;
+                var copy = c.CloneComponent(); copy.gameObjectRef = clone; clone.components.Add(copy);
             }
             foreach (var child in transform.children) child.gameObject.CloneTree(clone.transform, child.gameObject.name);
             return clone;
