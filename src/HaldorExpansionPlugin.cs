@@ -5,6 +5,14 @@
 using BepInEx;
 using BepInEx.Logging;
 using HaldorExpansion.Compatibility;
+using HaldorExpansion.Configuration;
+using HaldorExpansion.Features.Awakened;
+using HaldorExpansion.Features.Berserker;
+using HaldorExpansion.Features.Cestus;
+using HaldorExpansion.Features.HelOath;
+using HaldorExpansion.Features.Upgrades;
+using HaldorExpansion.Patches;
+using HaldorExpansion.Presentation;
 using HarmonyLib;
 
 namespace HaldorExpansion
@@ -18,6 +26,7 @@ namespace HaldorExpansion
         internal static ManualLogSource Log { get; private set; }
         internal static bool DebugLogging { get; set; }
         private Harmony harmony;
+        private ConfigurationRuntime configuration;
 
         internal static void DebugLog(string message)
         {
@@ -29,13 +38,35 @@ namespace HaldorExpansion
             Instance = this;
             Log = Logger;
             KnownAssetWarningFilter.Install();
+            configuration = new ConfigurationRuntime();
+            configuration.Open(this);
+            TradingUiConfiguration.Register(configuration.General);
+            ItemTooltipController.RegisterConfig(configuration.General);
+            BerserkerConfiguration.Register(configuration.Balance, configuration.General);
+            CestusInputRegistration.Register(configuration.General);
+            HelOathConfiguration.Register(configuration.Balance, configuration.General);
+            AwakenedConfiguration.Register(configuration.Balance);
+            AdamantineIdolRegistration.RegisterConfig(configuration.Balance);
+            TradingDefaults.Register(configuration.TradeEntries);
+            configuration.Finish();
+            ConfigurationManagerIntegration.Initialize(configuration, this);
+            ModLocalization.AddLocalizations();
             harmony = new Harmony(GUID);
             harmony.PatchAll(typeof(HaldorExpansionPlugin).Assembly);
+            ObjectDB_Awake_Patch.Initialize();
+            QualityTestCommand.Register();
             Log.LogInfo("HaldorExpansion loaded.");
+        }
+
+        private void Update()
+        {
+            configuration?.Update();
+            ConfigurationManagerIntegration.Update();
         }
 
         private void OnDestroy()
         {
+            ObjectDB_Awake_Patch.Shutdown();
             KnownAssetWarningFilter.Shutdown();
             harmony?.UnpatchAll(harmony.Id);
         }

@@ -612,7 +612,7 @@ namespace HaldorExpansion.Configuration
                         .GetValue(StoreGui.instance) as Trader;
                     if (HaldorShopUpdater.IsHaldor(trader))
                     {
-                        HaldorShopExpansionPatch.Refresh(trader, closeMenus: false);
+                        HaldorShopExpansionPatch.Refresh(trader, false);
                         AccessTools.Method(typeof(StoreGui), "FillList")
                             .Invoke(StoreGui.instance, null);
                     }

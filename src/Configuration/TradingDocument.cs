@@ -98,7 +98,7 @@ namespace HaldorExpansion.Configuration
             return result;
         }
 
-        private static int Number(string value, int min, int max)
+        internal static int Number(string value, int min, int max)
         {
             int result;
             if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out result) || result < min || result > max)
@@ -106,7 +106,7 @@ namespace HaldorExpansion.Configuration
             return result;
         }
 
-        private static string StripComment(string value)
+        internal static string StripComment(string value)
         {
             bool quoted = false, escaped = false;
             for (int i = 0; i < value.Length; i++)
@@ -121,7 +121,7 @@ namespace HaldorExpansion.Configuration
             return value;
         }
 
-        private static string Unquote(string value)
+        internal static string Unquote(string value)
         {
             if (value.StartsWith("\""))
             {

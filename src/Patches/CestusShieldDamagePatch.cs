@@ -1,7 +1,7 @@
 /*
  * Runs before the game applies damage to a character. For the local, living player it passes the
- * hit's total damage to the cestus shield runtime, which reports how much damage is left after
- * absorption, and then rescales the hit's damage types from that result.
+ * hit's total damage to the cestus shield runtime, which reports how much of it the shield
+ * absorbed, and then rescales the hit's damage types from that result.
  */
 using HarmonyLib;
 using HaldorExpansion.Combat;
@@ -48,10 +48,10 @@ internal static class CestusShieldDamagePatch
             return;
         }
 
-        float remainingDamage = CestusShieldRuntime.AbsorbCestusShield(player, originalDamage);
-        if (remainingDamage > 0f)
+        float absorbedDamage = CestusShieldRuntime.AbsorbCestusShield(player, originalDamage);
+        if (absorbedDamage > 0f)
         {
-            __0.m_damage.Modify(Mathf.Clamp01((originalDamage - remainingDamage) / originalDamage));
+            __0.m_damage.Modify(Mathf.Clamp01((originalDamage - absorbedDamage) / originalDamage));
         }
     }
 }

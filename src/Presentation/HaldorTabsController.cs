@@ -205,6 +205,7 @@ internal static class HaldorTabsController
 
     private static ShopCategory Classify(Trader.TradeItem item)
     {
+        if (CustomShopItems.TryGetCategory(item, out ShopCategory configured)) return configured;
         ItemDrop.ItemData.SharedData data = item != null && item.m_prefab != null ?
             item.m_prefab.m_itemData?.m_shared : null;
         return ShopCategoryFilter.Classify(data?.m_itemType.ToString(),

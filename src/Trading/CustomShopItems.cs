@@ -326,7 +326,7 @@ namespace HaldorExpansion.Trading
                 case "Wood": category = ShopCategory.Wood; return true;
                 case "Metals": category = ShopCategory.Metals; return true;
                 case "Resources": category = ShopCategory.Resources; return true;
-                case "Idols": category = ShopCategory.Idols; return true;
+                case "Idols": category = ShopCategory.Other; return true;
                 case "Other": category = ShopCategory.Other; return true;
                 default: return false;
             }

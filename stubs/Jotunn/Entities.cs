@@ -1,5 +1,5 @@
 // Small working replacement of Jotunn for this project (not Jotunn's code): the things handed to
-// the managers (custom items, recipes, RPCs and console commands).
+// the managers (custom items, recipes, RPCs, console commands and translations).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -202,5 +202,19 @@ namespace Jotunn.Entities
 
         /// <summary>Words the console offers after the name; none unless a command lists some.</summary>
         public virtual List<string> CommandOptionList() => new List<string>();
+    }
+
+    /// <summary>A mod's translations by language: the selected language's words go into the game's Localization, English words fill in the rest.</summary>
+    public class CustomLocalization
+    {
+        private readonly Dictionary<string, Dictionary<string, string>> translations = new Dictionary<string, Dictionary<string, string>>();
+        public void AddTranslation(string language, Dictionary<string, string> tokenValue)
+        {
+            if (!translations.TryGetValue(language, out var words)) translations[language] = words = new Dictionary<string, string>();
+            foreach (var pair in tokenValue) words[pair.Key] = pair.Value;
+            var game = Localization.instance; var selected = game.GetSelectedLanguage();
+            foreach (var pair in tokenValue)
+                if (language == selected || language == "English" && !(translations.TryGetValue(selected, out var own) && own.ContainsKey(pair.Key))) game.AddWord(pair.Key, pair.Value);
+        }
     }
 }

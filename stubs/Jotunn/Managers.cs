@@ -1,6 +1,6 @@
 // Small working replacement of Jotunn for this project (not Jotunn's code): the managers the
 // plug-in calls, each a singleton doing its work against the game stand-in (ObjectDB, ZNetScene,
-// ZRoutedRpc, Terminal, ZInput). Main's patches hand them each new world.
+// ZRoutedRpc, Terminal, ZInput, Localization). Main's patches hand them each new world.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -340,6 +340,15 @@ namespace Jotunn.Managers
                 catch (Exception e) { Main.Log.LogError("Initial synchronization " + sync.rpc.Name + " to peer " + peer.m_uid + " failed: " + e); }
             }
         }
+    }
+
+    /// <summary>The mod's translations.</summary>
+    public class LocalizationManager
+    {
+        public static LocalizationManager Instance { get; } = new LocalizationManager();
+        private readonly CustomLocalization localization = new CustomLocalization();
+        private LocalizationManager() { }
+        public CustomLocalization GetLocalization() => localization;
     }
 
     /// <summary>Mod key bindings, registered as game input buttons.</summary>

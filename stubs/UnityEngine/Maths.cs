@@ -329,13 +329,18 @@ namespace UnityEngine
         public static int GetMask(params string[] layerNames) { int mask = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) mask |= 1 << l; } return mask; }
     }
 
+    /// <summary>Unity's generator: xorshift128, seeded as InitState does, so State saves and restores the sequence.</summary>
     public static class Random
     {
-        private static System.Random random = new System.Random(12345);
-        public static void InitState(int seed) { random = new System.Random(seed); }
-        public static float value => (float)random.NextDouble();
-        public static float Range(float min, float max) => min + (float)random.NextDouble() * (max - min);
-        public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
+        [Serializable] public struct State { internal uint s0, s1, s2, s3; }
+        private static State s = Seed(12345);
+        private static State Seed(int seed) { var r = new State { s0 = (uint)seed }; r.s1 = r.s0 * 1812433253u + 1u; r.s2 = r.s1 * 1812433253u + 1u; r.s3 = r.s2 * 1812433253u + 1u; return r; }
+        private static uint Next() { uint t = s.s0 ^ (s.s0 << 11); s.s0 = s.s1; s.s1 = s.s2; s.s2 = s.s3; return s.s3 = s.s3 ^ (s.s3 >> 19) ^ t ^ (t >> 8); }
+        public static State state { get => s; set => s = value; }
+        public static void InitState(int seed) { s = Seed(seed); }
+        public static float value => (Next() & 0x7FFFFF) / 8388607f;
+        public static float Range(float min, float max) => min + value * (max - min);
+        public static int Range(int min, int max) => max <= min ? min : min + (int)(Next() % (uint)(max - min));
         public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
         public static Vector3 onUnitSphere => insideUnitSphere.normalized;
         public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }

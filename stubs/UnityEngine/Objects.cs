@@ -129,6 +129,7 @@ namespace UnityEngine
             if (componentType == typeof(RectTransform)) { EnsureRectTransform(); return transform; }
             if (typeof(Transform).IsAssignableFrom(componentType)) return transform;
             if (componentType.GetCustomAttributes(typeof(RequireRectTransform), true).Length > 0) EnsureRectTransform();
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true)) if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.gameObjectRef = this;
             components.Add(c);
@@ -217,6 +218,10 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]
     internal sealed class RequireRectTransform : Attribute { }
+
+    /// <summary>AddComponent adds the required component first when the object lacks it.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public sealed class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; } }
 
     public class Component : Object
     {

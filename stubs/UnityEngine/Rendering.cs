@@ -36,8 +36,10 @@ namespace UnityEngine
         public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); foreach (var k in value) keywords.Add(k); } }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public Vector2 mainTextureOffset { get; set; }
+        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => properties["_MainTex_ST.scale"] = value; }
+        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => properties["_MainTex_ST.offset"] = value; }
+        public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
+        public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
         public bool enableInstancing { get; set; }
         public bool HasProperty(string name) => properties.ContainsKey(name) || name == "_Color" || name == "_MainTex" || name == "_EmissionColor";
         public bool HasProperty(int id) => HasProperty(Shader.NameOf(id) ?? "");
@@ -152,14 +154,20 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
     }
 
+    /// <summary>A full-rect sprite: pivot in pixels, one quad as mesh (vertices in units around the pivot, uv in the texture).</summary>
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / 100f, rect.height / 100f, 0f));
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture?.name ?? "" };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot);
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
+        private Vector2[] Corners => new[] { new Vector2(0f, 0f), new Vector2(rect.width, 0f), new Vector2(rect.width, rect.height), new Vector2(0f, rect.height) };
+        public Vector2[] vertices => Corners.Select(c => (c - pivot) / pixelsPerUnit).ToArray();
+        public Vector2[] uv => Corners.Select(c => texture == null || texture.width == 0 || texture.height == 0 ? Vector2.zero : new Vector2((rect.x + c.x) / texture.width, (rect.y + c.y) / texture.height)).ToArray();
+        public ushort[] triangles => new ushort[] { 0, 3, 2, 2, 1, 0 };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
     }
 
     public class Mesh : Object
@@ -171,6 +179,7 @@ namespace UnityEngine
         public Color[] colors { get; set; } = new Color[0];
         public Bounds bounds { get; set; }
         public int vertexCount => vertices.Length;
+        public int blendShapeCount => 0;
         public int subMeshCount { get; set; } = 1;
         public bool isReadable => true;
         public void MarkDynamic() { }
@@ -204,6 +213,9 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
+        public Bounds localBounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
+        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public Material[] sharedMaterials { get => (Material[])shared.Clone(); set => shared = (Material[])(value ?? new Material[0]).Clone(); }
         public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { if (shared.Length == 0) shared = new Material[1]; shared[0] = value; } }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
@@ -212,7 +224,14 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } public Transform[] bones { get; set; } = new Transform[0]; public Transform rootBone { get; set; } public bool updateWhenOffscreen { get; set; } }
+    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public class SkinnedMeshRenderer : Renderer
+    {
+        private readonly Dictionary<int, float> blendWeights = new Dictionary<int, float>();
+        public Mesh sharedMesh { get; set; } public Transform[] bones { get; set; } = new Transform[0]; public Transform rootBone { get; set; } public bool updateWhenOffscreen { get; set; } public SkinQuality quality { get; set; }
+        public float GetBlendShapeWeight(int index) => blendWeights.TryGetValue(index, out var w) ? w : 0f;
+        public void SetBlendShapeWeight(int index, float value) => blendWeights[index] = value;
+    }
     public enum LineAlignment { View, TransformZ }
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public class LineRenderer : Renderer
@@ -237,7 +256,13 @@ namespace UnityEngine
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
     }
-    public class TrailRenderer : Renderer { public float time { get; set; } = 5f; public float startWidth { get; set; } = 1f; public float endWidth { get; set; } = 1f; public bool emitting { get; set; } = true; public Gradient colorGradient { get; set; } = new Gradient(); public void Clear() { } }
+    public class TrailRenderer : Renderer
+    {
+        public float time { get; set; } = 5f; public float startWidth { get; set; } = 1f; public float endWidth { get; set; } = 1f; public bool emitting { get; set; } = true; public Gradient colorGradient { get; set; } = new Gradient(); public void Clear() { }
+        public float minVertexDistance { get; set; } = 0.1f; public Color startColor { get; set; } = Color.white; public Color endColor { get; set; } = Color.white;
+    }
+    public struct LOD { public float screenRelativeTransitionHeight; public Renderer[] renderers; public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; } }
+    public class LODGroup : Component { private LOD[] lods = new LOD[0]; public LOD[] GetLODs() => (LOD[])lods.Clone(); public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone(); }
 
     public struct Keyframe { public float time, value; public Keyframe(float time, float value) { this.time = time; this.value = value; } }
     public class AnimationCurve
@@ -270,8 +295,17 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public class ParticleSystemRenderer : Renderer { public ParticleSystemRenderMode renderMode { get; set; } public float lengthScale { get; set; } = 2f; public float velocityScale { get; set; } public Mesh mesh { get; set; } public float maxParticleSize { get; set; } = 0.5f; }
+    public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
+    public enum ParticleSystemNoiseQuality { Low, Medium, High }
+    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront, Depth }
+    public class ParticleSystemRenderer : Renderer
+    {
+        public ParticleSystemRenderMode renderMode { get; set; } public float lengthScale { get; set; } = 2f; public float velocityScale { get; set; } public Mesh mesh { get; set; } public float maxParticleSize { get; set; } = 0.5f;
+        public float cameraVelocityScale { get; set; } public float sortingFudge { get; set; } public ParticleSystemSortMode sortMode { get; set; }
+    }
+    public class ParticleSystemForceField : Behaviour { }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         public struct MinMaxCurve
@@ -290,6 +324,7 @@ namespace UnityEngine
             public MinMaxGradient(Color min, Color max) : this() { colorMin = min; colorMax = max; color = max; }
             public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradient; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
         public struct Burst { public float time; public short count; public Burst(float time, short count) { this.time = time; this.count = count; } }
         public class MainModule
@@ -299,6 +334,8 @@ namespace UnityEngine
             public MinMaxCurve startRotation { get; set; } public MinMaxCurve startDelay { get; set; } public MinMaxCurve gravityModifier { get; set; }
             public MinMaxGradient startColor { get; set; } = Color.white; public ParticleSystemSimulationSpace simulationSpace { get; set; }
             public ParticleSystemScalingMode scalingMode { get; set; } public int maxParticles { get; set; } = 1000; public float simulationSpeed { get; set; } = 1f;
+            public ParticleSystemCullingMode cullingMode { get; set; } public bool prewarm { get; set; } public bool startSize3D { get; set; }
+            public MinMaxCurve startSizeX { get; set; } = 1f; public MinMaxCurve startSizeY { get; set; } = 1f; public MinMaxCurve startSizeZ { get; set; } = 1f;
         }
         public class EmissionModule
         {
@@ -313,13 +350,20 @@ namespace UnityEngine
         {
             public bool enabled { get; set; } = true; public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone;
             public float radius { get; set; } = 1f; public float angle { get; set; } = 25f; public float arc { get; set; } = 360f; public float radiusThickness { get; set; } = 1f;
-            public Vector3 scale { get; set; } = Vector3.one; public Vector3 position { get; set; } public Vector3 rotation { get; set; }
+            public Vector3 scale { get; set; } = Vector3.one; public Vector3 position { get; set; } public Vector3 rotation { get; set; } public float length { get; set; } = 5f;
         }
         public class ToggleModule { public bool enabled { get; set; } }
         public class ColorOverLifetimeModule : ToggleModule { public MinMaxGradient color { get; set; } }
-        public class SizeOverLifetimeModule : ToggleModule { public MinMaxCurve size { get; set; } }
+        public class SizeOverLifetimeModule : ToggleModule { public MinMaxCurve size { get; set; } public bool separateAxes { get; set; } public MinMaxCurve x { get; set; } public MinMaxCurve y { get; set; } public MinMaxCurve z { get; set; } }
         public class VelocityOverLifetimeModule : ToggleModule { public MinMaxCurve x { get; set; } public MinMaxCurve y { get; set; } public MinMaxCurve z { get; set; } public ParticleSystemSimulationSpace space { get; set; } public MinMaxCurve radial { get; set; } public MinMaxCurve orbitalY { get; set; } }
-        public class NoiseModule : ToggleModule { public MinMaxCurve strength { get; set; } public float frequency { get; set; } }
+        public class NoiseModule : ToggleModule
+        {
+            public MinMaxCurve strength { get; set; } public float frequency { get; set; } public MinMaxCurve scrollSpeed { get; set; } public int octaveCount { get; set; } = 1; public ParticleSystemNoiseQuality quality { get; set; } = ParticleSystemNoiseQuality.High;
+            public bool damping { get; set; } = true; public bool separateAxes { get; set; } public MinMaxCurve strengthX { get; set; } public MinMaxCurve strengthY { get; set; } public MinMaxCurve strengthZ { get; set; }
+        }
+        public class CollisionModule : ToggleModule { }
+        public class ForceOverLifetimeModule : ToggleModule { public MinMaxCurve x { get; set; } public MinMaxCurve y { get; set; } public MinMaxCurve z { get; set; } public ParticleSystemSimulationSpace space { get; set; } }
+        public class LimitVelocityOverLifetimeModule : ToggleModule { public MinMaxCurve limit { get; set; } public float dampen { get; set; } }
         public class RotationOverLifetimeModule : ToggleModule { public MinMaxCurve z { get; set; } }
         public MainModule main { get; } = new MainModule();
         public EmissionModule emission { get; } = new EmissionModule();
@@ -329,6 +373,9 @@ namespace UnityEngine
         public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
         public NoiseModule noise { get; } = new NoiseModule();
         public RotationOverLifetimeModule rotationOverLifetime { get; } = new RotationOverLifetimeModule();
+        public CollisionModule collision { get; } = new CollisionModule();
+        public ForceOverLifetimeModule forceOverLifetime { get; } = new ForceOverLifetimeModule();
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get; } = new LimitVelocityOverLifetimeModule();
         public bool isPlaying { get; private set; }
         public bool isEmitting => isPlaying;
         public bool isStopped => !isPlaying;
@@ -347,6 +394,7 @@ namespace UnityEngine
     }
 
     public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
@@ -370,6 +418,8 @@ namespace UnityEngine
         public bool SetData(float[] values, int offsetSamples) { Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
         public bool GetData(float[] values, int offsetSamples) { Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
     }
+    public static class AudioSettings { public static double dspTime => Time.unscaledTime; }
+    public sealed class AudioListener : Behaviour { public static float volume { get; set; } = 1f; }
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
     public sealed class AudioSource : Behaviour
     {
@@ -386,7 +436,9 @@ namespace UnityEngine
         public int priority { get; set; } = 128;
         public AudioRolloffMode rolloffMode { get; set; }
         public bool isPlaying { get; private set; }
+        public int timeSamples { get; set; }
         public void Play() => isPlaying = clip != null;
+        public void PlayScheduled(double time) => Play();
         public void PlayDelayed(float delay) => Play();
         public void Stop() => isPlaying = false;
         public void Pause() => isPlaying = false;
@@ -412,6 +464,10 @@ namespace UnityEngine
     public class AnimationClip : Object { public float length { get; set; } = 1f; public float frameRate { get; set; } = 30f; public bool legacy { get; set; } }
     public struct AnimatorStateInfo { public int fullPathHash, shortNameHash, tagHash; public float normalizedTime, length, speed; public bool IsName(string name) => fullPathHash == Animator.StringToHash(name) || shortNameHash == Animator.StringToHash(name); public bool IsTag(string tag) => tagHash == Animator.StringToHash(tag); }
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public struct AnimatorClipInfo { public AnimationClip clip { get; set; } public float weight { get; set; } }
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public class AnimatorControllerParameter { public string name { get; set; } = ""; public int nameHash => Animator.StringToHash(name); public AnimatorControllerParameterType type { get; set; } public float defaultFloat { get; set; } public int defaultInt { get; set; } public bool defaultBool { get; set; } }
+    public class Avatar : Object { }
     public class Animator : Behaviour
     {
         private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
@@ -424,9 +480,15 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode { get; set; }
         public int layerCount => 1;
         public bool keepAnimatorStateOnDisable { get; set; }
+        public Avatar avatar { get; set; }
+        public bool fireEvents { get; set; } = true;
+        public bool logWarnings { get; set; } = true;
+        /// <summary>The controller's parameters; the stand-in's controllers hold none unless given.</summary>
+        public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
         public static int StringToHash(string name) { unchecked { int h = 23; foreach (var c in name ?? "") h = h * 31 + c; return h; } }
         public void SetFloat(string name, float value) => floats[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => floats[id] = value;
+        public void SetFloat(int id, float value, float dampTime, float deltaTime) => floats[id] = dampTime > 0f ? Mathf.Lerp(GetFloat(id), value, deltaTime / dampTime) : value;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetInteger(string name, int value) => ints[StringToHash(name)] = value;
@@ -451,6 +513,12 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
         public bool IsInTransition(int layerIndex) => false;
+        // No state machine plays in the stand-in: no states, no clips playing.
+        public bool HasState(int layerIndex, int stateID) => false;
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
+        public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) => clips.Clear();
+        public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
+        public void GetNextAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) => clips.Clear();
         public float GetLayerWeight(int layerIndex) => 1f;
         public void SetLayerWeight(int layerIndex, float weight) { }
     }
@@ -464,6 +532,7 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Vector3 ClosestPoint(Vector3 position) => transform.position;
     }
+    public class CapsuleCollider : Collider { public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; public Vector3 center { get; set; } }
     public class Rigidbody : Component
     {
         public Vector3 linearVelocity { get; set; }
@@ -501,7 +570,11 @@ namespace UnityEngine
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) { hitInfo = default; return false; }
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => new RaycastHit[0];
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) => new RaycastHit[0];
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask) => new RaycastHit[0];
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) => new RaycastHit[0];
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => 0;
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q) => false;
         public static Collider[] OverlapSphere(Vector3 position, float radius) => new Collider[0];
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => new Collider[0];
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) => new Collider[0];
@@ -539,6 +612,8 @@ namespace UnityEngine
         public T LoadAsset<T>(string name) where T : Object => assets.OfType<T>().FirstOrDefault(a => string.Equals(a.name, System.IO.Path.GetFileNameWithoutExtension(name), StringComparison.OrdinalIgnoreCase) || string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
         public Object LoadAsset(string name, Type type) => assets.FirstOrDefault(a => type.IsInstanceOfType(a) && string.Equals(a.name, System.IO.Path.GetFileNameWithoutExtension(name), StringComparison.OrdinalIgnoreCase));
         public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().ToArray();
+        /// <summary>A stand-in bundle holds the parts of one asset file, so the sub-assets are all its assets of that type.</summary>
+        public T[] LoadAssetWithSubAssets<T>(string name) where T : Object => LoadAllAssets<T>();
         public Object[] LoadAllAssets(Type type) => assets.Where(type.IsInstanceOfType).ToArray();
         public void Unload(bool unloadAllLoadedObjects) { loaded.Remove(this); }
     }
@@ -547,6 +622,7 @@ namespace UnityEngine
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>();
         public static T Load<T>(string path) where T : Object => null;
+        public static T GetBuiltinResource<T>(string path) where T : Object, new() => new T { name = System.IO.Path.GetFileNameWithoutExtension(path) };
     }
 }
 

@@ -27,6 +27,8 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
         public Vector2 scrollDelta { get; set; }
         public GameObject pointerEnter { get; set; }
+        public bool used { get; private set; }
+        public void Use() => used = true;
     }
 }
 
@@ -40,11 +42,17 @@ namespace UnityEngine
         public float scaleFactor { get; set; } = 1f;
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
+        public Camera worldCamera { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas { get { var c = this; for (var t = transform.parent; t != null; t = t.parent) { var p = t.GetComponent<Canvas>(); if (p != null) c = p; } return c; } }
         public static void ForceUpdateCanvases() { }
     }
     public class Font : Object { }
+    /// <summary>An overlay canvas maps world to screen one to one; a camera converts for the other modes.</summary>
+    public static class RectTransformUtility
+    {
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam != null ? (Vector2)cam.WorldToScreenPoint(worldPoint) : (Vector2)worldPoint;
+    }
 }
 
 namespace UnityEngine.UI
@@ -76,6 +84,7 @@ namespace UnityEngine.UI
         public bool preserveAspect { get; set; }
         public bool fillCenter { get; set; } = true;
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
+        public bool useSpriteMesh { get; set; }
         public void SetNativeSize() { if (sprite != null) rectTransform.sizeDelta = sprite.rect.size; }
     }
     public class Text : MaskableGraphic
@@ -149,6 +158,7 @@ namespace UnityEngine.UI
         public Scrollbar verticalScrollbar { get; set; }
         public Vector2 normalizedPosition { get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition); set { horizontalNormalizedPosition = value.x; verticalNormalizedPosition = value.y; } }
         public Vector2 velocity { get; set; }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual void OnScroll(PointerEventData data) { verticalNormalizedPosition = Mathf.Clamp01(verticalNormalizedPosition + data.scrollDelta.y * scrollSensitivity * 0.01f); }
         public void StopMovement() => velocity = Vector2.zero;
     }
@@ -176,6 +186,7 @@ namespace TMPro
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
         public TMP_FontAsset font { get; set; }
+        public Material fontSharedMaterial { get; set; }
         public bool enableAutoSizing { get; set; }
         public bool richText { get; set; } = true;
         public TextOverflowModes overflowMode { get; set; }

@@ -34,6 +34,14 @@ public partial class HitData
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public float GetTotalBlockableDamage() => m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public bool HaveDamage() => GetTotalDamage() > 0f || m_chop > 0f || m_pickaxe > 0f;
+        /// <summary>Armor takes ac off the blockable damage (a quarter-scaled share of it when ac is over half the damage), spread over its types.</summary>
+        public void ApplyArmor(float ac)
+        {
+            float total = GetTotalBlockableDamage();
+            if (ac <= 0f || total <= 0f) return;
+            float left = ac < total / 2f ? total - ac : Mathf.Clamp01(total / (ac * 4f)) * total, f = left / total;
+            m_blunt *= f; m_slash *= f; m_pierce *= f; m_fire *= f; m_frost *= f; m_lightning *= f; m_poison *= f; m_spirit *= f;
+        }
     }
 
     public DamageTypes m_damage;
@@ -53,10 +61,19 @@ public partial class HitData
     public HitData() { }
     public HitData(float damage) { m_damage.m_damage = damage; }
     public HitData Clone() => (HitData)MemberwiseClone();
+    public void ApplyArmor(float ac) => m_damage.ApplyArmor(ac);
+    /// <summary>Scales each damage type by its modifier (Resistant 0.5, Weak 1.5, Immune 0 ...).</summary>
+    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
+    {
+        ref var d = ref m_damage; var m = modifiers;
+        d.m_blunt *= DamageModifiers.Factor(m.m_blunt); d.m_slash *= DamageModifiers.Factor(m.m_slash); d.m_pierce *= DamageModifiers.Factor(m.m_pierce); d.m_chop *= DamageModifiers.Factor(m.m_chop); d.m_pickaxe *= DamageModifiers.Factor(m.m_pickaxe);
+        d.m_fire *= DamageModifiers.Factor(m.m_fire); d.m_frost *= DamageModifiers.Factor(m.m_frost); d.m_lightning *= DamageModifiers.Factor(m.m_lightning); d.m_poison *= DamageModifiers.Factor(m.m_poison); d.m_spirit *= DamageModifiers.Factor(m.m_spirit);
+        significantModifier = DamageModifier.Normal;
+    }
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public Character GetAttacker() => Character.GetAllCharacters().FirstOrDefault(c => c.GetZDOID() == m_attacker);
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
-    public void Serialize(ZPackage pkg)
+    public void Serialize(ref ZPackage pkg)
     {
         var d = m_damage;
         foreach (var v in new[] { d.m_damage, d.m_blunt, d.m_slash, d.m_pierce, d.m_chop, d.m_pickaxe, d.m_fire, d.m_frost, d.m_lightning, d.m_poison, d.m_spirit }) pkg.Write(v);
@@ -79,10 +96,12 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107, Ride = 110, All = 999 }
     private readonly Dictionary<SkillType, float> levels = new Dictionary<SkillType, float>();
-    public float GetSkillLevel(SkillType skill) => levels.TryGetValue(skill, out var l) ? l : 0f;
+    private float Learned(SkillType skill) => levels.TryGetValue(skill, out var l) ? l : 0f;
+    /// <summary>The learned level as the owner's status effects modify it.</summary>
+    public float GetSkillLevel(SkillType skill) { float level = Learned(skill); GetComponent<Character>()?.GetSEMan()?.ModifySkillLevel(skill, ref level); return level; }
     public float GetSkillFactor(SkillType skill) => GetSkillLevel(skill) / 100f;
-    public void RaiseSkill(SkillType skill, float factor = 1f) => levels[skill] = Mathf.Min(100f, GetSkillLevel(skill) + factor);
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true) { if (Enum.TryParse(name, true, out SkillType s)) levels[s] = Mathf.Clamp(GetSkillLevel(s) + value, 0f, 100f); }
+    public void RaiseSkill(SkillType skill, float factor = 1f) => levels[skill] = Mathf.Min(100f, Learned(skill) + factor);
+    public void CheatRaiseSkill(string name, float value, bool showMessage = true) { if (Enum.TryParse(name, true, out SkillType s)) levels[s] = Mathf.Clamp(Learned(s) + value, 0f, 100f); }
 }
 
 [Serializable]
@@ -101,6 +120,7 @@ public class Attack
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
     public AttackType m_attackType;
     public string m_attackAnimation = "";
+    public string m_drawAnimationState = "";
     public int m_attackRandomAnimations;
     public int m_attackChainLevels;
     public bool m_loopingAttack;
@@ -133,6 +153,29 @@ public class Attack
     public Attack Clone() => (Attack)MemberwiseClone();
     public float GetAttackStamina() => m_attackStamina;
     public bool IsDone() => true;
+    /// <summary>The animation's hit frame: melee and area attacks strike at once (no animation plays here).</summary>
+    public void OnAttackTrigger() { if (m_attackType == AttackType.Area) DoAreaAttack(); else if (m_attackType == AttackType.Horizontal || m_attackType == AttackType.Vertical) DoMeleeAttack(); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DoMeleeAttack() => HitAround(m_attackAngle);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DoAreaAttack() => HitAround(360f);
+    /// <summary>Hits each living character within range and angle in front, as the weapon's colliders would.</summary>
+    private void HitAround(float angle)
+    {
+        bool hitSomething = false;
+        foreach (var target in Character.GetAllCharacters())
+        {
+            var dir = target.transform.position - m_character.transform.position; dir.y = 0f;
+            if (target == m_character || target.IsDead() || dir.magnitude > m_attackRange + target.GetRadius() || Vector3.Angle(m_character.transform.forward, dir) > angle / 2f) continue;
+            var hit = new HitData { m_damage = m_weapon.GetDamage(), m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier, m_backstabBonus = m_weapon.m_shared.m_backstabBonus, m_staggerMultiplier = m_staggerMultiplier,
+                m_dodgeable = m_weapon.m_shared.m_dodgeable, m_blockable = m_weapon.m_shared.m_blockable, m_skill = m_weapon.m_shared.m_skillType, m_toolTier = (short)m_weapon.m_shared.m_toolTier,
+                m_point = target.GetCenterPoint(), m_dir = dir.normalized, m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
+            hit.m_damage.Modify(m_damageMultiplier); hit.SetAttacker(m_character);
+            m_character.GetSEMan().ModifyAttack(m_weapon.m_shared.m_skillType, ref hit);
+            target.Damage(hit); hitSomething = true;
+        }
+        if (hitSomething) m_character.FreezeFrame(0.15f);
+    }
 }
 
 public class StatusEffect : ScriptableObject
@@ -152,6 +195,7 @@ public class StatusEffect : ScriptableObject
     public int NameHash() => m_nameHash != 0 ? m_nameHash : (m_nameHash = name.GetStableHashCode());
     public StatusEffect Clone() { var c = (StatusEffect)MemberwiseClone(); c.name = name; return c; }
     public virtual void Setup(Character character) { m_character = character; }
+    public virtual void SetLevel(int itemLevel, float skillLevel) { }
     public virtual void UpdateStatusEffect(float dt) { m_time += dt; }
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public virtual void Stop() { }
@@ -165,6 +209,9 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
     public virtual void ModifyEitrRegen(ref float eitrRegen) { }
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
+    public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level) { }
+    public virtual void ModifyFallDamage(float baseDamage, ref float damage) { }
+    public virtual void ModifyMaxCarryWeight(float baseLimit, ref float limit) { }
     public virtual void OnDamaged(HitData hit, Character attacker) { }
 }
 
@@ -183,6 +230,7 @@ public class SE_Stats : StatusEffect
     public override void ModifyHealthRegen(ref float regenMultiplier) { regenMultiplier *= m_healthRegenMultiplier; }
     public override void ModifyStaminaRegen(ref float staminaRegen) { staminaRegen *= m_staminaRegenMultiplier; }
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { speed *= 1f + m_speedModifier; }
+    public override void ModifyMaxCarryWeight(float baseLimit, ref float limit) { limit += m_addMaxCarryWeight; }
 }
 
 public class SEMan
@@ -199,7 +247,7 @@ public class SEMan
     {
         var existing = GetStatusEffect(statusEffect.NameHash());
         if (existing != null) { if (resetTime) existing.ResetTime(); return existing; }
-        var se = statusEffect.Clone(); m_statusEffects.Add(se); se.Setup(m_character); return se;
+        var se = statusEffect.Clone(); m_statusEffects.Add(se); se.Setup(m_character); se.SetLevel(itemLevel, skillLevel); return se;
     }
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
@@ -221,6 +269,12 @@ public class SEMan
     public void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { foreach (var se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, character, dir); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { foreach (var se in m_statusEffects) se.ModifyAttack(skill, ref hitData); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ModifySkillLevel(Skills.SkillType skill, ref float level) { foreach (var se in m_statusEffects) se.ModifySkillLevel(skill, ref level); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ModifyFallDamage(float baseDamage, ref float damage) { foreach (var se in m_statusEffects) se.ModifyFallDamage(baseDamage, ref damage); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ModifyMaxCarryWeight(float baseLimit, ref float limit) { foreach (var se in m_statusEffects) se.ModifyMaxCarryWeight(baseLimit, ref limit); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDamaged(HitData hit, Character attacker) { foreach (var se in m_statusEffects.ToList()) se.OnDamaged(hit, attacker); }
 }

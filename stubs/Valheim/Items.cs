@@ -1,4 +1,5 @@
-// Plain stand-in of the game (Valheim) for this project: items, inventories and the item database.
+// Plain stand-in of the game (Valheim) for this project: items, inventories, recipes, loot tables
+// (DropTable, CharacterDrop, Container) and the item database.
 // Game classes sit in the global namespace with the game's names; everything is public.
 using System;
 using System.Collections.Generic;
@@ -82,10 +83,10 @@ public class ItemDrop : MonoBehaviour
         public float GetBaseBlockPower() => GetBaseBlockPower(m_quality);
         public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1)
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool hideDescription = false)
         {
             var shared = item.m_shared;
-            var text = shared.m_description + "\n";
+            var text = hideDescription ? "" : shared.m_description + "\n";
             if (shared.m_value > 0) text += "\n$item_value: <color=orange>" + item.GetValue() + "</color>";
             text += "\n$item_weight: <color=orange>" + item.GetWeight(stackOverride).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "</color>";
             if (shared.m_maxQuality > 1 && !crafting) text += "\n$item_quality: <color=orange>" + qualityLevel + "</color>";
@@ -190,6 +191,9 @@ public class ItemDrop : MonoBehaviour
             public EffectList m_trailStartEffect = new EffectList();
             public EffectList m_equipEffect = new EffectList();
             public AnimationState m_animationState;
+            public float m_upgradeChance = 1f;
+            public float m_breakChance;
+            public float m_breakReturnIngreientsAmount;
         }
     }
 }
@@ -307,6 +311,7 @@ public class Recipe : ScriptableObject
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
+    public bool m_noCraftOnlyUpgrade;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
     public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
     public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
@@ -324,6 +329,9 @@ public class CraftingStation : MonoBehaviour
     public float m_rangeBuild = 10f;
     public bool m_craftRequireRoof = true;
     public bool m_craftRequireFire = true;
+    public bool m_upgrader;
+    public EffectList m_craftItemDoneEffects = new EffectList();
+    public EffectList m_craftItemDoneFailEffects = new EffectList();
     public int GetLevel(bool checkExtensions = true) => 1;
 }
 
@@ -342,6 +350,7 @@ public class Piece : MonoBehaviour
         public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
+        public bool m_upgraderResource;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 }
@@ -388,4 +397,87 @@ public class ObjectDB : MonoBehaviour
         m_items.Select(i => i.GetComponent<ItemDrop>()).Where(d => d != null && d.m_itemData.m_shared.m_itemType == type && d.name.StartsWith(startWith)).ToList();
     public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s.NameHash() == nameHash);
+}
+
+/// <summary>A loot table: each roll picks a row by weight and gives a stack between its bounds.</summary>
+[Serializable]
+public class DropTable
+{
+    [Serializable] public struct DropData { public GameObject m_item; public int m_stackMin; public int m_stackMax; public float m_weight; public bool m_dontScale; }
+    public List<DropData> m_drops = new List<DropData>();
+    public int m_dropMin = 1;
+    public int m_dropMax = 1;
+    public float m_dropChance = 1f;
+    public bool m_oneOfEach;
+    public bool IsEmpty() => m_drops.Count == 0;
+    private List<DropData> Roll()
+    {
+        var rolled = new List<DropData>();
+        var rows = new List<DropData>(m_drops);
+        if (UnityEngine.Random.value > m_dropChance) return rolled;
+        for (int n = UnityEngine.Random.Range(m_dropMin, m_dropMax + 1); n > 0 && rows.Count > 0; n--)
+        {
+            float pick = UnityEngine.Random.Range(0f, rows.Sum(r => r.m_weight));
+            var row = rows.FirstOrDefault(r => (pick -= r.m_weight) <= 0f);
+            if (row.m_item == null) row = rows[0];
+            rolled.Add(row);
+            if (m_oneOfEach) rows.Remove(row);
+        }
+        return rolled;
+    }
+    private static int Stack(DropData row, int max) { int min = Mathf.Max(1, row.m_stackMin); max = Mathf.Max(min, max); int n = UnityEngine.Random.Range(min, max + 1); return row.m_dontScale ? n : Mathf.Max(1, Mathf.RoundToInt(n * Game.m_resourceRate)); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<GameObject> GetDropList() => Roll().SelectMany(r => Enumerable.Repeat(r.m_item, Stack(r, r.m_stackMax))).ToList();
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<ItemDrop.ItemData> GetDropListItems()
+    {
+        var items = new List<ItemDrop.ItemData>();
+        foreach (var row in Roll())
+        {
+            var item = row.m_item.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = row.m_item; item.m_worldLevel = Game.m_worldLevel;
+            item.m_stack = Stack(row, Mathf.Min(row.m_stackMax, item.m_shared.m_maxStackSize));
+            items.Add(item);
+        }
+        return items;
+    }
+}
+
+/// <summary>A creature's loot: each row drops with its chance (times the level multiplier) an amount between its bounds.</summary>
+public class CharacterDrop : MonoBehaviour
+{
+    [Serializable]
+    public class Drop { public GameObject m_prefab; public int m_amountMin = 1; public int m_amountMax = 1; public float m_chance = 1f; public bool m_onePerPlayer; public bool m_levelMultiplier = true; public bool m_dontScale; }
+    public List<Drop> m_drops = new List<Drop>();
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<KeyValuePair<GameObject, int>> GenerateDropList()
+    {
+        var list = new List<KeyValuePair<GameObject, int>>();
+        var character = GetComponent<Character>();
+        int levelFactor = character != null ? Mathf.Max(1, (int)Mathf.Pow(2f, character.GetLevel() - 1)) : 1;
+        foreach (var drop in m_drops)
+        {
+            if (drop.m_prefab == null || UnityEngine.Random.value > drop.m_chance * (drop.m_levelMultiplier ? levelFactor : 1)) continue;
+            int amount = UnityEngine.Random.Range(drop.m_amountMin, Mathf.Max(drop.m_amountMin, drop.m_amountMax) + 1);
+            if (!drop.m_dontScale) amount = Mathf.RoundToInt(amount * Game.m_resourceRate);
+            if (drop.m_levelMultiplier) amount *= levelFactor;
+            if (drop.m_onePerPlayer) amount = Player.GetAllPlayers().Count;
+            if (amount > 0) list.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, Mathf.Min(amount, 100)));
+        }
+        return list;
+    }
+}
+
+/// <summary>A chest: its inventory is filled from m_defaultItems when it first wakes.</summary>
+public class Container : MonoBehaviour
+{
+    public string m_name = "Container";
+    public int m_width = 3;
+    public int m_height = 2;
+    public DropTable m_defaultItems = new DropTable();
+    private Inventory m_inventory;
+    public void Awake() { m_inventory = new Inventory(m_name, null, m_width, m_height); AddDefaultItems(); }
+    public Inventory GetInventory() => m_inventory;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddDefaultItems() { foreach (var item in m_defaultItems.GetDropListItems()) m_inventory.AddItem(item); }
 }

@@ -187,7 +187,7 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, methodName, parameters);
 }
 
-/// <summary>RPC handlers by name; a call runs the handler in this process with this peer as sender and fresh copies of packages.</summary>
+/// <summary>RPC handlers by name; a call runs the handler in this process with this peer as sender and fresh copies of packages and hits (as the wire would give).</summary>
 public sealed class RpcHandlers
 {
     private readonly Dictionary<int, Delegate> handlers = new Dictionary<int, Delegate>();
@@ -196,15 +196,17 @@ public sealed class RpcHandlers
     public void Deliver(string name, object[] parameters)
     {
         if (handlers.TryGetValue(name.GetStableHashCode(), out var handler))
-            handler.DynamicInvoke(new object[] { ZNet.LocalUid }.Concat(parameters.Select(p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p)).ToArray());
+            handler.DynamicInvoke(new object[] { ZNet.LocalUid }.Concat(parameters.Select(p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p is HitData hit ? hit.Clone() : p)).ToArray());
     }
 }
 
 public class ZNetView : MonoBehaviour
 {
+    public const long Everybody = 0;
     private ZDO m_zdo;
     private readonly RpcHandlers handlers = new RpcHandlers();
     public bool m_persistent = true;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { m_zdo = new ZDO { m_position = transform.position }; }
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;

@@ -1,5 +1,6 @@
-// Plain stand-in of the game (Valheim) for this project: the trader, the store window, tooltips,
-// localization, input, helpers and the console, with the plain behaviour the plug-in's flows use.
+// Plain stand-in of the game (Valheim) for this project: the trader, the store window, the crafting
+// panel (InventoryGui), the HUD, tooltips, localization, input, helpers and the console, with the
+// plain behaviour the plug-in's flows use.
 // StoreGui.FillList, SelectItem and GetSelectedItemIndex each call Trader.GetAvailableItems once.
 using System;
 using System.Collections.Generic;
@@ -9,7 +10,9 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class Trader : MonoBehaviour
+public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); }
+
+public class Trader : MonoBehaviour, Interactable
 {
     public string m_name = "Haldor";
     public List<TradeItem> m_items = new List<TradeItem>();
@@ -21,6 +24,14 @@ public class Trader : MonoBehaviour
         public int m_stack = 1;
         public int m_price = 100;
         public string m_requiredGlobalKey = "";
+        public string m_name = "";
+        public string m_tooltip = "";
+        public Sprite m_icon;
+        public bool m_levelUpEffect;
+        public EffectList m_buyPlayerEffects = new EffectList();
+        public string m_buyKey = "";
+        public string m_incrementKey = "";
+        public int m_incrementAmount;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -71,9 +82,11 @@ public class StoreGui : MonoBehaviour
             var sellHolder = new GameObject("SellButton", typeof(RectTransform));
             sellHolder.AddComponent<Image>();
             sellHolder.transform.SetParent(m_rootPanel.transform, false);
-            m_sellButton = new GameObject("Button", typeof(RectTransform)).AddComponent<Button>();
+            m_sellButton = new GameObject("Button", typeof(RectTransform), typeof(Image)).AddComponent<Button>();
+            m_sellButton.targetGraphic = m_sellButton.GetComponent<Image>();
             m_sellButton.transform.SetParent(sellHolder.transform, false);
-            m_buyButton = new GameObject("BuyButton", typeof(RectTransform)).AddComponent<Button>();
+            m_buyButton = new GameObject("BuyButton", typeof(RectTransform), typeof(Image)).AddComponent<Button>();
+            m_buyButton.targetGraphic = m_buyButton.GetComponent<Image>();
             m_buyButton.transform.SetParent(m_rootPanel.transform, false);
             m_coinText = new GameObject("Coins", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
             m_coinText.transform.SetParent(m_rootPanel.transform, false);
@@ -197,6 +210,127 @@ public class StoreGui : MonoBehaviour
     }
 }
 
+/// <summary>The crafting panel: lists the available recipes (and upgrades of carried items); crafting the selected one happens at once.</summary>
+public class InventoryGui : MonoBehaviour
+{
+    public struct RecipeDataPair
+    {
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData data, GameObject element, bool canCraft) { Recipe = recipe; ItemData = data; InterfaceElement = element; CanCraft = canCraft; }
+        public Recipe Recipe { get; } public ItemDrop.ItemData ItemData { get; } public GameObject InterfaceElement { get; } public bool CanCraft { get; }
+    }
+    public static InventoryGui instance;
+    public GameObject m_inventoryRoot;
+    public RectTransform m_recipeListRoot;
+    public GameObject m_recipeElementPrefab;
+    public TMP_Text m_itemCraftType;
+    public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem;
+    public Container m_currentContainer;
+    public readonly List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
+    private RecipeDataPair m_selectedRecipe;
+    public void Awake()
+    {
+        instance = this;
+        if (m_inventoryRoot == null)
+        {
+            m_inventoryRoot = new GameObject("Inventory", typeof(RectTransform)); m_inventoryRoot.transform.SetParent(transform, false);
+            m_recipeListRoot = (RectTransform)new GameObject("RecipeList", typeof(RectTransform)).transform; m_recipeListRoot.SetParent(m_inventoryRoot.transform, false);
+            m_itemCraftType = new GameObject("CraftType", typeof(RectTransform)).AddComponent<TextMeshProUGUI>(); m_itemCraftType.transform.SetParent(m_inventoryRoot.transform, false);
+            m_recipeElementPrefab = new GameObject("RecipeElement", typeof(RectTransform), typeof(Button));
+            new GameObject("name", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().transform.SetParent(m_recipeElementPrefab.transform, false);
+        }
+        m_inventoryRoot.SetActive(false);
+    }
+    public void OnDestroy() { if (instance == this) instance = null; }
+    public static bool IsVisible() => instance != null && instance.m_inventoryRoot.activeSelf;
+    public void Show(Container container, int activeGroup = 1) { m_currentContainer = container; m_inventoryRoot.SetActive(true); UpdateCraftingPanel(); }
+    public void Hide() { m_currentContainer = null; m_inventoryRoot.SetActive(false); }
+    public void Update() { if (IsVisible() && Player.m_localPlayer != null) UpdateRecipe(Player.m_localPlayer, Time.deltaTime); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateCraftingPanel(bool focusView = false)
+    {
+        var player = Player.m_localPlayer;
+        if (player == null) return;
+        foreach (var row in m_availableRecipes) Destroy(row.InterfaceElement);
+        m_availableRecipes.Clear();
+        var recipes = new List<Recipe>();
+        player.GetAvailableRecipes(ref recipes);
+        foreach (var recipe in recipes)
+        {
+            if (!recipe.m_noCraftOnlyUpgrade) AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
+            foreach (var item in player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && i.m_quality < i.m_shared.m_maxQuality).ToList())
+                AddRecipeToList(player, recipe, item, player.HaveRequirements(recipe, false, item.m_quality + 1));
+        }
+        int selected = m_availableRecipes.FindIndex(r => r.Recipe == m_selectedRecipe.Recipe && r.ItemData == m_selectedRecipe.ItemData);
+        SetRecipe(selected < 0 ? 0 : selected, false);
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
+    {
+        var element = Instantiate(m_recipeElementPrefab, m_recipeListRoot);
+        element.SetActive(true);
+        var name = element.transform.Find("name").GetComponent<TMP_Text>();
+        name.text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name) + (recipe.m_amount > 1 ? " x" + recipe.m_amount : "");
+        name.color = canCraft ? Color.white : Color.gray;
+        element.GetComponent<Button>().onClick.AddListener(() => SetRecipe(m_availableRecipes.FindIndex(r => r.InterfaceElement == element), true));
+        m_availableRecipes.Add(new RecipeDataPair(recipe, item, element, canCraft));
+    }
+    public void SetRecipe(int index, bool center) { m_selectedRecipe = index >= 0 && index < m_availableRecipes.Count ? m_availableRecipes[index] : default; UpdateRecipe(Player.m_localPlayer, 0f); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateRecipe(Player player, float dt) => m_itemCraftType.text = m_selectedRecipe.Recipe == null ? "" : Localization.instance.Localize(m_selectedRecipe.ItemData != null ? "$inventory_upgrade" : "$inventory_new");
+    public void OnCraftPressed()
+    {
+        if (m_selectedRecipe.Recipe == null) return;
+        m_craftRecipe = m_selectedRecipe.Recipe; m_craftUpgradeItem = m_selectedRecipe.ItemData;
+        DoCrafting(Player.m_localPlayer);
+        m_craftRecipe = null; m_craftUpgradeItem = null;
+    }
+    /// <summary>Crafts or upgrades with the recipe's resources; an upgrader resource rolls its m_upgradeChance, and a failed roll may break the item (m_breakChance).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DoCrafting(Player player)
+    {
+        if (m_craftRecipe == null || player == null) return;
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        if (m_craftUpgradeItem != null && !player.GetInventory().ContainsItem(m_craftUpgradeItem) || !player.HaveRequirements(m_craftRecipe, false, quality)) return;
+        player.ConsumeResources(m_craftRecipe.m_resources, quality);
+        var upgrader = m_craftRecipe.m_resources.FirstOrDefault(r => r.m_upgraderResource)?.m_resItem;
+        if (m_craftUpgradeItem != null && upgrader != null)
+        {
+            string result;
+            if (UnityEngine.Random.value <= upgrader.m_itemData.m_shared.m_upgradeChance) { m_craftUpgradeItem.m_quality = quality; result = "$msg_upgrader_success"; }
+            else if (UnityEngine.Random.value <= upgrader.m_itemData.m_shared.m_breakChance) { player.GetInventory().RemoveItem(m_craftUpgradeItem); result = "$msg_upgrader_broke"; }
+            else result = "$msg_upgrader_failed";
+            player.Message(MessageHud.MessageType.Center, Localization.instance.Localize(result, m_craftUpgradeItem.m_shared.m_name, quality.ToString()));
+        }
+        else if (m_craftUpgradeItem != null) m_craftUpgradeItem.m_quality = quality;
+        else player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount, quality, 0, player.GetPlayerID(), player.GetPlayerName());
+        UpdateCraftingPanel(false);
+    }
+}
+
+public class GuiBar : MonoBehaviour { public float m_value = 1f; public void SetValue(float value) => m_value = Mathf.Clamp01(value); }
+
+/// <summary>The HUD: a health bar (hudroot/HealthBar/fast) that follows the local player's health each frame.</summary>
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    public GameObject m_rootObject;
+    public GuiBar m_healthBarFast;
+    public void Awake()
+    {
+        instance = this;
+        if (m_rootObject != null) return;
+        m_rootObject = new GameObject("hudroot", typeof(RectTransform)); m_rootObject.transform.SetParent(transform, false);
+        var health = new GameObject("HealthBar", typeof(RectTransform)); health.transform.SetParent(m_rootObject.transform, false);
+        m_healthBarFast = new GameObject("fast", typeof(RectTransform)).AddComponent<GuiBar>(); m_healthBarFast.transform.SetParent(health.transform, false);
+    }
+    public void OnDestroy() { if (instance == this) instance = null; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update() { if (Player.m_localPlayer != null) m_healthBarFast.SetValue(Player.m_localPlayer.GetHealthPercentage()); }
+}
+
+public class ButtonSfx : MonoBehaviour { public GameObject m_sfxPrefab, m_sfxPrefabVibrationOnly, m_selectSfxPrefab, m_selectSfxPrefabVibrationOnly, m_enterSfxPrefab, m_enterSfxPrefabVibrationOnly; }
+
 public class ScrollRectEnsureVisible : MonoBehaviour { public void CenterOnItem(RectTransform item) { } }
 
 public class UITooltip : MonoBehaviour
@@ -227,6 +361,7 @@ public class UITooltip : MonoBehaviour
         if (m_tooltip != null) Destroy(m_tooltip);
         m_tooltip = null; m_current = null;
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateTextElements()
     {
         if (m_tooltip == null) return;
@@ -249,7 +384,7 @@ public class Localization
     public string Localize(string text) => Localize(text, new string[0]);
     /// <summary>Replaces each $token with its translation (unknown tokens as [token]), then $1, $2 ... with the words.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public string Localize(string text, string[] words)
+    public string Localize(string text, params string[] words)
     {
         if (string.IsNullOrEmpty(text)) return text ?? "";
         var result = System.Text.RegularExpressions.Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => TryTranslate(m.Groups[1].Value, out var t) ? t : "[" + m.Groups[1].Value + "]");
@@ -273,6 +408,7 @@ public static class Utils
     }
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
     public static string GetPrefabName(string name) { int i = name.IndexOf("(Clone)", StringComparison.Ordinal); return (i >= 0 ? name.Substring(0, i) : name).Trim(); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ClampUIToScreen(RectTransform transform)
     {
         var corners = new Vector3[4]; transform.GetWorldCorners(corners);

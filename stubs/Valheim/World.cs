@@ -1,9 +1,62 @@
-// Plain stand-in of the game (Valheim) for this project: StandInWorld is this stand-in's own start
+// Plain stand-in of the game (Valheim) for this project: the world's settings (Game), environment
+// (EnvMan, EnvSetup) and sound volume (AudioMan, ZSFX); StandInWorld is this stand-in's own start
 // of a world, in the order the game starts one: ObjectDB and ZNetScene with the vanilla items the
-// plug-in names, ZNet as server, the zone system, the store window, a local Player and Haldor.
+// plug-in names, ZNet as server, the zone system, the environment, the HUD, the store and crafting
+// windows, a local Player and Haldor.
 using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
+
+public class Game : MonoBehaviour { public static float m_resourceRate = 1f; public static int m_worldLevel; }
+
+public class AudioMan : MonoBehaviour { public static float GetSFXVolume() => AudioListener.volume; }
+
+public class ZSFX : MonoBehaviour { public AudioClip[] m_audioClips = new AudioClip[0]; }
+
+[System.Serializable]
+public class EnvSetup
+{
+    public string m_name = "";
+    public Color m_ambColorNight = Color.white, m_ambColorDay = Color.white;
+    public Color m_fogColorNight = Color.white, m_fogColorMorning = Color.white, m_fogColorDay = Color.white, m_fogColorEvening = Color.white;
+    public Color m_fogColorSunNight = Color.white, m_fogColorSunMorning = Color.white, m_fogColorSunDay = Color.white, m_fogColorSunEvening = Color.white;
+    public Color m_sunColorNight = Color.white, m_sunColorMorning = Color.white, m_sunColorDay = Color.white, m_sunColorEvening = Color.white;
+    public float m_lightIntensityDay = 1.2f;
+    public float m_lightIntensityNight;
+    public float m_rainCloudAlpha;
+    public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
+}
+
+/// <summary>Each frame lights the world from the current environment, blended by the time of day (night, morning, day, evening a quarter day apart).</summary>
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public List<EnvSetup> m_environments = new List<EnvSetup>();
+    public EnvSetup m_currentEnv;
+    public Light m_dirLight;
+    public void Awake()
+    {
+        instance = this;
+        if (m_dirLight == null) { m_dirLight = new GameObject("Directional Light").AddComponent<Light>(); m_dirLight.type = LightType.Directional; m_dirLight.transform.SetParent(transform, false); }
+    }
+    public void OnDestroy() { if (instance == this) instance = null; }
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
+    public void Update()
+    {
+        if ((m_currentEnv = m_currentEnv ?? m_environments.FirstOrDefault()) == null || ZNet.instance == null) return;
+        float f = ZNet.instance.GetWrappedDayTimeSeconds() / 1800f;
+        float Near(float at) => Mathf.Clamp01(1f - Mathf.Abs(f - at) * 4f);
+        SetEnv(m_currentEnv, Near(0.5f), Mathf.Max(Near(0f), Near(1f)), Near(0.25f), Near(0.75f), Time.deltaTime);
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetEnv(EnvSetup env, float dayInt, float nightInt, float morningInt, float eveningInt, float dt)
+    {
+        m_dirLight.color = env.m_sunColorNight * nightInt + env.m_sunColorMorning * morningInt + env.m_sunColorDay * dayInt + env.m_sunColorEvening * eveningInt;
+        m_dirLight.intensity = env.m_lightIntensityDay * (dayInt + morningInt + eveningInt) + env.m_lightIntensityNight * nightInt;
+    }
+}
 
 public static class StandInWorld
 {
@@ -28,6 +81,10 @@ public static class StandInWorld
         ("HelmetBerserker", ItemDrop.ItemData.ItemType.Helmet, 0, 1), ("CapeFeather", ItemDrop.ItemData.ItemType.Shoulder, 0, 1),
         ("AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, 0, 1), ("BattleaxeCrystal", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 0, 1),
         ("ArmorIronChest", ItemDrop.ItemData.ItemType.Chest, 0, 1), ("Upgrader0Weapon", ItemDrop.ItemData.ItemType.Material, 0, 20),
+        ("LinenThread", ItemDrop.ItemData.ItemType.Material, 0, 50), ("BeltStrength", ItemDrop.ItemData.ItemType.Utility, 0, 1),
+        ("CapeLox", ItemDrop.ItemData.ItemType.Shoulder, 0, 1), ("CapeWolf", ItemDrop.ItemData.ItemType.Shoulder, 0, 1), ("CapeAsh", ItemDrop.ItemData.ItemType.Shoulder, 0, 1),
+        ("HelmetFlametal", ItemDrop.ItemData.ItemType.Helmet, 0, 1), ("ArmorFlametalChest", ItemDrop.ItemData.ItemType.Chest, 0, 1), ("ArmorFenringChest", ItemDrop.ItemData.ItemType.Chest, 0, 1),
+        ("CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, 0, 1), ("BattleaxeGold_BloodLightning", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 0, 1),
     };
 
     public static GameObject Root { get; private set; }
@@ -61,9 +118,16 @@ public static class StandInWorld
         db.m_items.AddRange(items);
         var scene = Root.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items);
+        // The fader's meteor: active under an inactive holder, so its clones fly while it stays out of the scene.
+        var holder = new GameObject("_Prefabs"); holder.SetActive(false);
+        var meteor = new GameObject("projectile_meteor"); meteor.transform.SetParent(holder.transform, false);
+        meteor.AddComponent<ZNetView>(); meteor.AddComponent<Projectile>();
+        scene.m_prefabs.Add(meteor);
         Root.AddComponent<ZNet>();
         Root.AddComponent<ZoneSystem>();
         Root.AddComponent<MessageHud>();
+        Root.AddComponent<Hud>();
+        Root.AddComponent<EnvMan>().m_environments.Add(new EnvSetup { m_name = "Clear" });
         Root.AddComponent<global::Console>();
         new ZRoutedRpc(true);
         var gui = new GameObject("Store", typeof(RectTransform));
@@ -71,10 +135,12 @@ public static class StandInWorld
         gui.transform.SetParent(Root.transform, false);
         var store = gui.AddComponent<StoreGui>();
         store.m_coinPrefab = items[0].GetComponent<ItemDrop>();
+        gui.AddComponent<InventoryGui>();
         Root.SetActive(true);
 
         var player = new GameObject("Player");
         player.AddComponent<ZNetView>();
+        player.AddComponent<VisEquipment>();
         Player.m_localPlayer = player.AddComponent<Player>();
         var trader = new GameObject("Haldor");
         trader.transform.position = new Vector3(0f, 0f, 2f);

@@ -388,12 +388,13 @@ namespace HaldorExpansion.Features.Berserker
             return solidMaterial;
         }
 
-        internal static LineRenderer MakeLine(Transform parent, Material material, float width, int points, bool worldSpace)
+        internal static LineRenderer MakeLine(Transform parent, Material material, float width, int points, bool worldSpace = false, bool loop = false)
         {
             GameObject child = new GameObject("Berserker_BloodLine");
             if (parent != null) child.transform.SetParent(parent, false);
             LineRenderer line = child.AddComponent<LineRenderer>();
             line.useWorldSpace = worldSpace;
+            line.loop = loop;
             line.positionCount = points;
             line.widthMultiplier = width;
             line.sharedMaterial = material;
