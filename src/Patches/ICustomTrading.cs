@@ -72,7 +72,7 @@ namespace HaldorExpansion.Patches
             var trader = CustomTradingFillPatch.GetTrader(__instance);
             if (Trading.HaldorShopUpdater.IsHaldor(trader))
             {
-                Trading.CustomShopItems.RemoveOwned(trader);
+                Trading.CustomShopItems.RemoveOwnedForRefresh(trader);
             }
         }
     }
