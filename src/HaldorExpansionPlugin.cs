@@ -62,12 +62,14 @@ namespace HaldorExpansion
         {
             configuration?.Update();
             ConfigurationManagerIntegration.Update();
+            BerserkerRagnarokWeather.Update();
         }
 
         private void OnDestroy()
         {
             ObjectDB_Awake_Patch.Shutdown();
             KnownAssetWarningFilter.Shutdown();
+            BerserkerRagnarokWeather.Reset();
             harmony?.UnpatchAll(harmony.Id);
         }
     }

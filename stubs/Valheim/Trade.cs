@@ -423,10 +423,11 @@ public static class Utils
     public static float LerpStep(float l, float h, float v) => Mathf.Clamp01((v - l) / (h - l));
 }
 
+/// <summary>Named buttons on keys; the game's own "Use" (interact) is on E.</summary>
 public class ZInput
 {
     public static ZInput instance = new ZInput();
-    private static readonly Dictionary<string, KeyCode> buttons = new Dictionary<string, KeyCode>();
+    private static readonly Dictionary<string, KeyCode> buttons = new Dictionary<string, KeyCode> { ["Use"] = KeyCode.E };
     public static Vector2 pointerPosition => Input.mousePosition;
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);

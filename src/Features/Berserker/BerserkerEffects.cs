@@ -388,13 +388,12 @@ namespace HaldorExpansion.Features.Berserker
             return solidMaterial;
         }
 
-        internal static LineRenderer MakeLine(Transform parent, Material material, float width, int points, bool worldSpace = false, bool loop = false)
+        internal static LineRenderer MakeLine(Transform parent, Material material, float width, int points, bool worldSpace)
         {
             GameObject child = new GameObject("Berserker_BloodLine");
             if (parent != null) child.transform.SetParent(parent, false);
             LineRenderer line = child.AddComponent<LineRenderer>();
             line.useWorldSpace = worldSpace;
-            line.loop = loop;
             line.positionCount = points;
             line.widthMultiplier = width;
             line.sharedMaterial = material;

@@ -23,13 +23,13 @@ internal sealed class BerserkerImpactVisual : MonoBehaviour
         rings = new LineRenderer[2];
         for (int i = 0; i < rings.Length; i++)
         {
-            rings[i] = BerserkerEffects.MakeLine(transform, solid, (0.055f - i * 0.016f) * intensity, 49, loop: false);
+            rings[i] = BerserkerEffects.MakeLine(transform, solid, (0.055f - i * 0.016f) * intensity, 49, worldSpace: false);
             rings[i].loop = true;
         }
         spokes = new LineRenderer[6];
         for (int i = 0; i < spokes.Length; i++)
         {
-            LineRenderer spoke = BerserkerEffects.MakeLine(transform, solid, 0.028f * intensity, 5, loop: false);
+            LineRenderer spoke = BerserkerEffects.MakeLine(transform, solid, 0.028f * intensity, 5, worldSpace: false);
             spokes[i] = spoke;
             float angle = 360f / spokes.Length * i + Random.Range(-10f, 10f);
             Vector3 dir = Quaternion.Euler(0f, angle, 0f) * Vector3.forward;

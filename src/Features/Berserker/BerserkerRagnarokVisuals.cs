@@ -25,11 +25,11 @@ internal sealed class BerserkerRagnarokCastVisual : MonoBehaviour
         targetRadius = Mathf.Max(0.5f, impactRadius);
         duration = Mathf.Clamp(castDuration, 0.2f, 10f);
         bornAt = Time.time;
-        ring = BerserkerEffects.MakeLine(transform, solid, 0.045f, 49, loop: false);
+        ring = BerserkerEffects.MakeLine(transform, solid, 0.045f, 49, worldSpace: false);
         ring.loop = true;
-        targetRing = BerserkerEffects.MakeLine(transform, solid, 0.07f, 65, loop: true);
+        targetRing = BerserkerEffects.MakeLine(transform, solid, 0.07f, 65, worldSpace: true);
         targetRing.loop = true;
-        targetInnerRing = BerserkerEffects.MakeLine(transform, soft, 0.13f, 65, loop: true);
+        targetInnerRing = BerserkerEffects.MakeLine(transform, soft, 0.13f, 65, worldSpace: true);
         targetInnerRing.loop = true;
         rise = BerserkerEffects.MakeParticles(transform, soft, true, 0.48f, 0.045f, 0.12f, 0.05f, 0.28f, 280);
         var emission = rise.emission;
@@ -125,7 +125,7 @@ internal sealed class BerserkerRagnarokReleaseVisual : MonoBehaviour
     {
         intensity = Mathf.Clamp(effectIntensity, 1f, 2f);
         bornAt = Time.time;
-        ring = BerserkerEffects.MakeLine(transform, solid, 0.075f * intensity, 57, loop: false);
+        ring = BerserkerEffects.MakeLine(transform, solid, 0.075f * intensity, 57, worldSpace: false);
         ring.loop = true;
         ParticleSystem burst = BerserkerEffects.MakeParticles(transform, soft, false, 0.82f, 0.06f, 0.19f, 1f, 5.8f, 380);
         var shape = burst.shape;
