@@ -297,7 +297,7 @@ public class Inventory
         return new Vector2i(-1, -1);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Changed() => m_onChanged?.Invoke();
+    public void Changed(bool countChanged = true, bool weightChanged = true) => m_onChanged?.Invoke();
 }
 
 public class Recipe : ScriptableObject

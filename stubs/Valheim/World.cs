@@ -1,7 +1,7 @@
 // Plain stand-in of the game (Valheim) for this project: the world's settings (Game), environment
 // (EnvMan, EnvSetup) and sound volume (AudioMan, ZSFX); StandInWorld is this stand-in's own start
 // of a world, in the order the game starts one: ObjectDB and ZNetScene with the vanilla items the
-// plug-in names, ZNet as server, the zone system, the environment, the HUD, the store and crafting
+// plug-in names and a recipe, ZNet as server, the zone system, the environment, the HUD, the store and crafting
 // windows, a local Player and Haldor.
 using System.Collections.Generic;
 using System.Linq;
@@ -102,6 +102,7 @@ public static class StandInWorld
             m_name = "$item_" + name.ToLowerInvariant(), m_description = "$item_" + name.ToLowerInvariant() + "_description",
             m_itemType = type, m_value = value, m_maxStackSize = maxStack, m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero) },
             m_useDurability = maxStack == 1, m_maxQuality = maxStack == 1 ? 4 : 1,
+            m_armorMaterial = type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Shoulder ? new Material(Shader.Find("Custom/Player")) { name = name } : null,
         };
         drop.m_itemData.m_dropPrefab = prefab;
         return prefab;
@@ -116,6 +117,10 @@ public static class StandInWorld
         foreach (var (name, type, value, stack) in VanillaItems) items.Add(MakeItem(name, type, value, stack));
         var db = Root.AddComponent<ObjectDB>();
         db.m_items.AddRange(items);
+        // The game's recipes; an upgrade that takes the weapon idol (an upgrader resource) among them.
+        var upgrade = ScriptableObject.CreateInstance<Recipe>(); upgrade.name = "Recipe_AxeBronze"; upgrade.m_item = Drop(items, "AxeBronze");
+        upgrade.m_resources = new[] { new Piece.Requirement { m_resItem = Drop(items, "Bronze"), m_amount = 8 }, new Piece.Requirement { m_resItem = Drop(items, "Upgrader0Weapon"), m_amount = 0, m_amountPerLevel = 1, m_upgraderResource = true } };
+        db.m_recipes.Add(upgrade);
         var scene = Root.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items);
         // The fader's meteor: active under an inactive holder, so its clones fly while it stays out of the scene.
@@ -147,6 +152,8 @@ public static class StandInWorld
         Haldor = trader.AddComponent<Trader>();
         Haldor.m_name = "$npc_haldor";
     }
+
+    private static ItemDrop Drop(List<GameObject> items, string name) => items.First(i => i.name == name).GetComponent<ItemDrop>();
 
     /// <summary>The player walks up to Haldor and presses use.</summary>
     public static void OpenHaldorStore() => Haldor.Interact(Player.m_localPlayer, false, false);
