@@ -38,6 +38,7 @@ public class ItemDrop : MonoBehaviour
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         var go = Instantiate(item.m_dropPrefab, position, rotation);
+        go.SetActive(true); // prefabs are kept inactive here; the dropped item lies live in the world
         var drop = go.GetComponent<ItemDrop>();
         drop.m_itemData = item.Clone(); drop.m_itemData.m_stack = amount > 0 ? amount : item.m_stack; drop.m_itemData.m_dropPrefab = item.m_dropPrefab;
         return drop;
@@ -351,7 +352,8 @@ public class Piece : MonoBehaviour
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
         public bool m_upgraderResource;
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+        /// <summary>An upgrader resource (an idol) costs m_amount for every level; others m_amount to craft, m_amountPerLevel per level above.</summary>
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 || m_upgraderResource ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 }
 

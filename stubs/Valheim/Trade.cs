@@ -258,7 +258,9 @@ public class InventoryGui : MonoBehaviour
         foreach (var recipe in recipes)
         {
             if (!recipe.m_noCraftOnlyUpgrade) AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
-            foreach (var item in player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && i.m_quality < i.m_shared.m_maxQuality).ToList())
+            // An upgrader resource (an idol) upgrades an item past its maximum quality.
+            bool upgrader = recipe.m_resources.Any(r => r.m_upgraderResource);
+            foreach (var item in player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && (upgrader || i.m_quality < i.m_shared.m_maxQuality)).ToList())
                 AddRecipeToList(player, recipe, item, player.HaveRequirements(recipe, false, item.m_quality + 1));
         }
         int selected = m_availableRecipes.FindIndex(r => r.Recipe == m_selectedRecipe.Recipe && r.ItemData == m_selectedRecipe.ItemData);

@@ -119,7 +119,7 @@ public static class StandInWorld
         db.m_items.AddRange(items);
         // The game's recipes; an upgrade that takes the weapon idol (an upgrader resource) among them.
         var upgrade = ScriptableObject.CreateInstance<Recipe>(); upgrade.name = "Recipe_AxeBronze"; upgrade.m_item = Drop(items, "AxeBronze");
-        upgrade.m_resources = new[] { new Piece.Requirement { m_resItem = Drop(items, "Bronze"), m_amount = 8 }, new Piece.Requirement { m_resItem = Drop(items, "Upgrader0Weapon"), m_amount = 0, m_amountPerLevel = 1, m_upgraderResource = true } };
+        upgrade.m_resources = new[] { new Piece.Requirement { m_resItem = Drop(items, "Bronze"), m_amount = 8 }, new Piece.Requirement { m_resItem = Drop(items, "Upgrader0Weapon"), m_amountPerLevel = 0, m_upgraderResource = true } };
         db.m_recipes.Add(upgrade);
         var scene = Root.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items);

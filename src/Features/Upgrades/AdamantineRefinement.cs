@@ -140,7 +140,7 @@ namespace HaldorExpansion.Features.Upgrades
                     return;
                 }
                 player.Message(MessageHud.MessageType.Center, Localization.instance.Localize(
-                    success ? "$msg_upgrader_success" : "$msg_upgrader_fail",
+                    success ? "$msg_upgrader_success" : "$msg_upgrader_failed",
                     Localization.instance.Localize(item.m_shared.m_name), item.m_quality.ToString()),
                     0, null, true);
                 var station = player.GetCurrentCraftingStation();
