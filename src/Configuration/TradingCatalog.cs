@@ -14,6 +14,9 @@ namespace HaldorExpansion.Configuration
             new Dictionary<string, ConfigEntry<string>>();
         internal static TradingDocument Current;
 
+        /// <summary>Forgets an earlier start's entries, so a new start binds its own.</summary>
+        internal static void Clear() { Prices.Clear(); Keys.Clear(); Defaults.Shop.Clear(); Defaults.Sell.Clear(); }
+
         internal static void Shop(string id, string label, string category, ConfigEntry<int> price, ConfigEntry<string> key)
         {
             Prices.Add("shop/" + id, price);

@@ -42,6 +42,7 @@ namespace HaldorExpansion.Configuration
 
         internal static void Register(ConfigFile entries)
         {
+            TradingCatalog.Clear();
             foreach (var (id, label, category, price, key) in Shop)
                 TradingCatalog.Shop(id, label, category, entries.Bind(category, id + " Price", price, label), entries.Bind(category, id + " Required Key", key, label));
             foreach (HaldorIdolCatalog.Entry idol in HaldorIdolCatalog.Items)

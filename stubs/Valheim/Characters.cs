@@ -153,7 +153,7 @@ public class Attack
     public Attack Clone() => (Attack)MemberwiseClone();
     public float GetAttackStamina() => m_attackStamina;
     public bool IsDone() => true;
-    /// <summary>The animation's hit frame: melee and area attacks strike at once (no animation plays here).</summary>
+    /// <summary>The animation's hit event: melee and area attacks strike those in reach.</summary>
     public void OnAttackTrigger() { if (m_attackType == AttackType.Area) DoAreaAttack(); else if (m_attackType == AttackType.Horizontal || m_attackType == AttackType.Vertical) DoMeleeAttack(); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoMeleeAttack() => HitAround(m_attackAngle);

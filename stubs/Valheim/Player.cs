@@ -1,5 +1,5 @@
 // Plain stand-in of the game (Valheim) for this project: Character, Humanoid and Player with the
-// plain behaviour the plug-in's flows run through (health, stamina, inventory, equipment, damage),
+// plain behaviour the plug-in's flows run through (health, stamina, inventory, equipment, attacks, damage),
 // the hand-item visuals (VisEquipment), projectiles and BaseAI's enemy rule.
 using System;
 using System.Collections.Generic;
@@ -121,7 +121,7 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FreezeFrame(float duration) { }
     public virtual void Stagger(Vector3 forceDirection) { }
-    public bool InAttack() => false;
+    public virtual bool InAttack() => false;
     public virtual bool IsBlocking() => false;
     public bool IsSwimming() => false;
     public bool IsOnGround() => true;
@@ -182,6 +182,7 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem;
     public ItemDrop.ItemData m_unarmedWeapon;
     protected Attack m_currentAttack;
+    private float m_attackTime;
     public bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_blocking;
     public float m_blockTimer;
     protected readonly HashSet<StatusEffect> m_eqipmentStatusEffects = new HashSet<StatusEffect>();
@@ -251,10 +252,19 @@ public class Humanoid : Character
         var weapon = GetCurrentWeapon();
         if (weapon == null || InAttack()) return false;
         m_currentAttack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
-        m_currentAttack.m_character = this; m_currentAttack.m_weapon = weapon;
+        m_currentAttack.m_character = this; m_currentAttack.m_weapon = weapon; m_attackTime = 0f;
         UseStamina(m_currentAttack.GetAttackStamina());
-        m_currentAttack.OnAttackTrigger();
         return true;
+    }
+    public override bool InAttack() => m_currentAttack != null;
+    /// <summary>The attack animation: one second at the animator's speed, its hit event half-way, then the attack ends.</summary>
+    public override void CustomFixedUpdate(float fixedDeltaTime)
+    {
+        base.CustomFixedUpdate(fixedDeltaTime);
+        if (m_currentAttack == null) return;
+        float before = m_attackTime; m_attackTime += fixedDeltaTime * (m_animator != null ? m_animator.speed : 1f);
+        if (before < 0.5f && m_attackTime >= 0.5f) m_currentAttack.OnAttackTrigger();
+        if (m_attackTime >= 1f) m_currentAttack = null;
     }
     public bool IsAttached() => false;
 }

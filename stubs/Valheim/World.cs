@@ -1,6 +1,6 @@
 // Plain stand-in of the game (Valheim) for this project: the world's settings (Game), environment
 // (EnvMan, EnvSetup) and sound volume (AudioMan, ZSFX); StandInWorld is this stand-in's own start
-// of a world, in the order the game starts one: ObjectDB and ZNetScene with the vanilla items the
+// of a world, in the order the game starts one: ObjectDB (with a vanilla recipe) and ZNetScene with the vanilla items the
 // plug-in names, ZNet as server, the zone system, the environment, the HUD, the store and crafting
 // windows, a local Player and Haldor.
 using System.Collections.Generic;
@@ -114,8 +114,11 @@ public static class StandInWorld
         Root.SetActive(false);
         var items = new List<GameObject>();
         foreach (var (name, type, value, stack) in VanillaItems) items.Add(MakeItem(name, type, value, stack));
+        foreach (var axe in new[] { "AxeBronze", "BattleaxeCrystal", "BattleaxeGold_BloodLightning" }) items.Find(i => i.name == axe).GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Axes;
         var db = Root.AddComponent<ObjectDB>();
         db.m_items.AddRange(items);
+        var axeRecipe = ScriptableObject.CreateInstance<Recipe>(); axeRecipe.name = "Recipe_AxeBronze"; axeRecipe.m_item = items.Find(i => i.name == "AxeBronze").GetComponent<ItemDrop>();
+        db.m_recipes.Add(axeRecipe);
         var scene = Root.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items);
         // The fader's meteor: active under an inactive holder, so its clones fly while it stays out of the scene.
@@ -141,6 +144,7 @@ public static class StandInWorld
         var player = new GameObject("Player");
         player.AddComponent<ZNetView>();
         player.AddComponent<VisEquipment>();
+        player.AddComponent<Animator>();
         Player.m_localPlayer = player.AddComponent<Player>();
         var trader = new GameObject("Haldor");
         trader.transform.position = new Vector3(0f, 0f, 2f);
