@@ -865,6 +865,24 @@ namespace HaldorExpansion.Features.Berserker
         }
     }
 
+    [HarmonyLib.HarmonyPatch(typeof(Player), "Update")]
+    internal static class BerserkerWrathAttackSpeedPatch
+    {
+        private static readonly FieldInfo AnimatorField = AccessTools.Field(typeof(Character), "m_animator");
+
+        private static void Postfix(Player __instance)
+        {
+            Animator animator = AnimatorField?.GetValue(__instance) as Animator;
+            if (__instance != Player.m_localPlayer || animator == null)
+            {
+                return;
+            }
+
+            Combat.AttackAnimationSpeedRuntime.Apply(animator,
+                __instance.InAttack() ? BerserkerRuntime.WrathAttackSpeedMultiplier(__instance) : 1f);
+        }
+    }
+
     [HarmonyLib.HarmonyPatch(typeof(Humanoid), "StartAttack", new Type[] { typeof(Character), typeof(bool) })]
     internal static class BerserkerSecondaryAttackIntentPatch
     {
