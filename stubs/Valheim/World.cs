@@ -115,6 +115,7 @@ public static class StandInWorld
         Root.SetActive(false);
         var items = new List<GameObject>();
         foreach (var (name, type, value, stack) in VanillaItems) items.Add(MakeItem(name, type, value, stack));
+        foreach (var axe in new[] { "AxeBronze", "BattleaxeCrystal", "BattleaxeGold_BloodLightning" }) items.Find(i => i.name == axe).GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Axes;
         var db = Root.AddComponent<ObjectDB>();
         db.m_items.AddRange(items);
         // The game's recipes; an upgrade that takes the weapon idol (an upgrader resource) among them.
@@ -146,6 +147,7 @@ public static class StandInWorld
         var player = new GameObject("Player");
         player.AddComponent<ZNetView>();
         player.AddComponent<VisEquipment>();
+        player.AddComponent<Animator>();
         Player.m_localPlayer = player.AddComponent<Player>();
         var trader = new GameObject("Haldor");
         trader.transform.position = new Vector3(0f, 0f, 2f);
