@@ -171,7 +171,8 @@ namespace HaldorExpansion.Tests
             Enemy(50f);
             Me.SetHealth(5f);
             Swing();
-            Assert.Equal(5f + 20f * 0.1f, Me.GetHealth(), 3);
+            float stolen = 5f + 50f * BerserkerConfiguration.WrathProgressFraction(5) * BerserkerHelmetRuntime.MaxLifeStealFraction;
+            Assert.Equal(stolen + (Me.GetMaxHealth() - stolen) * 0.1f, Me.GetHealth(), 3);
         }
 
         [Fact]

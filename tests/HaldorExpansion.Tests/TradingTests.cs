@@ -82,13 +82,13 @@ namespace HaldorExpansion.Tests
             string[] expected = { "AxeBronze", "Tin", "Iron", "Silver", "Feathers", "Gold", "Sap", "Eitr", "Softtissue", "FlametalNew",
                 "BrisingamenRing", "NornThread", "CapeFracturedBreath", "CapeWoundedBeast", "CapePeltOfHelheim", "valrator_he_berserker_cloak",
                 "valrator_he_berserker_helmet", "ArmorDelayedDoomChest", "ArmorPitKingChest", "valrator_he_berserker_axe", "Bone_crushers",
-                "CrossbowSilentHunt", "BowHelOath", "Upgrader0Weapon" };
+                "CrossbowSilentHunt", "BowHelOath", "Upgrader0Weapon", "valrator_he_idol", "valrator_he_adamantine_idol" };
             Assert.Equal(expected, Haldor.m_items.Select(i => i.m_prefab.name));
             var iron = Row("Iron");
             Assert.Equal((5, 10, ""), (iron.m_price, iron.m_stack, iron.m_requiredGlobalKey));
             Assert.Equal((200, 30, "defeated_eikthyr"), (Row("Tin").m_price, Row("Tin").m_stack, Row("Tin").m_requiredGlobalKey));
             Assert.Equal((3000, 1, "defeated_goblinking"), (Row("BowHelOath").m_price, Row("BowHelOath").m_stack, Row("BowHelOath").m_requiredGlobalKey));
-            Assert.Equal(new[] { ("[item_axebronze]", "80"), ("[item_tin] x30", "200"), ("[item_iron] x10", "5"), ("[item_upgrader0weapon]", "1000") }, Listed());
+            Assert.Equal(new[] { ("[item_axebronze]", "80"), ("[item_tin] x30", "200"), ("[item_iron] x10", "5"), ("[item_upgrader0weapon]", "1000"), ("Haldor Idol", "1000"), ("Haldor's Adamantine Idol", "4000") }, Listed());
 
             Store.Hide();
             StandInWorld.OpenHaldorStore();
@@ -156,10 +156,10 @@ namespace HaldorExpansion.Tests
         {
             Host.Start();
             StandInWorld.OpenHaldorStore();
-            Assert.Equal(new[] { ("[item_upgrader0weapon]", "1000") }, Listed());
+            Assert.Equal(("[item_upgrader0weapon]", "1000"), Listed()[0]);
             EditTrading(("shop", "Upgrader0Weapon", "price", "7"));
             Assert.True(StoreGui.IsVisible());
-            Assert.Equal(new[] { ("[item_upgrader0weapon]", "7") }, Listed());
+            Assert.Equal(("[item_upgrader0weapon]", "7"), Listed()[0]);
         }
 
         [Fact]
