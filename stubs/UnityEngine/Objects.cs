@@ -257,6 +257,8 @@ namespace UnityEngine
             if (value == null || value is Object || value is string || value is Delegate) return value;
             var type = value.GetType();
             if (type.IsPrimitive || type.IsEnum) return value;
+            // Unity copies only an event's persistent listeners; those added at run time stay with the original.
+            if (value is Events.UnityEvent) return Activator.CreateInstance(type);
             if (value is Array array) { var copy = (Array)array.Clone(); for (int i = 0; i < copy.Length; i++) copy.SetValue(CopyValue(copy.GetValue(i)), i); return copy; }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) { var list = (IList)Activator.CreateInstance(type); foreach (var item in (IList)value) list.Add(CopyValue(item)); return list; }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Dictionary<,>)) return Activator.CreateInstance(type, value);

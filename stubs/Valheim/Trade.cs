@@ -77,8 +77,13 @@ public class StoreGui : MonoBehaviour
         {
             m_rootPanel = new GameObject("Store", typeof(RectTransform));
             m_rootPanel.transform.SetParent(transform, false);
-            m_listRoot = new GameObject("ItemList", typeof(RectTransform)).GetComponent<RectTransform>();
-            m_listRoot.SetParent(m_rootPanel.transform, false);
+            var list = new GameObject("ItemList", typeof(RectTransform)).AddComponent<ScrollRect>();
+            list.transform.SetParent(m_rootPanel.transform, false);
+            m_listRoot = new GameObject("Items", typeof(RectTransform)).GetComponent<RectTransform>();
+            m_listRoot.SetParent(list.transform, false);
+            m_listScroll = new GameObject("ItemScroll", typeof(RectTransform)).AddComponent<Scrollbar>();
+            m_listScroll.transform.SetParent(m_rootPanel.transform, false);
+            list.content = m_listRoot; list.horizontal = false; list.verticalScrollbar = m_listScroll;
             var sellHolder = new GameObject("SellButton", typeof(RectTransform));
             sellHolder.AddComponent<Image>();
             sellHolder.transform.SetParent(m_rootPanel.transform, false);
@@ -97,7 +102,7 @@ public class StoreGui : MonoBehaviour
                 if (part == "icon") child.AddComponent<Image>(); else child.AddComponent<TextMeshProUGUI>();
             }
             m_listElement.AddComponent<Button>();
-            m_listElement.AddComponent<UITooltip>();
+            m_listElement.AddComponent<UITooltip>().m_tooltipPrefab = UITooltip.MakeItemTooltipPrefab();
         }
         m_rootPanel.SetActive(false);
         m_itemlistBaseSize = m_listRoot.rect.height;
@@ -342,6 +347,20 @@ public class UITooltip : MonoBehaviour
     public string m_text = "";
     public string m_topic = "";
     public void Set(string topic, string text, RectTransform anchor = null, Vector2 fixedPosition = default) { m_topic = topic; m_text = text; m_anchor = anchor; }
+    /// <summary>The game's item tooltip prefab: its first child "Bkg" (400 wide, an Image) holds the "Topic" and "Text" labels.</summary>
+    public static GameObject MakeItemTooltipPrefab()
+    {
+        var prefab = new GameObject("ItemTooltip", typeof(RectTransform));
+        var bkg = new GameObject("Bkg", typeof(RectTransform), typeof(Image)); bkg.transform.SetParent(prefab.transform, false);
+        ((RectTransform)bkg.transform).sizeDelta = new Vector2(400f, 100f);
+        foreach (var part in new[] { "Topic", "Text" })
+        {
+            var label = new GameObject(part, typeof(RectTransform)); label.transform.SetParent(bkg.transform, false);
+            ((RectTransform)label.transform).sizeDelta = new Vector2(372f, 40f);
+            label.AddComponent<TextMeshProUGUI>().fontSize = 16f;
+        }
+        return prefab;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHoverStart(GameObject go)
     {
@@ -426,7 +445,7 @@ public static class Utils
 public class ZInput
 {
     public static ZInput instance = new ZInput();
-    private static readonly Dictionary<string, KeyCode> buttons = new Dictionary<string, KeyCode>();
+    private static readonly Dictionary<string, KeyCode> buttons = new Dictionary<string, KeyCode> { ["JoyTabLeft"] = KeyCode.JoystickButton4, ["JoyTabRight"] = KeyCode.JoystickButton5 };
     public static Vector2 pointerPosition => Input.mousePosition;
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
