@@ -102,7 +102,17 @@ public class StoreGui : MonoBehaviour
                 if (part == "icon") child.AddComponent<Image>(); else child.AddComponent<TextMeshProUGUI>();
             }
             m_listElement.AddComponent<Button>();
-            m_listElement.AddComponent<UITooltip>().m_tooltipPrefab = UITooltip.MakeItemTooltipPrefab();
+            // The game's item tooltip prefab: its first child "Bkg" (400 wide) holds the "Topic" and "Text" labels.
+            var tooltip = new GameObject("ItemTooltip", typeof(RectTransform));
+            var bkg = new GameObject("Bkg", typeof(RectTransform), typeof(Image)); bkg.transform.SetParent(tooltip.transform, false);
+            ((RectTransform)bkg.transform).sizeDelta = new Vector2(400f, 100f);
+            foreach (var part in new[] { "Topic", "Text" })
+            {
+                var label = new GameObject(part, typeof(RectTransform)); label.transform.SetParent(bkg.transform, false);
+                ((RectTransform)label.transform).sizeDelta = new Vector2(372f, 40f);
+                label.AddComponent<TextMeshProUGUI>().fontSize = 16f;
+            }
+            m_listElement.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
         }
         m_rootPanel.SetActive(false);
         m_itemlistBaseSize = m_listRoot.rect.height;
@@ -347,20 +357,6 @@ public class UITooltip : MonoBehaviour
     public string m_text = "";
     public string m_topic = "";
     public void Set(string topic, string text, RectTransform anchor = null, Vector2 fixedPosition = default) { m_topic = topic; m_text = text; m_anchor = anchor; }
-    /// <summary>The game's item tooltip prefab: its first child "Bkg" (400 wide, an Image) holds the "Topic" and "Text" labels.</summary>
-    public static GameObject MakeItemTooltipPrefab()
-    {
-        var prefab = new GameObject("ItemTooltip", typeof(RectTransform));
-        var bkg = new GameObject("Bkg", typeof(RectTransform), typeof(Image)); bkg.transform.SetParent(prefab.transform, false);
-        ((RectTransform)bkg.transform).sizeDelta = new Vector2(400f, 100f);
-        foreach (var part in new[] { "Topic", "Text" })
-        {
-            var label = new GameObject(part, typeof(RectTransform)); label.transform.SetParent(bkg.transform, false);
-            ((RectTransform)label.transform).sizeDelta = new Vector2(372f, 40f);
-            label.AddComponent<TextMeshProUGUI>().fontSize = 16f;
-        }
-        return prefab;
-    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHoverStart(GameObject go)
     {

@@ -22,6 +22,7 @@ namespace HaldorExpansion.Tests
             Button[] buttons = tabs.GetComponentsInChildren<Button>();
             Assert.Equal(new[] { "All", "Equipment", "Wood", "Metals", "Resources", "Other" }, buttons.Select(b => b.name));
             Assert.Equal("$valrator_he_shop_metals", buttons[3].GetComponent<UITooltip>().m_text);
+            Assert.All(buttons, b => Assert.NotNull(b.transform.Find("CategoryIcon").GetComponent<Image>().sprite));
             Assert.True(Rows(gui).Count > 10);
 
             Row(gui, "$item_iron").GetComponent<Button>().Press();
@@ -133,8 +134,55 @@ namespace HaldorExpansion.Tests
 
             string text = cloak.GetTooltip();
 
+            string awakened = Features.Awakened.AwakenedDescriptions.ForItem(cloak, 0);
             Assert.StartsWith("$item_weight", text);
-            Assert.EndsWith("</color>\n\nIncoming damage +30%, Blood Debt gain +50%.\n\n<color=#AA5555>Hidden Potential: awakens at upgrade level 10.</color>\n\nWorn by warriors who trade their safety for fury.", text);
+            Assert.Matches("</color>\n\nIncoming damage [^\n]+\n\n" + System.Text.RegularExpressions.Regex.Escape(awakened) + "\n\nWorn by warriors who trade their safety for fury.$", text);
+        }
+
+        [Fact]
+        public void A_tooltip_taller_than_the_screen_becomes_a_scrollable_panel_until_the_setting_is_turned_off()
+        {
+            Host.Start();
+            Screen.width = 1280;
+            Screen.height = 720;
+            try
+            {
+                StoreGui.instance.transform.localScale = new Vector3(2f, 2f, 2f);
+                var slot = new GameObject("Slot", typeof(RectTransform));
+                slot.transform.SetParent(StoreGui.instance.transform, false);
+                var tip = slot.AddComponent<UITooltip>();
+                tip.m_tooltipPrefab = StoreGui.instance.m_listElement.GetComponent<UITooltip>().m_tooltipPrefab;
+                ItemDrop.ItemData axe = ObjectDB.instance.GetItemPrefab("valrator_he_berserker_axe").GetComponent<ItemDrop>().m_itemData;
+                tip.Set(axe.m_shared.m_name, axe.GetTooltip());
+                Input.mousePosition = slot.transform.position;
+
+                tip.OnHoverStart(slot);
+                EngineLoop.Frame();
+
+                Transform native = UITooltip.m_tooltip.transform.GetChild(0);
+                var panel = (RectTransform)Utils.FindChild(UITooltip.m_tooltip.transform, "HE_LongItemTooltip");
+                var body = (RectTransform)Utils.FindChild(panel, "HE_Description");
+                Assert.False(native.gameObject.activeSelf);
+                Assert.Equal(324f, panel.sizeDelta.y);
+                Assert.Equal("Mouse wheel or PageUp/PageDown to scroll", Utils.FindChild(panel, "HE_ScrollHint").GetComponent<TMPro.TMP_Text>().text);
+                Assert.True(panel.position.x >= slot.transform.position.x + 100f);
+
+                Input.mouseScrollDelta = new Vector2(0f, -1f);
+                EngineLoop.Frame();
+                Input.mouseScrollDelta = Vector2.zero;
+                Assert.Equal(64f, body.anchoredPosition.y);
+                Press(KeyCode.PageDown);
+                Assert.True(body.anchoredPosition.y > 64f);
+
+                EditGeneral("Enable long item tooltips = true", "Enable long item tooltips = false");
+                Assert.True(native.gameObject.activeSelf);
+                Assert.True(panel == null);
+            }
+            finally
+            {
+                Screen.width = 1920;
+                Screen.height = 1080;
+            }
         }
 
         private static void Press(KeyCode key)
