@@ -1,6 +1,6 @@
 // Plain stand-in of the Unity engine for this project: rendering, particles, lights, audio,
 // animation, physics and asset bundles. They hold what they are given and draw or play nothing;
-// textures keep real pixels; physics queries find no colliders.
+// textures keep real pixels; physics queries find the capsule colliders.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -558,30 +558,54 @@ namespace UnityEngine
         public Transform transform => collider?.transform;
         public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
+    /// <summary>Queries find the capsule colliders (the only shaped colliders here) on the masked layers: a ray or sphere swept along a direction meets them nearest first.</summary>
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => false;
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) { hitInfo = default; return false; }
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) { hitInfo = default; return false; }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => new RaycastHit[0];
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) => new RaycastHit[0];
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask) => new RaycastHit[0];
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) => new RaycastHit[0];
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => 0;
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q) => false;
-        public static Collider[] OverlapSphere(Vector3 position, float radius) => new Collider[0];
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => new Collider[0];
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) => new Collider[0];
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => 0;
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q) => 0;
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => 0;
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => 0;
+        private const int DefaultMask = -5;
+        private static RaycastHit[] Sweep(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var dir = direction.normalized; var hits = new List<RaycastHit>();
+            foreach (var c in Object.FindObjectsOfType<CapsuleCollider>())
+            {
+                if (!c.enabled || (layerMask & 1 << c.gameObject.layer) == 0 || c.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
+                Vector3 mid = c.transform.position + c.transform.rotation * c.center, half = c.transform.rotation * Vector3.up * Mathf.Max(0f, c.height / 2f - c.radius);
+                Vector3 Axis(float t) => mid + half * Mathf.Clamp(Vector3.Dot(origin + dir * t - mid, half) / Mathf.Max(half.sqrMagnitude, 1e-6f), -1f, 1f);
+                float Gap(float t) => Vector3.Distance(origin + dir * t, Axis(t)) - c.radius - radius;
+                float lo = 0f, hi = Mathf.Min(maxDistance, 1000f);
+                for (int i = 0; i < 60; i++) { float a = lo + (hi - lo) / 3f, b = hi - (hi - lo) / 3f; if (Gap(a) <= Gap(b)) hi = b; else lo = a; }
+                if (Gap(lo) > 0f) continue;
+                float from = 0f, to = lo;
+                if (Gap(0f) > 0f) for (int i = 0; i < 40; i++) { float m = (from + to) / 2f; if (Gap(m) > 0f) from = m; else to = m; }
+                else to = 0f;
+                var normal = (origin + dir * to - Axis(to)).normalized;
+                hits.Add(new RaycastHit { point = Axis(to) + normal * c.radius, normal = normal, distance = to, collider = c });
+            }
+            return hits.OrderBy(h => h.distance).ToArray();
+        }
+        private static bool First(RaycastHit[] hits, out RaycastHit hitInfo) { hitInfo = hits.FirstOrDefault(); return hits.Length > 0; }
+        private static int Copy<T>(T[] found, T[] results) { int n = Math.Min(found.Length, results.Length); Array.Copy(found, results, n); return n; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) => First(Sweep(origin, 0f, direction, maxDistance, layerMask, q), out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => First(Sweep(origin, 0f, direction, maxDistance, layerMask), out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => First(Sweep(origin, 0f, direction, maxDistance, DefaultMask), out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Sweep(origin, 0f, direction, maxDistance, layerMask).Length > 0;
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => Raycast(start, end - start, (end - start).magnitude, layerMask);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => First(Sweep(origin, radius, direction, maxDistance, layerMask), out hitInfo);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) => First(Sweep(origin, radius, direction, maxDistance, layerMask, q), out hitInfo);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Sweep(origin, 0f, direction, maxDistance, layerMask);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) => Sweep(origin, 0f, direction, maxDistance, layerMask, q);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask) => Sweep(origin, radius, direction, maxDistance, layerMask);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) => Sweep(origin, radius, direction, maxDistance, layerMask, q);
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => Copy(Sweep(origin, radius, direction, maxDistance, layerMask, q), results);
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q) => Sweep(start, radius, end - start, (end - start).magnitude, layerMask, q).Length > 0;
+        public static Collider[] OverlapSphere(Vector3 position, float radius) => OverlapSphere(position, radius, DefaultMask);
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) => Sweep(position, radius, Vector3.zero, 0f, layerMask, q).Select(h => h.collider).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => Copy(OverlapSphere(position, radius, layerMask), results);
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q) => Copy(OverlapSphere(position, radius, layerMask, q), results);
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask) => Copy(Sweep(origin, 0f, direction, maxDistance, layerMask), results);
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => Copy(Sweep(origin, 0f, direction, maxDistance, layerMask, q), results);
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
     }
 

@@ -153,8 +153,24 @@ public class Attack
     public Attack Clone() => (Attack)MemberwiseClone();
     public float GetAttackStamina() => m_attackStamina;
     public bool IsDone() => true;
-    /// <summary>The animation's hit event: melee and area attacks strike those in reach.</summary>
-    public void OnAttackTrigger() { if (m_attackType == AttackType.Area) DoAreaAttack(); else if (m_attackType == AttackType.Horizontal || m_attackType == AttackType.Vertical) DoMeleeAttack(); }
+    /// <summary>The animation's hit event: melee and area attacks strike those in reach, projectile attacks fire.</summary>
+    public void OnAttackTrigger() { if (m_attackType == AttackType.Area) DoAreaAttack(); else if (m_attackType == AttackType.Horizontal || m_attackType == AttackType.Vertical) DoMeleeAttack(); else if (m_attackType == AttackType.Projectile) FireProjectileBurst(); }
+    /// <summary>Fires the ammo's projectile (or the attack's own) along the look direction with the weapon's and the ammo's damage; a weapon that takes ammo and finds none fires nothing.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void FireProjectileBurst()
+    {
+        string ammoType = m_weapon.m_shared.m_ammoType;
+        var ammo = ammoType.Length > 0 ? m_character.GetInventory().GetAllItems().FirstOrDefault(i => i != m_weapon && i.m_shared.m_ammoType == ammoType) : null;
+        var prefab = ammoType.Length > 0 ? ammo?.m_shared.m_attack.m_attackProjectile : m_attackProjectile;
+        if (prefab == null) return;
+        var hit = new HitData { m_damage = m_weapon.GetDamage(), m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier, m_backstabBonus = m_weapon.m_shared.m_backstabBonus,
+            m_dodgeable = m_weapon.m_shared.m_dodgeable, m_blockable = m_weapon.m_shared.m_blockable, m_skill = m_weapon.m_shared.m_skillType };
+        if (ammo != null) { hit.m_damage.Add(ammo.GetDamage()); m_character.GetInventory().RemoveItem(ammo, 1); }
+        hit.m_damage.Modify(m_damageMultiplier); hit.SetAttacker(m_character);
+        var dir = m_character.GetLookDir();
+        var projectile = UnityEngine.Object.Instantiate(prefab, m_character.transform.position + Vector3.up * 1.5f, Quaternion.LookRotation(dir)).GetComponent<Projectile>();
+        projectile.Setup(m_character, dir * m_projectileVel, m_attackHitNoise, hit, m_weapon, ammo);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoMeleeAttack() => HitAround(m_attackAngle);
     [MethodImpl(MethodImplOptions.NoInlining)]

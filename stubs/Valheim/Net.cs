@@ -193,10 +193,10 @@ public sealed class RpcHandlers
     private readonly Dictionary<int, Delegate> handlers = new Dictionary<int, Delegate>();
     public void Add(string name, Delegate handler) => handlers[name.GetStableHashCode()] = handler;
     public void Remove(string name) => handlers.Remove(name.GetStableHashCode());
-    public void Deliver(string name, object[] parameters)
+    public void Deliver(string name, object[] parameters, long sender = ZNet.LocalUid)
     {
         if (handlers.TryGetValue(name.GetStableHashCode(), out var handler))
-            handler.DynamicInvoke(new object[] { ZNet.LocalUid }.Concat(parameters.Select(p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p is HitData hit ? hit.Clone() : p)).ToArray());
+            handler.DynamicInvoke(new object[] { sender }.Concat(parameters.Select(p => p is ZPackage pkg ? new ZPackage(pkg.GetArray()) : p is HitData hit ? hit.Clone() : p)).ToArray());
     }
 }
 
@@ -220,9 +220,16 @@ public class ZNetView : MonoBehaviour
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => handlers.Add(name, f);
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => handlers.Add(name, f);
     public void Unregister(string name) => handlers.Remove(name);
+    /// <summary>What this process sent through this object, in order (the wire, as another peer would receive it).</summary>
+    public readonly List<(string method, object[] parameters)> Sent = new List<(string, object[])>();
     /// <summary>Runs the handler here: this process owns every object and hears every broadcast.</summary>
     public void InvokeRPC(long targetID, string method, params object[] parameters)
-        => handlers.Deliver(method, parameters);
+    {
+        Sent.Add((method, parameters));
+        handlers.Deliver(method, parameters);
+    }
+    /// <summary>What arrives here when another peer calls InvokeRPC on this object.</summary>
+    public void ReceiveFrom(long sender, string method, params object[] parameters) => handlers.Deliver(method, parameters, sender);
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo?.GetOwner() ?? ZNet.LocalUid, method, parameters);
 }
 

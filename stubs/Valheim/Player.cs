@@ -446,7 +446,7 @@ public class VisEquipment : MonoBehaviour
     }
 }
 
-/// <summary>Flies with its velocity and gravity; physics finds no colliders here, so it hits where it reaches the ground, damaging the enemies within m_aoe.</summary>
+/// <summary>Flies with its velocity and gravity and hits the first collider on its way that is not its owner's, else where it reaches the ground, damaging the enemies within m_aoe.</summary>
 public class Projectile : MonoBehaviour
 {
     public HitData.DamageTypes m_damage;
@@ -465,6 +465,7 @@ public class Projectile : MonoBehaviour
     public Character m_owner;
     public ItemDrop.ItemData m_weapon, m_ammo;
     public bool m_didHit;
+    private static readonly int RayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle", "character", "character_net", "character_ghost", "hitbox");
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
@@ -477,7 +478,10 @@ public class Projectile : MonoBehaviour
         if (m_didHit) return;
         float dt = Time.fixedDeltaTime;
         m_vel += Vector3.down * m_gravity * dt;
-        transform.position += m_vel * dt;
+        var step = m_vel * dt;
+        var struck = Physics.RaycastAll(transform.position, step, step.magnitude, RayMask).FirstOrDefault(h => h.collider.GetComponentInParent<Character>() != m_owner);
+        if (struck.collider != null) { OnHit(struck.collider, struck.point, false, struck.normal); return; }
+        transform.position += step;
         m_ttl -= dt;
         var p = transform.position;
         if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(p, out float ground) && p.y <= ground) OnHit(null, new Vector3(p.x, ground, p.z), false, Vector3.up);

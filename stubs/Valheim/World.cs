@@ -84,7 +84,7 @@ public static class StandInWorld
         ("LinenThread", ItemDrop.ItemData.ItemType.Material, 0, 50), ("BeltStrength", ItemDrop.ItemData.ItemType.Utility, 0, 1),
         ("CapeLox", ItemDrop.ItemData.ItemType.Shoulder, 0, 1), ("CapeWolf", ItemDrop.ItemData.ItemType.Shoulder, 0, 1), ("CapeAsh", ItemDrop.ItemData.ItemType.Shoulder, 0, 1),
         ("HelmetFlametal", ItemDrop.ItemData.ItemType.Helmet, 0, 1), ("ArmorFlametalChest", ItemDrop.ItemData.ItemType.Chest, 0, 1), ("ArmorFenringChest", ItemDrop.ItemData.ItemType.Chest, 0, 1),
-        ("CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, 0, 1), ("BattleaxeGold_BloodLightning", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 0, 1),
+        ("CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, 0, 1), ("ArrowWood", ItemDrop.ItemData.ItemType.Ammo, 0, 100), ("BattleaxeGold_BloodLightning", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 0, 1),
     };
 
     public static GameObject Root { get; private set; }
@@ -104,6 +104,8 @@ public static class StandInWorld
             m_useDurability = maxStack == 1, m_maxQuality = maxStack == 1 ? 4 : 1,
             m_armorMaterial = type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Shoulder ? new Material(Shader.Find("Custom/Player")) { name = name } : null,
         };
+        if (type == ItemDrop.ItemData.ItemType.Bow) { drop.m_itemData.m_shared.m_ammoType = "$ammo_arrows"; drop.m_itemData.m_shared.m_skillType = Skills.SkillType.Bows; drop.m_itemData.m_shared.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_projectileVel = 60f }; }
+        if (type == ItemDrop.ItemData.ItemType.Ammo) { drop.m_itemData.m_shared.m_ammoType = "$ammo_arrows"; drop.m_itemData.m_shared.m_damages.m_pierce = 22f; }
         drop.m_itemData.m_dropPrefab = prefab;
         return prefab;
     }
@@ -129,6 +131,11 @@ public static class StandInWorld
         var meteor = new GameObject("projectile_meteor"); meteor.transform.SetParent(holder.transform, false);
         meteor.AddComponent<ZNetView>(); meteor.AddComponent<Projectile>();
         scene.m_prefabs.Add(meteor);
+        // The arrow the bows fire, held the same way.
+        var arrow = new GameObject("bow_projectile"); arrow.transform.SetParent(holder.transform, false);
+        arrow.AddComponent<ZNetView>(); arrow.AddComponent<Projectile>().m_gravity = 5f;
+        scene.m_prefabs.Add(arrow);
+        items.Find(i => i.name == "ArrowWood").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = arrow;
         Root.AddComponent<ZNet>();
         Root.AddComponent<ZoneSystem>();
         Root.AddComponent<MessageHud>();
