@@ -160,7 +160,7 @@ public class Attack
     public void FireProjectileBurst()
     {
         string ammoType = m_weapon.m_shared.m_ammoType;
-        var ammo = ammoType.Length > 0 ? m_character.GetInventory().GetAllItems().FirstOrDefault(i => i != m_weapon && i.m_shared.m_ammoType == ammoType) : null;
+        var ammo = ammoType.Length > 0 ? m_character.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && i.m_shared.m_ammoType == ammoType) : null;
         var prefab = ammoType.Length > 0 ? ammo?.m_shared.m_attack.m_attackProjectile : m_attackProjectile;
         if (prefab == null) return;
         var hit = new HitData { m_damage = m_weapon.GetDamage(), m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier, m_backstabBonus = m_weapon.m_shared.m_backstabBonus,

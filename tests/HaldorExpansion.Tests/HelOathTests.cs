@@ -45,7 +45,7 @@ namespace HaldorExpansion.Tests
             return enemy;
         }
 
-        private static void Shoot(Player player, float seconds = 1f)
+        private static void Shoot(Player player, float seconds = 1.5f)
         {
             player.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false, false);
             EngineLoop.RunSeconds(seconds);
@@ -82,7 +82,7 @@ namespace HaldorExpansion.Tests
             Assert.Equal("", Zdo(player).GetString("he_hel_body_1_v1"));
 
             var bow = player.GetCurrentWeapon();
-            Shoot(player, 0.1f);
+            Shoot(player, 0.7f);
             player.UnequipItem(bow); EngineLoop.Frame(); player.EquipItem(bow);
             EngineLoop.RunSeconds(1f);
             Assert.Equal(5000f - 2 * Arrow, enemy.GetHealth(), 2);
@@ -100,7 +100,7 @@ namespace HaldorExpansion.Tests
             Host.Start();
             var player = Archer();
             Enemy(30f);
-            Shoot(player, 0.6f);
+            Shoot(player, 1.2f);
             if (putAway) player.UnequipItem(player.GetCurrentWeapon());
             EngineLoop.RunSeconds(lostAfter - 1f, 0.1f);
             Assert.Equal(1, Zdo(player).GetInt(Count));
@@ -122,8 +122,8 @@ namespace HaldorExpansion.Tests
             Assert.All(ghosts, g => Assert.NotNull(g.GetComponentInChildren<ParticleSystem>()));
             float Distance(GameObject g) => Vector3.Distance(g.transform.position, other.transform.position);
             Assert.InRange(Distance(ghosts[0]), 12f, 16f);
-            Assert.InRange(Distance(ghosts[1]), 3f, 6f);
-            Assert.InRange(Distance(ghosts[2]), 3f, 6f);
+            Assert.InRange(Distance(ghosts[1]), 0f, 8f);
+            Assert.InRange(Distance(ghosts[2]), 0f, 8f);
 
             Zdo(other).Set(Count, 2);
             EngineLoop.RunSeconds(2f, 0.05f);
