@@ -161,7 +161,7 @@ namespace HaldorExpansion.Tests
             Assert.Equal(3, Zdo(player).GetInt(Count));
             float before = target.GetHealth(), besideBefore = beside.GetHealth();
 
-            // The special shot as the projectile hook hands it to the ghosts.
+            // Nothing in the code marks a bow shot special yet, so the special shot goes to the ghosts' entry point directly.
             var arrow = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("bow_projectile"), player.transform.position + Vector3.up * 1.5f, Quaternion.identity).GetComponent<Projectile>();
             var hit = new HitData(); hit.m_damage.m_pierce = Arrow;
             arrow.Setup(player, player.GetLookDir() * 60f, 0f, hit, null, null);
