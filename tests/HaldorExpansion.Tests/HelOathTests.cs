@@ -136,7 +136,7 @@ namespace HaldorExpansion.Tests
             Host.Start();
             HelOathConfiguration.SoulChargeDamage.Value = 840f; // 70 damage a ghost in a fresh world
             var player = Archer();
-            var enemy = Enemy(30f);
+            var enemy = Enemy(10f);
             Shoot(player);
             Assert.Equal(1, Zdo(player).GetInt(Count));
 
