@@ -16,8 +16,8 @@ namespace HaldorExpansion.Configuration
 
         internal static void Shop(string id, string label, string category, ConfigEntry<int> price, ConfigEntry<string> key)
         {
-            Prices["shop/" + id] = price;
-            Keys[id] = key;
+            Prices.Add("shop/" + id, price);
+            Keys.Add(id, key);
             int stack = 1;
             switch (id)
             {
@@ -25,7 +25,7 @@ namespace HaldorExpansion.Configuration
                 case "FlametalNew": case "Feathers": case "Softtissue": stack = 0; break;
                 default: if (category != "Shop Progression - Custom Items" && !HaldorIdolCatalog.IsIdol(id)) stack = 0; break;
             }
-            Defaults.Shop[id] = new TradeSetting
+            Defaults.Shop.Add(id, new TradeSetting
             {
                 Id = id,
                 Label = HaldorIdolCatalog.Label(id) ?? ItemNames.Label(label),
@@ -33,13 +33,13 @@ namespace HaldorExpansion.Configuration
                 Price = price.Value,
                 RequiredKey = key.Value,
                 Stack = stack
-            };
+            });
         }
 
         internal static void Sell(string id, string label, string category, ConfigEntry<int> price)
         {
-            Prices["sell/" + id] = price;
-            Defaults.Sell[id] = new TradeSetting { Id = id, Label = label, Category = category, Price = price.Value };
+            Prices.Add("sell/" + id, price);
+            Defaults.Sell.Add(id, new TradeSetting { Id = id, Label = label, Category = category, Price = price.Value });
         }
 
         internal static TradingDocument FromEntries()

@@ -15,14 +15,11 @@ using Xunit;
 
 namespace HaldorExpansion.Tests
 {
-    public class ConfigurationTests : IDisposable
+    public class ConfigurationTests
     {
         private static string Folder => Path.Combine(Paths.ConfigPath, "valrator-HaldorExpansion");
         private static string Trading => Path.Combine(Folder, "trading.yml");
         private static string Balance => Path.Combine(Folder, "balance.cfg");
-
-        public ConfigurationTests() => ForgetCatalog();
-        public void Dispose() => ForgetCatalog();
 
         [Fact]
         public void FirstStartWritesTheSplitFilesWithTheBuiltInCatalog()
@@ -175,20 +172,12 @@ namespace HaldorExpansion.Tests
             finally { Localization.instance.SetLanguage("English"); ZNet.IsServerInstance = true; }
         }
 
-        /// <summary>The built-in catalog is static and each start fills it: the game starts the plug-in once, these tests many times.</summary>
-        private static void ForgetCatalog()
-        {
-            foreach (var name in new[] { "Prices", "Keys" }) ((IDictionary)AccessTools.Field(typeof(TradingCatalog), name).GetValue(null)).Clear();
-            TradingCatalog.Defaults.Shop.Clear();
-            TradingCatalog.Defaults.Sell.Clear();
-        }
-
         /// <summary>Host.Start in a given config folder, with files written there before the loader runs.</summary>
         private static HaldorExpansionPlugin StartIn(string folder, params (string name, string text)[] files)
         {
             EngineLoop.Reset();
             Chainloader.PluginInfos.Clear();
-            ForgetCatalog();
+            Host.ForgetCatalog();
             Paths.ConfigPath = folder;
             foreach (var (name, text) in files) File.WriteAllText(Path.Combine(folder, name), text);
             Chainloader.LoadPlugins(typeof(Jotunn.Main).Assembly.Location, typeof(HaldorExpansionPlugin).Assembly.Location);

@@ -1,7 +1,10 @@
 using System;
+using System.Collections;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
+using HaldorExpansion.Configuration;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -18,6 +21,7 @@ namespace HaldorExpansion.Tests
         {
             EngineLoop.Reset();
             Chainloader.PluginInfos.Clear();
+            ForgetCatalog();
             ConfigFolder = Path.Combine(Path.GetTempPath(), "he-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(ConfigFolder);
             Paths.ConfigPath = ConfigFolder;
@@ -25,6 +29,14 @@ namespace HaldorExpansion.Tests
             if (world) StandInWorld.Start();
             EngineLoop.Frame();
             return HaldorExpansionPlugin.Instance;
+        }
+
+        /// <summary>The built-in catalog is static and each start fills it: the game starts the plug-in once, the tests many times.</summary>
+        internal static void ForgetCatalog()
+        {
+            foreach (var name in new[] { "Prices", "Keys" }) ((IDictionary)AccessTools.Field(typeof(TradingCatalog), name).GetValue(null)).Clear();
+            TradingCatalog.Defaults.Shop.Clear();
+            TradingCatalog.Defaults.Sell.Clear();
         }
     }
 }
