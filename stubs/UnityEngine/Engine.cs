@@ -1,6 +1,7 @@
 // Plain stand-in of the Unity engine for this project: time, the frame pump (EngineLoop), coroutines,
 // logging, screen and application facts. EngineLoop is this stand-in's own: the host and the tests
-// call it to run frames (Start before the first Update; Update, LateUpdate, FixedUpdate; coroutines).
+// call it to run frames (Start before the first Update; Update, LateUpdate, FixedUpdate and the
+// physics step; coroutines).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -43,6 +44,9 @@ namespace UnityEngine
             {
                 Time.fixedTime += Time.fixedDeltaTime;
                 foreach (var b in live) if (b.isActiveAndEnabled) b.Invoke("FixedUpdate");
+                // The physics step: bodies move by their velocity (no colliders or gravity here).
+                foreach (var body in GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<Rigidbody>()))
+                    if (!body.isKinematic) body.position += body.linearVelocity * Time.fixedDeltaTime;
             }
             foreach (var b in live) if (b.isActiveAndEnabled) b.Invoke("Update");
             foreach (var t in timers.Where(t => t.at <= Time.time).ToList()) { timers.Remove(t); t.action(); }

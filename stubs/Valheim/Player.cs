@@ -118,8 +118,10 @@ public class Character : MonoBehaviour
         m_onDamaged?.Invoke(total, hit.GetAttacker());
     }
     protected virtual void OnDeath() { m_dead = true; m_onDeath?.Invoke(); }
+    /// <summary>The hit-stop asked for last (no animation plays here to freeze).</summary>
+    public float m_freezeFrameTimer;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void FreezeFrame(float duration) { }
+    public void FreezeFrame(float duration) { m_freezeFrameTimer = duration; }
     public virtual void Stagger(Vector3 forceDirection) { }
     public virtual bool InAttack() => false;
     public virtual bool IsBlocking() => false;
