@@ -607,7 +607,7 @@ namespace HaldorExpansion.Configuration
                 if (StoreGui.instance != null && StoreGui.IsVisible())
                 {
                     // Reads the private m_trader field; only an open Haldor store is rebuilt and
-                    // its list refilled, with menus left open.
+                    // its list refilled; trophy values were applied just above.
                     var trader = AccessTools.Field(typeof(StoreGui), "m_trader")
                         .GetValue(StoreGui.instance) as Trader;
                     if (HaldorShopUpdater.IsHaldor(trader))

@@ -20,7 +20,6 @@ using HaldorExpansion.Features.PitKing;
 using HaldorExpansion.Features.ShadowCrossbow;
 using HaldorExpansion.Features.StaminaCape;
 using HaldorExpansion.Features.WoundedBeast;
-using HaldorExpansion.Integration;
 using UnityEngine;
 
 namespace HaldorExpansion.Trading
@@ -64,9 +63,9 @@ namespace HaldorExpansion.Trading
 
         internal static void TryAddRing(Trader trader) { BrisingamenItemRegistration.EnsureRingReady(); AddOrUpdate(trader, BrisingamenItemRegistration.RingItemDrop); }
         internal static void TryAddNornThread(Trader trader) { NornThreadItemRegistration.EnsureReady(); AddOrUpdate(trader, NornThreadItemRegistration.NornThreadItemDrop); }
-        internal static void TryAddStaminaCape(Trader trader) { StaminaCapeItemRegistration.EnsureReady(); AddOrUpdate(trader, Registered("CapeFracturedBreath")); }
-        internal static void TryAddWoundedBeastCape(Trader trader) { WoundedBeastItemRegistration.EnsureWoundedBeastCapeReady(); AddOrUpdate(trader, Registered("CapeWoundedBeast")); }
-        internal static void TryAddPeltOfHelheim(Trader trader) { PeltOfHelheimItemRegistration.EnsureReady(); AddOrUpdate(trader, Registered("CapePeltOfHelheim")); }
+        internal static void TryAddStaminaCape(Trader trader) { StaminaCapeItemRegistration.EnsureReady(); AddOrUpdate(trader, StaminaCapeItemRegistration.ItemDrop); }
+        internal static void TryAddWoundedBeastCape(Trader trader) { WoundedBeastItemRegistration.EnsureWoundedBeastCapeReady(); AddOrUpdate(trader, WoundedBeastItemRegistration.ItemDrop); }
+        internal static void TryAddPeltOfHelheim(Trader trader) { PeltOfHelheimItemRegistration.EnsureReady(); AddOrUpdate(trader, PeltOfHelheimItemRegistration.ItemDrop); }
         internal static void TryAddBerserkerCloak(Trader trader) { BerserkerCloakItemRegistration.EnsureReady(); AddOrUpdate(trader, BerserkerCloakItemRegistration.ItemDrop); }
         internal static void TryAddBerserkerHelmet(Trader trader) { BerserkerHelmetItemRegistration.EnsureReady(); AddOrUpdate(trader, BerserkerHelmetItemRegistration.ItemDrop); }
         internal static void TryAddDelayedDoomChest(Trader trader) { DelayedDoomItemRegistration.EnsureDelayedDoomChestReady(); AddOrUpdate(trader, DelayedDoomItemRegistration.DelayedDoomChestItemDrop); }
@@ -92,11 +91,6 @@ namespace HaldorExpansion.Trading
             trader.m_items.AddRange(ordered);
         }
 
-        private static ItemDrop Registered(string prefabName)
-        {
-            GameObject prefab = ItemPrefabLookup.Registered(prefabName);
-            return prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        }
 
         /// <summary>
         /// The catalog id is the prefab name. An existing row for the same prefab, the trader's own

@@ -3,8 +3,8 @@
  * on their own child objects, so several lines can hang under one transform and take points from
  * InverseTransformPoint.
  */
+using HaldorExpansion.Features.Berserker;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace HaldorExpansion.Features.HelOath
 {
@@ -18,19 +18,8 @@ namespace HaldorExpansion.Features.HelOath
             return material;
         }
 
-        internal static LineRenderer Line(Transform parent, Material lineMaterial, float width, int points)
-        {
-            var go = new GameObject("HelOath_Line");
-            go.transform.SetParent(parent, false);
-            LineRenderer line = go.AddComponent<LineRenderer>();
-            line.useWorldSpace = false;
-            line.sharedMaterial = lineMaterial;
-            line.positionCount = points;
-            line.widthMultiplier = width;
-            line.shadowCastingMode = ShadowCastingMode.Off;
-            line.receiveShadows = false;
-            return line;
-        }
+        internal static LineRenderer Line(Transform parent, Material lineMaterial, float width, int points) =>
+            BerserkerEffects.MakeLine(parent, lineMaterial, width, points, false);
     }
 
     internal static class HelOathTouchEffects

@@ -15,11 +15,11 @@ internal static class StaminaCapeItemRegistration
 {
     internal const string Name = "CapeFracturedBreath";
     private static GameObject prefab;
-    private static ItemDrop itemDrop;
+    internal static ItemDrop ItemDrop;
 
-    internal static void ResetCaches() { prefab = null; itemDrop = null; }
+    internal static void ResetCaches() { prefab = null; ItemDrop = null; }
 
-    internal static bool EnsureReady() => ExpansionItemRegistration.EnsureReady(Name, "CapeAsh", "$item_cape_fracturedbreath", ref prefab, ref itemDrop, (cape, shared) =>
+    internal static bool EnsureReady() => ExpansionItemRegistration.EnsureReady(Name, "CapeAsh", "$item_cape_fracturedbreath", ref prefab, ref ItemDrop, (cape, shared) =>
     {
         ExpansionItemRegistration.Durable(shared, ItemUpgradeBalance.ScorchedEnduranceCloak.BaseDurability, ItemUpgradeBalance.ScorchedEnduranceCloak.DurabilityPerLevel, ItemUpgradeBalance.ScorchedEnduranceCloak.ArmorPerLevel);
         CustomApparelAppearance.Apply(cape, CustomApparelAppearance.Style.ScorchedEndurance);
