@@ -111,7 +111,7 @@ namespace HaldorExpansion.Presentation
             Describe(en, "$item_chest_delayeddoom", en["$se_valrator_he_delayeddoom_debt_desc"]);
             Describe(en, "$item_norn_thread", "When a hit would kill you, one thread is used up and every hit is cancelled for 3 s.");
             Describe(en, "$item_cape_woundedbeast", "Below 50% health, restores 1% of maximum health per second.");
-            foreach (string item in new[] { "$item_cape_peltofhelheim", "$item_chest_pitking", "$item_cape_fracturedbreath" }) en[item + "_desc"] = en[item + "_lore"];
+            foreach (string item in new[] { "$item_cape_peltofhelheim", "$item_chest_pitking", "$item_cape_fracturedbreath", "$item_weapon_gritcestus", "$item_bow_heloath" }) en[item + "_desc"] = en[item + "_lore"];
             Describe(en, "$item_valrator_he_idol", "Upgrades an item at the upgrade station.");
             Describe(en, "$item_valrator_he_adamantine_idol", "Upgrades an item at the upgrade station; on failure the item loses one level.");
             en["$se_valrator_he_berserker_ragnarok_exhaustion_desc"] = "Movement -" + Percent(BerserkerConfiguration.RagnarokExhaustionMovePenaltyFraction) +

@@ -212,9 +212,16 @@ namespace Jotunn.Entities
         {
             if (!translations.TryGetValue(language, out var words)) translations[language] = words = new Dictionary<string, string>();
             foreach (var pair in tokenValue) words[pair.Key] = pair.Value;
-            var game = Localization.instance; var selected = game.GetSelectedLanguage();
-            foreach (var pair in tokenValue)
-                if (language == selected || language == "English" && !(translations.TryGetValue(selected, out var own) && own.ContainsKey(pair.Key))) game.AddWord(pair.Key, pair.Value);
+            Apply();
+        }
+
+        /// <summary>Puts the English words, then the selected language's over them, into the game's Localization; Main runs it again whenever the game sets up a language.</summary>
+        internal void Apply()
+        {
+            var game = Localization.instance;
+            foreach (var language in new[] { "English", game.GetSelectedLanguage() })
+                if (translations.TryGetValue(language, out var words))
+                    foreach (var pair in words) game.AddWord(pair.Key, pair.Value);
         }
     }
 }

@@ -1,6 +1,7 @@
 // Small working replacement of Jotunn for this project (not Jotunn's code): the plug-in the loader
 // starts before HaldorExpansion. Its Harmony postfixes on ObjectDB and ZNetScene hand each new
-// world to the managers, which put the custom prefabs, items and recipes in and raise their events.
+// world to the managers, which put the custom prefabs, items and recipes in and raise their events;
+// one on Localization.SetupLanguage puts the mods' words for the new language in.
 using System;
 using BepInEx;
 using BepInEx.Logging;
@@ -35,7 +36,12 @@ namespace Jotunn
                 postfix: new HarmonyMethod(typeof(Main), nameof(ObjectDBCopyOtherDBPostfix)));
             harmony.Patch(AccessTools.Method(typeof(ZNetScene), nameof(ZNetScene.Awake)),
                 postfix: new HarmonyMethod(typeof(Main), nameof(ZNetSceneAwakePostfix)));
+            harmony.Patch(AccessTools.Method(typeof(Localization), nameof(Localization.SetupLanguage)),
+                postfix: new HarmonyMethod(typeof(Main), nameof(SetupLanguagePostfix)));
         }
+
+        /// <summary>The game has set up a language: the mods' words for it go in again.</summary>
+        private static void SetupLanguagePostfix() => LocalizationManager.Instance.GetLocalization().Apply();
 
         private void OnDestroy()
         {

@@ -408,6 +408,7 @@ public class Localization
         for (int i = 0; i < words.Length; i++) result = result.Replace("[" + (i + 1) + "]", words[i]).Replace("$" + (i + 1), words[i]);
         return result;
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SetupLanguage(string language) => instance.SetLanguage(language);
 }
 

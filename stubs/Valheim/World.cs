@@ -77,7 +77,7 @@ public static class StandInWorld
         ("Eitr", ItemDrop.ItemData.ItemType.Material, 0, 50), ("Sap", ItemDrop.ItemData.ItemType.Material, 0, 50),
         ("Softtissue", ItemDrop.ItemData.ItemType.Material, 0, 50), ("Gold", ItemDrop.ItemData.ItemType.Material, 0, 50),
         ("TrophyDeer", ItemDrop.ItemData.ItemType.Trophy, 0, 20), ("TrophyBoar", ItemDrop.ItemData.ItemType.Trophy, 0, 20),
-        ("Bone_crushers", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 0, 1), ("BowHelOath", ItemDrop.ItemData.ItemType.Bow, 0, 1),
+        ("FistFenrirClaw", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 0, 1), ("BowAshlandsStorm", ItemDrop.ItemData.ItemType.Bow, 0, 1),
         ("HelmetBerserker", ItemDrop.ItemData.ItemType.Helmet, 0, 1), ("CapeFeather", ItemDrop.ItemData.ItemType.Shoulder, 0, 1),
         ("AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, 0, 1), ("BattleaxeCrystal", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 0, 1),
         ("ArmorIronChest", ItemDrop.ItemData.ItemType.Chest, 0, 1), ("Upgrader0Weapon", ItemDrop.ItemData.ItemType.Material, 0, 20),

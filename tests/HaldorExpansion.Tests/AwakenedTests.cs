@@ -330,6 +330,29 @@ namespace HaldorExpansion.Tests
         }
 
         [Fact]
+        public void A_loaded_players_saved_weapon_is_pointed_at_the_registered_item_once()
+        {
+            Host.Start();
+            ItemDrop.ItemData registered = ObjectDB.instance.GetItemPrefab("BowHelOath").GetComponent<ItemDrop>().m_itemData;
+            ItemDrop.ItemData Stale()
+            {
+                ItemDrop.ItemData copy = registered.Clone();
+                copy.m_shared = new ItemDrop.ItemData.SharedData { m_name = registered.m_shared.m_name, m_itemType = registered.m_shared.m_itemType, m_maxStackSize = 1 };
+                return copy;
+            }
+            var loaded = new GameObject("Loaded").AddComponent<Player>();
+            ItemDrop.ItemData saved = Stale(), later = Stale();
+            loaded.GetInventory().AddItem(saved);
+
+            EngineLoop.Frame();
+            loaded.GetInventory().AddItem(later);
+            EngineLoop.Frame();
+
+            Assert.Same(registered.m_shared, saved.m_shared);
+            Assert.NotSame(registered.m_shared, later.m_shared);
+        }
+
+        [Fact]
         public void Console_commands_set_quality_and_print_their_help_on_wrong_arguments()
         {
             Host.Start();

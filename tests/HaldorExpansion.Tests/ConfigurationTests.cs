@@ -33,6 +33,10 @@ namespace HaldorExpansion.Tests
             Assert.Contains("  Iron:\n    price: 600\n", trading);
             Assert.Contains("  BowHelOath:\n", trading);
             Assert.Contains("  TrophyDeer:\n    price: 10\n", trading);
+
+            StartIn(Host.ConfigFolder); // a second start with nothing changed
+            Assert.False(File.Exists(Path.Combine(Host.ConfigFolder, "valrator.haldor.expansion.CONFIG_MOVED.txt")));
+            Assert.False(Directory.Exists(Path.Combine(Folder, "backups")) && Directory.GetFiles(Path.Combine(Folder, "backups"), "legacy-*").Any());
         }
 
         [Fact]

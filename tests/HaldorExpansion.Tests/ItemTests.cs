@@ -23,7 +23,7 @@ namespace HaldorExpansion.Tests
         {
             ("ArmorDelayedDoomChest", "ArmorFlametalChest"), ("ArmorPitKingChest", "ArmorFenringChest"), ("BrisingamenRing", "BeltStrength"),
             ("NornThread", "LinenThread"), ("CrossbowSilentHunt", "CrossbowArbalest"), ("CapePeltOfHelheim", "CapeWolf"),
-            ("CapeWoundedBeast", "CapeLox"), ("CapeFracturedBreath", "CapeAsh"),
+            ("CapeWoundedBeast", "CapeLox"), ("CapeFracturedBreath", "CapeAsh"), ("Bone_crushers", "FistFenrirClaw"), ("BowHelOath", "BowAshlandsStorm"),
         };
 
         private static Player Me => Player.m_localPlayer;
@@ -62,6 +62,7 @@ namespace HaldorExpansion.Tests
                 ItemDrop.ItemData data = prefab.GetComponent<ItemDrop>().m_itemData;
                 Assert.Same(prefab, data.m_dropPrefab);
                 Assert.Equal(db.GetItemPrefab(source).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType, data.m_shared.m_itemType);
+                Assert.Equal("$item_" + source.ToLowerInvariant(), db.GetItemPrefab(source).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
                 Assert.DoesNotContain("[", Localization.instance.Localize(data.m_shared.m_name + data.m_shared.m_description));
                 if (name == "NornThread") continue;
                 Recipe recipe = Assert.Single(db.m_recipes, r => r.m_item != null && r.m_item.name == name);

@@ -127,6 +127,19 @@ namespace HaldorExpansion.Tests
         }
 
         [Fact]
+        public void Switching_the_game_language_switches_the_plugins_texts()
+        {
+            Host.Start();
+            try
+            {
+                Localization.SetupLanguage("Russian");
+                Assert.Equal("Осквернённый Бризингамен", Localization.instance.Localize("$item_brisingamen"));
+            }
+            finally { Localization.SetupLanguage("English"); }
+            Assert.Equal("Corrupted Brisingamen", Localization.instance.Localize("$item_brisingamen"));
+        }
+
+        [Fact]
         public void Item_tooltip_ends_with_the_awakened_text_and_then_the_lore()
         {
             Host.Start();

@@ -46,6 +46,22 @@ namespace HaldorExpansion.Features.Upgrades
         }
     }
 
+    // Saved weapons are pointed at the registered items' data once per player instance.
+    [HarmonyPatch(typeof(Player), "Update")]
+    internal static class UpgradeWeaponRebindPatch
+    {
+        private static readonly HashSet<int> ProcessedPlayers = new HashSet<int>();
+
+        private static void Postfix(Player __instance)
+        {
+            if (__instance == null || ObjectDB.instance == null) return;
+            int id = __instance.GetInstanceID();
+            if (ProcessedPlayers.Contains(id)) return;
+            UpgradeItemState.RebindWeapons(__instance);
+            ProcessedPlayers.Add(id);
+        }
+    }
+
     [HarmonyPatch(typeof(Inventory), "AddItem", new[] { typeof(ItemDrop.ItemData) })]
     internal static class UpgradeInventoryItemStatePatch
     {
