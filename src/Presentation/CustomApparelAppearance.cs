@@ -297,7 +297,7 @@ namespace HaldorExpansion.Presentation
                         var v = y / (float)Mathf.Max(1, height - 1);
                         // The base shade runs from shadow to midtone and is then pulled 18% back
                         // toward shadow. Highlights are reached only through the crack mask below.
-                        var luminance = Mathf.SmoothStep(0.12f, 0.88f, luma);
+                        var luminance = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.12f, 0.88f, luma));
                         paintedColor = Color.Lerp(Shadows[styleIndex], Midtones[styleIndex], luminance);
                         paintedColor = Color.Lerp(paintedColor, Shadows[styleIndex], 0.18f);
 
@@ -307,12 +307,12 @@ namespace HaldorExpansion.Presentation
                         // Two blended Perlin noise layers form cracks where their mix rises from
                         // 0.51 to 0.67. Cracks are faded out on dark pixels, then blended up to
                         // 68% toward the highlight colour.
-                        var crack = Mathf.SmoothStep(0.51f, 0.67f, regionValue);
-                        crack *= Mathf.SmoothStep(0.3f, 0.75f, luma);
+                        var crack = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.51f, 0.67f, regionValue));
+                        crack *= Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.75f, luma));
                         paintedColor = Color.Lerp(paintedColor, Highlights[styleIndex], crack * 0.68f);
                         // Pixels with luma below 0.45 are pulled up to a further 18% toward
                         // shadow.
-                        var recess = 1f - Mathf.SmoothStep(0.18f, 0.45f, luma);
+                        var recess = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.18f, 0.45f, luma));
                         paintedColor = Color.Lerp(paintedColor, Shadows[styleIndex], recess * 0.18f);
                     }
                     else

@@ -235,5 +235,25 @@ namespace HaldorExpansion.Tests
                 Assert.NotEqual(vanilla.color, own.color);
             }
         }
+
+        [Fact]
+        public void The_scorched_cloak_texture_keeps_dark_pixels_in_shadow_and_cracks_only_some_bright_ones()
+        {
+            var texture = new Texture2D(8, 8);
+            var pixels = Enumerable.Repeat(Color.white, 64).ToArray();
+            pixels[0] = Color.black;
+            texture.SetPixels(pixels);
+            var cape = new GameObject(StaminaCapeItemRegistration.Name);
+            var shared = cape.AddComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_armorMaterial = new Material(Shader.Find("Custom/Player")) { mainTexture = texture };
+
+            Presentation.CustomApparelAppearance.Apply(cape, Presentation.CustomApparelAppearance.Style.ScorchedEndurance);
+
+            Color[] painted = ((Texture2D)cape.GetComponent<ItemDrop>().m_itemData.m_shared.m_armorMaterial.mainTexture).GetPixels();
+            Color shadow = new Color(0.059f, 0.059f, 0.075f), plain = Color.Lerp(new Color(0.227f, 0.220f, 0.243f), shadow, 0.18f);
+            Assert.Equal(shadow.ToString(), painted[0].ToString());
+            Assert.Contains(painted.Skip(1), c => c.ToString() == plain.ToString());
+            Assert.Contains(painted.Skip(1), c => c.r > plain.r + 0.05f);
+        }
     }
 }
