@@ -36,7 +36,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
 
     internal void Initialize(int wrathStage, Material particleMaterial, Material lineMaterial, int debtLevel = -1)
     {
-        stage = Mathf.Clamp(wrathStage, 1, 5);
+        stage = Mathf.Clamp(wrathStage, 1, BerserkerState.MaxWrathStage);
         bornAt = Time.time;
         if (debtLevel >= 0 && TryCreateAwakenedInferno())
         {
@@ -67,14 +67,14 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
             new Vector3(-0.42f, 0.46f, 0.06f),
             smokeRate * 1.05f,
             smokeSize,
-            InfernoOpacityMin,
+            0.42f,
             awakened);
         CreateSmokePocket(
             particleMaterial,
             new Vector3(0.42f, 0.46f, 0.06f),
             smokeRate * 1.05f,
             smokeSize,
-            InfernoOpacityMin,
+            0.42f,
             awakened);
         CreateSmokePocket(
             particleMaterial,
@@ -114,7 +114,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
         CreateEmberPocket(
             particleMaterial,
             new Vector3(0f, 0.32f, 0f),
-            emberRate * InfernoSaturationMin,
+            emberRate * 0.8f,
             0.052f + stage * 0.004f,
             0.28f,
             0.16f + stage * 0.030f);
@@ -130,14 +130,14 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
             CreateEmberPocket(
                 particleMaterial,
                 new Vector3(-0.22f, 1.24f, 0f),
-                emberRate * InfernoSaturationMin,
+                emberRate * 0.8f,
                 0.066f,
                 0.18f,
                 0.18f + stage * 0.028f);
             CreateEmberPocket(
                 particleMaterial,
                 new Vector3(0.22f, 1.24f, 0f),
-                emberRate * InfernoSaturationMin,
+                emberRate * 0.8f,
                 0.066f,
                 0.18f,
                 0.18f + stage * 0.028f);
@@ -148,7 +148,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
             particleMaterial,
             new Vector3(0f, 0f, 0f),
             flameRate * 1.00f,
-            InfernoLightMin * brightness,
+            0.24f * brightness,
             0.46f * brightness,
             0.46f * brightness,
             awakened);
@@ -219,7 +219,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
         CreateFlameJet(
             particleMaterial,
             new Vector3(0f, 1.64f, 0f),
-            flameRate * InfernoBrightnessMin,
+            flameRate * 0.62f,
             0.14f * brightness,
             0.26f * brightness,
             0.14f * brightness,
@@ -313,7 +313,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
         velocity.enabled = true;
         velocity.space = ParticleSystemSimulationSpace.Local;
         velocity.x = new ParticleSystem.MinMaxCurve(lateral.x * 0.38f - 0.12f, lateral.x * 0.38f + 0.12f);
-        velocity.y = new ParticleSystem.MinMaxCurve(0.65f, InfernoSizeMax);
+        velocity.y = new ParticleSystem.MinMaxCurve(0.65f, 1.25f);
         velocity.z = new ParticleSystem.MinMaxCurve(lateral.z * 0.38f - 0.12f, lateral.z * 0.38f + 0.12f);
 
         ParticleSystem.NoiseModule noise = ps.noise;
@@ -439,7 +439,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
             return false;
         }
 
-        bool awakened = stage == 5;
+        bool awakened = stage == BerserkerState.MaxWrathStage;
         Vector3[] localPositions =
         {
             new Vector3(-0.23f, 0.09f, 0.02f),
@@ -483,11 +483,11 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
                 : new ParticleSystem.MinMaxCurve(0.05f, 0.16f);
             float verticalScale = foot ? 0.76f : crownApex ? 0.54f : upper ? 0.76f : 1.0f;
             main.startSize = new ParticleSystem.MinMaxCurve(
-                (0.56f + stage * 0.10f) * InfernoLightMax * verticalScale,
-                (0.88f + stage * 0.16f) * InfernoLightMax * verticalScale);
+                (0.56f + stage * 0.10f) * 0.7f * verticalScale,
+                (0.88f + stage * 0.16f) * 0.7f * verticalScale);
             Color smokeTint = awakened
                 ? new Color(1.0f, 0.34f, 0.29f, 0.44f)
-                : new Color(0.61f, 0.54f, 0.54f, InfernoLightMin + stage * 0.035f);
+                : new Color(0.61f, 0.54f, 0.54f, 0.24f + stage * 0.035f);
             if (upper)
             {
                 smokeTint.a *= crownApex ? 0.60f : 0.82f;
@@ -505,8 +505,8 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
             ParticleSystem.ShapeModule shape = ps.shape;
             shape.shapeType = ParticleSystemShapeType.Sphere;
             shape.radius = upper
-                ? (crownApex ? 0.18f : 0.25f) * InfernoLightMax
-                : (foot ? 0.32f : index == 2 ? 0.50f : 0.37f) * InfernoLightMax;
+                ? (crownApex ? 0.18f : 0.25f) * 0.7f
+                : (foot ? 0.32f : index == 2 ? 0.50f : 0.37f) * 0.7f;
 
             ParticleSystem.VelocityOverLifetimeModule velocity = ps.velocityOverLifetime;
             velocity.enabled = true;
@@ -521,7 +521,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
             noise.strength = upper
                 ? new ParticleSystem.MinMaxCurve(0.10f, 0.19f)
                 : new ParticleSystem.MinMaxCurve(0.12f, 0.23f);
-            noise.frequency = InfernoLightMax;
+            noise.frequency = 0.7f;
             noise.scrollSpeed = 0.46f;
 
             ParticleSystemRenderer renderer = clone.GetComponent<ParticleSystemRenderer>();
@@ -541,7 +541,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
             glowObject.transform.localPosition = Vector3.up * 1.02f;
             Light glow = glowObject.AddComponent<Light>();
             glow.type = LightType.Point;
-            glow.color = new Color(1.00f, 0.29f, InfernoLightMin);
+            glow.color = new Color(1.00f, 0.29f, 0.24f);
             glow.range = 2.65f;
             glow.intensity = 0.48f;
             glow.shadows = LightShadows.None;
@@ -577,7 +577,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
             main.simulationSpace = ParticleSystemSimulationSpace.Local;
             main.startLifetime = new ParticleSystem.MinMaxCurve(0.65f, 1.05f);
             main.startSpeed = new ParticleSystem.MinMaxCurve(0.01f, 0.05f);
-            float size = InfernoSizeMin + stage * 0.03f;
+            float size = 0.85f + stage * 0.03f;
             main.startSize = new ParticleSystem.MinMaxCurve(
                 (centerMist ? 0.30f : 0.32f) * size,
                 (centerMist ? 0.48f : 0.52f) * size);
@@ -589,7 +589,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
             ParticleSystem.EmissionModule emission = ps.emission;
             emission.enabled = true;
             emission.rateOverTime = centerMist
-                ? (awakened ? 7f : 2.5f + stage * InfernoLightMax)
+                ? (awakened ? 7f : 2.5f + stage * 0.7f)
                 : (awakened ? 10f : 3.5f + stage * 0.9f);
 
             ParticleSystem.ShapeModule shape = ps.shape;
@@ -652,7 +652,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
         main.loop = true;
         main.playOnAwake = false;
         main.startLifetime = awakened ? 2.15f : 1.78f + stage * 0.11f;
-        main.startSize = new ParticleSystem.MinMaxCurve(size * InfernoSaturationMin, size * 1.04f);
+        main.startSize = new ParticleSystem.MinMaxCurve(size * 0.8f, size * 1.04f);
         main.startSpeed = new ParticleSystem.MinMaxCurve(0.05f, awakened ? 0.20f : 0.13f);
         main.startColor = awakened
             ? new Color(0.66f, 0.14f, 0.12f, 0.20f)
@@ -975,7 +975,7 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
                 }
             }
             infernoGlow.intensity = Mathf.Lerp(InfernoLightMin, InfernoLightMax, infernoStrength)
-                * (1.0f + Mathf.Sin(time * InfernoEmissionMin) * 0.08f)
+                * (1.0f + Mathf.Sin(time * 11f) * 0.08f)
                 * fade;
         }
         for (int index = 0; index < wisps.Length; index++)
@@ -998,11 +998,11 @@ internal sealed class BerserkerWrathAura : MonoBehaviour
         Vector3 root = index == 0
             ? new Vector3(-0.22f, 0.26f, -0.06f)
             : new Vector3(0.22f, 0.26f, 0.06f);
-        float phase = index == 0 ? 1f : -1f;
+        float spinDirection = index == 0 ? 1f : -1f;
         for (int point = 0; point < line.positionCount; point++)
         {
             float t = point / (float)(line.positionCount - 1);
-            float angle = time * 0.9f * phase + t * 1.55f + index * 1.1f;
+            float angle = time * 0.9f * spinDirection + t * 1.55f + index * 1.1f;
             float radius = Mathf.Lerp(0.06f, stage >= 4 ? 0.22f : 0.16f, t);
             float x = Mathf.Sin(angle) * radius;
             float z = Mathf.Cos(angle) * radius * 0.7f;
