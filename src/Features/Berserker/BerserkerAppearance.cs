@@ -122,8 +122,7 @@ namespace HaldorExpansion.Features.Berserker
             {
                 Graphics.Blit(source, target);
                 RenderTexture.active = target;
-                Texture2D texture = new(width, height, TextureFormat.RGBA32, true, false) { name = source.name + suffix, wrapMode = source.wrapMode, filterMode = FilterMode.Bilinear };
-                result = texture;
+                result = new(width, height, TextureFormat.RGBA32, true, false) { name = source.name + suffix, wrapMode = source.wrapMode, filterMode = FilterMode.Bilinear };
                 result.ReadPixels(new Rect(0, 0, width, height), 0, 0);
                 Color[] pixels = result.GetPixels();
                 float seed = (int)style * 3.71f;

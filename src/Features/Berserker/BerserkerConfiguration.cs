@@ -260,8 +260,8 @@ namespace HaldorExpansion.Features.Berserker
         internal static float WrathAttackSpeedFractionPerStage => FiniteClamp(WrathAttackSpeedPercentPerStage.Value, 0f, 100f, 10f) * 0.01f;
         // Non-linear curve: +20/+30/+38/+45/+50% at Wrath I-V with default 10%/stage.
         private static readonly float[] WrathSpeedStageFactors = { 0f, 2f, 3f, 3.8f, 4.5f, 5f };
-        internal static float WrathAttackSpeedBonusFraction(int stage) => Mathf.Clamp(WrathSpeedStageFactors[Mathf.Clamp(stage, 0, 5)] * WrathAttackSpeedFractionPerStage, 0f, 2f);
-        internal static float WrathProgressFraction(int stage) => WrathSpeedStageFactors[Mathf.Clamp(stage, 0, 5)] / 5f;
+        internal static float WrathAttackSpeedBonusFraction(int stage) => Mathf.Clamp(WrathSpeedStageFactors[Mathf.Clamp(stage, 0, BerserkerState.MaxWrathStage)] * WrathAttackSpeedFractionPerStage, 0f, 2f);
+        internal static float WrathProgressFraction(int stage) => WrathSpeedStageFactors[Mathf.Clamp(stage, 0, BerserkerState.MaxWrathStage)] / 5f;
         internal static float WrathStaminaReductionFraction(int stage) =>
             Mathf.Clamp(WrathProgressFraction(stage) * 7f * FiniteClamp(WrathStaminaCostReductionPercentPerStage.Value, 0f, 19f, 5f) * 0.01f, 0f, 0.9f);
         internal static float WrathCloakRunSpeedBonusFraction(int stage) =>

@@ -22,7 +22,7 @@ namespace HaldorExpansion.Features.Berserker
             return false;
         }
 
-        internal static int WrathStage(Player player) => HasEquipped(player) ? Mathf.Clamp(BerserkerRuntime.EffectiveWrathStage(player), 0, 5) : 0;
+        internal static int WrathStage(Player player) => HasEquipped(player) ? Mathf.Clamp(BerserkerRuntime.EffectiveWrathStage(player), 0, BerserkerState.MaxWrathStage) : 0;
         internal static float ApplyLifeSteal(Player player, float actualEnemyHealthLost)
         {
             if (player == null || player != Player.m_localPlayer || player.IsDead() || float.IsNaN(actualEnemyHealthLost) || float.IsInfinity(actualEnemyHealthLost) || actualEnemyHealthLost <= 0f) return 0f;
@@ -35,8 +35,8 @@ namespace HaldorExpansion.Features.Berserker
             return heal;
         }
         internal static float ArmorBonus(Player player) => ArmorByWrathStage[WrathStage(player)];
-        internal static float IncomingDamageMultiplier(Player player) { int stage=WrathStage(player); return Mathf.Clamp(1f-BerserkerConfiguration.WrathProgressFraction(stage)*0.05f,0f,1f); }
-        internal static float IncomingStaggerMultiplier(Player player) { int stage=WrathStage(player); return Mathf.Clamp(1f-BerserkerConfiguration.WrathProgressFraction(stage)*MaxStaggerReduction,0f,1f); }
+        internal static float IncomingDamageMultiplier(Player player) { return Mathf.Clamp(1f-BerserkerConfiguration.WrathProgressFraction(WrathStage(player))*MaxDamageReduction,0f,1f); }
+        internal static float IncomingStaggerMultiplier(Player player) { return Mathf.Clamp(1f-BerserkerConfiguration.WrathProgressFraction(WrathStage(player))*MaxStaggerReduction,0f,1f); }
     }
 
     [HarmonyPatch(typeof(Player), "GetBodyArmor")]

@@ -221,7 +221,7 @@ namespace HaldorExpansion.Features.Berserker
                 return 0;
             }
 
-            return Mathf.Clamp(State.WrathStage, 0, 5);
+            return Mathf.Clamp(State.WrathStage, 0, BerserkerState.MaxWrathStage);
         }
 
         internal static float WrathAttackSpeedMultiplier(Player player)
@@ -235,8 +235,7 @@ namespace HaldorExpansion.Features.Berserker
 
         internal static float WrathStaminaMultiplier(Player player)
         {
-            int stage = EffectiveWrathStage(player);
-            return 1f - BerserkerConfiguration.WrathStaminaReductionFraction(stage);
+            return 1f - BerserkerConfiguration.WrathStaminaReductionFraction(EffectiveWrathStage(player));
         }
 
         internal static void Update(Player player)
@@ -557,7 +556,7 @@ namespace HaldorExpansion.Features.Berserker
                 return;
             }
 
-            stage = Mathf.Clamp(stage, 0, 5);
+            stage = Mathf.Clamp(stage, 0, BerserkerState.MaxWrathStage);
             if (stage == activeStage && ((stage == 0 && active == null) || (stage > 0 && active != null)))
             {
                 return;
@@ -595,7 +594,7 @@ namespace HaldorExpansion.Features.Berserker
                 return;
             }
 
-            stage = Mathf.Clamp(stage, 1, 5);
+            stage = Mathf.Clamp(stage, 1, BerserkerState.MaxWrathStage);
             ReflectionAccess.SetFieldIfExists(
                 effect,
                 "m_name",

@@ -48,7 +48,7 @@ namespace HaldorExpansion.Features.Berserker
         {
             ZNetView view = View(player);
             if (view == null || !view.IsValid() || !view.IsOwner()) return;
-            stage = Mathf.Clamp(stage, 0, 5);
+            stage = Mathf.Clamp(stage, 0, BerserkerState.MaxWrathStage);
             if (view.GetZDO().GetInt("valrator_he_berserker_wrath_stage", 0) != stage)
                 view.GetZDO().Set("valrator_he_berserker_wrath_stage", stage);
             UpdatePlayer(player);
@@ -70,8 +70,8 @@ namespace HaldorExpansion.Features.Berserker
 
             if (!CanRender) return;
             int stage = view != null && view.IsValid() && !player.IsDead()
-                ? Mathf.Clamp(view.GetZDO().GetInt("valrator_he_berserker_wrath_stage", 0), 0, 5) : 0;
-            int inferno = stage == 5 && view != null && view.IsValid()
+                ? Mathf.Clamp(view.GetZDO().GetInt("valrator_he_berserker_wrath_stage", 0), 0, BerserkerState.MaxWrathStage) : 0;
+            int inferno = stage == BerserkerState.MaxWrathStage && view != null && view.IsValid()
                 ? view.GetZDO().GetInt(InfernoLevelZdoKey, -1) : -1;
             bool isInferno = inferno >= 0;
             if (stage <= 0 && !Visuals.TryGetValue(player, out _)) return;
