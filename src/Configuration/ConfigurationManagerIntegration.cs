@@ -56,11 +56,11 @@ namespace HaldorExpansion.Configuration
             }
             // Entries are read-only only when a network instance exists and is not the server.
             // With no instance, or on the host, they stay editable.
-            bool clientVisible = ZNet.instance != null && !ZNet.instance.IsServer();
+            bool isClient = ZNet.instance != null && !ZNet.instance.IsServer();
             // Setters are invoked only when the state changes, not on every frame.
-            if (lastClientState == clientVisible) return;
-            lastClientState = clientVisible;
-            for (int i = 0; i < visibleServerEntries.Count; i++) setReadOnly.Invoke(visibleServerEntries[i], new object[] { clientVisible });
+            if (lastClientState == isClient) return;
+            lastClientState = isClient;
+            for (int i = 0; i < visibleServerEntries.Count; i++) setReadOnly.Invoke(visibleServerEntries[i], new object[] { isClient });
         }
 
         private static void TryInstall()
@@ -81,7 +81,7 @@ namespace HaldorExpansion.Configuration
                 // for good.
                 if (builder == null || allSettingsField == null || rebuildFilteredSettings == null || settingConstructor == null || setReadOnly == null || setDisplayName == null) throw new NotSupportedException("Unsupported ConfigurationManager settings API.");
                 new Harmony("valrator.haldor.expansion.configurationmanager").Patch(builder, postfix: new HarmonyMethod(AccessTools.Method(typeof(ConfigurationManagerIntegration), nameof(AddExtendedSettings))));
-                new Harmony("valrator.haldor.expansion.configurationmanager.order").Patch(rebuildFilteredSettings, postfix: new HarmonyMethod(AccessTools.Method(typeof(ConfigurationManagerIntegration), nameof(PrioritizeCompatibility))));
+                new Harmony("valrator.haldor.expansion.configurationmanager.order").Patch(rebuildFilteredSettings, postfix: new HarmonyMethod(AccessTools.Method(typeof(ConfigurationManagerIntegration), nameof(PrioritizeCategories))));
                 installed = true;
                 HaldorExpansionPlugin.Log.LogInfo("[Config] ConfigurationManager: balance.cfg and trading.yml settings available in F1.");
             }
@@ -95,7 +95,7 @@ namespace HaldorExpansion.Configuration
         /// [Compatibility, Trading UI, Configuration, Other]. Names that are missing, such as the
         /// Awakening one here, are skipped without using up a slot.
         /// </summary>
-        private static void PrioritizeCompatibility(object __instance)
+        private static void PrioritizeCategories(object __instance)
         {
             if (categoryOrderUnavailable) return;
             try
@@ -148,10 +148,10 @@ namespace HaldorExpansion.Configuration
             try
             {
                 if (!(allSettingsField.GetValue(__instance) is IList settings) || runtime?.Balance == null) return;
-                visibleServerEntries.Clear(); bool clientVisible = ZNet.instance != null && !ZNet.instance.IsServer();
+                visibleServerEntries.Clear(); bool isClient = ZNet.instance != null && !ZNet.instance.IsServer();
                 foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> entry in runtime.Balance)
                 {
-                    object wrapper = settingConstructor.Invoke(new object[] { entry.Value, plugin }); setReadOnly.Invoke(wrapper, new object[] { clientVisible });
+                    object wrapper = settingConstructor.Invoke(new object[] { entry.Value, plugin }); setReadOnly.Invoke(wrapper, new object[] { isClient });
                     settings.Add(wrapper); visibleServerEntries.Add(wrapper);
                 }
                 // The Russian display name is chosen only when Russian is the selected language. A
@@ -161,12 +161,12 @@ namespace HaldorExpansion.Configuration
                 {
                     object wrapper = settingConstructor.Invoke(new object[] { entry, plugin });
                     string display = runtime.TradingDisplayName(entry, russian); if (display != null) setDisplayName.Invoke(wrapper, new object[] { display });
-                    setReadOnly.Invoke(wrapper, new object[] { clientVisible }); settings.Add(wrapper); visibleServerEntries.Add(wrapper);
+                    setReadOnly.Invoke(wrapper, new object[] { isClient }); settings.Add(wrapper); visibleServerEntries.Add(wrapper);
                 }
                 // Recording the state stops the next Update from setting the flags again. The
                 // filtered rebuild makes the new entries visible and also triggers
-                // PrioritizeCompatibility.
-                lastClientState = clientVisible; rebuildFilteredSettings.Invoke(__instance, null);
+                // PrioritizeCategories.
+                lastClientState = isClient; rebuildFilteredSettings.Invoke(__instance, null);
             }
             catch (Exception exception) { HaldorExpansionPlugin.Log.LogWarning("[Config] Cannot display balance.cfg in F1: " + exception.Message); }
         }

@@ -98,9 +98,9 @@ namespace HaldorExpansion.Configuration
             string currentTrading = newTrading ? null : File.ReadAllText(tradePath);
             bool berserkerMigration = !newTrading && BerserkerTradingMigration.NeedsUpgrade(currentTrading);
             bool flametalMigration = !newTrading && FlametalTradingMigration.NeedsUpgrade(currentTrading);
-            TradingDocument berserkerLegacyTemplates = TradingCatalog.Defaults;
-            if (flametalMigration) berserkerLegacyTemplates = FlametalTradingMigration.LegacyDefaults(berserkerLegacyTemplates);
-            if (berserkerMigration) berserkerLegacyTemplates = BerserkerTradingMigration.LegacyDefaults(berserkerLegacyTemplates);
+            TradingDocument schemaDefaults = TradingCatalog.Defaults;
+            if (flametalMigration) schemaDefaults = FlametalTradingMigration.LegacyDefaults(schemaDefaults);
+            if (berserkerMigration) schemaDefaults = BerserkerTradingMigration.LegacyDefaults(schemaDefaults);
             if (committed != null)
             {
                 if (ConfigSchema.Signature(currentGeneral.Keys) != committed.General)
@@ -110,7 +110,7 @@ namespace HaldorExpansion.Configuration
                     ConfigSchema.Require(committed.General, ConfigSchema.Signature(expectedKeys), "general.cfg");
                 }
                 ConfigSchema.Require(committed.Balance, ConfigSchema.Signature(currentBalance.Keys), "balance.cfg");
-                ConfigSchema.Require(committed.Trading, ConfigSchema.TradingSignature(currentTrading, berserkerLegacyTemplates, false), "trading.yml");
+                ConfigSchema.Require(committed.Trading, ConfigSchema.TradingSignature(currentTrading, schemaDefaults, false), "trading.yml");
             }
             bool removedRetiredGeneralFlag = currentGeneral != null && currentGeneral.Remove(RemovedFacebreakerFlag);
             if (legacy)
@@ -120,7 +120,7 @@ namespace HaldorExpansion.Configuration
                 if (newBalance) Import(Balance, old);
                 if (newTrading) Import(TradeEntries, old);
             }
-            localTrading = newTrading ? TradingCatalog.FromEntries() : TradingDocument.Parse(currentTrading, berserkerLegacyTemplates, committed == null);
+            localTrading = newTrading ? TradingCatalog.FromEntries() : TradingDocument.Parse(currentTrading, schemaDefaults, committed == null);
             if (flametalMigration)
             {
                 TradingDocument legacyTemplates = berserkerMigration ? BerserkerTradingMigration.LegacyDefaults(TradingCatalog.Defaults) : TradingCatalog.Defaults;
@@ -132,10 +132,10 @@ namespace HaldorExpansion.Configuration
             Validate(Balance, Values(Balance));
             if (!newGeneral) Validate(General, currentGeneral, false, committed == null);
             if (!newBalance) Validate(Balance, currentBalance, false, committed == null);
-            ConfigSchema oldSchema = new ConfigSchema { General = ConfigSchema.Signature(Values(General).Keys), Balance = ConfigSchema.Signature(Values(Balance).Keys), Trading = ConfigSchema.TradingSignature(TradingCatalog.Defaults.Serialize(), TradingCatalog.Defaults, true) };
-            bool generalUpgrade = newGeneral || removedRetiredGeneralFlag || (committed != null && committed.General != oldSchema.General);
-            bool balanceUpgrade = newBalance || (committed != null && committed.Balance != oldSchema.Balance);
-            bool tradingUpgrade = newTrading || berserkerMigration || flametalMigration || (committed != null && committed.Trading != oldSchema.Trading);
+            ConfigSchema newSchema = new ConfigSchema { General = ConfigSchema.Signature(Values(General).Keys), Balance = ConfigSchema.Signature(Values(Balance).Keys), Trading = ConfigSchema.TradingSignature(TradingCatalog.Defaults.Serialize(), TradingCatalog.Defaults, true) };
+            bool generalUpgrade = newGeneral || removedRetiredGeneralFlag || (committed != null && committed.General != newSchema.General);
+            bool balanceUpgrade = newBalance || (committed != null && committed.Balance != newSchema.Balance);
+            bool tradingUpgrade = newTrading || berserkerMigration || flametalMigration || (committed != null && committed.Trading != newSchema.Trading);
             if (generalUpgrade || balanceUpgrade || tradingUpgrade)
             {
                 string backups = Path.Combine(folder, "backups"); Directory.CreateDirectory(backups);
@@ -160,7 +160,7 @@ namespace HaldorExpansion.Configuration
             Validate(General, ConfigText.Parse(File.ReadAllText(General.ConfigFilePath)), false, true);
             Validate(Balance, ConfigText.Parse(File.ReadAllText(Balance.ConfigFilePath)), false, true);
             TradingDocument.Parse(File.ReadAllText(tradePath), TradingCatalog.Defaults, true);
-            if (committed == null || generalUpgrade || balanceUpgrade || tradingUpgrade) ConfigText.WriteAtomic(schemaPath, oldSchema.Serialize());
+            if (committed == null || generalUpgrade || balanceUpgrade || tradingUpgrade) ConfigText.WriteAtomic(schemaPath, newSchema.Serialize());
             if (legacy)
             {
                 string backups = Path.Combine(folder, "backups"); Directory.CreateDirectory(backups);

@@ -261,9 +261,7 @@ namespace HaldorExpansion.Configuration
                     g.Remove(EnableCustomTradingKey);
                     if (ConfigSchema.Signature(g) != oldSchema.General)
                     {
-                        const string removedFacebreakerFlag =
-                            RemovedFacebreakerFlag;
-                        if (!g.Add(removedFacebreakerFlag)) g.Remove(removedFacebreakerFlag);
+                        if (!g.Add(RemovedFacebreakerFlag)) g.Remove(RemovedFacebreakerFlag);
                         ConfigSchema.Require(oldSchema.General, ConfigSchema.Signature(g), "general.cfg");
                     }
                 }
