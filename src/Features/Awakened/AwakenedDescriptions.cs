@@ -114,49 +114,48 @@ namespace HaldorExpansion.Features.Awakened
                 : "Awakened Potential:") + "</b></color> ";
             text[Key(Artifact.DelayedDoomChest)] = heading + (ru
                 ? "При активном отложенном долге и здоровье не выше "
-                + Percent(0.25f) + " восстанавливает " + Percent(0.02f)
+                + Percent(AwakenedBalance.DelayedDoomChest.HealthThreshold) + " восстанавливает " + Percent(AwakenedBalance.DelayedDoomChest.HealthPerSecond)
                 + " максимального здоровья в секунду."
                 : "While delayed damage debt is active and health is at or below "
-                + Percent(0.25f) + ", restores " + Percent(0.02f)
+                + Percent(AwakenedBalance.DelayedDoomChest.HealthThreshold) + ", restores " + Percent(AwakenedBalance.DelayedDoomChest.HealthPerSecond)
                 + " of maximum health per second.");
             text[Key(Artifact.BerserkerHelmet)] = heading + (ru
                 ? "Пир павших. При активной Ярости каждое убийство обычной или альтернативной атакой Секиры берсерка восстанавливает "
-                + Percent(0.1f) + " недостающего здоровья."
+                + Percent(AwakenedBalance.BerserkerHelmet.MissingHealthOnKill) + " недостающего здоровья."
                 : "Feast of the Fallen. With Wrath active, each kill with a normal or alternate Berserker Greataxe attack restores "
-                + Percent(0.1f) + " of missing health.");
+                + Percent(AwakenedBalance.BerserkerHelmet.MissingHealthOnKill) + " of missing health.");
             text[Key(Artifact.BerserkerCloak)] = heading + (ru
                 ? "Рагнарёк сохраняет Ярость. Расход долга и истощение остаются прежними."
                 : "Ragnarok preserves Wrath. Debt consumption and exhaustion remain unchanged.");
             // The 25% stated here, and the health, skill, fall and stamina figures in the entries
-            // below, repeat literals that AwakenedStats applies in gameplay. A change to either
-            // side must be made in both places.
+            // below, are the AwakenedBalance constants that AwakenedStats applies in gameplay.
             text[Key(Artifact.ScorchedEnduranceCloak)] = heading + (ru
                 ? "Небольшая устойчивость к рубящему урону: снижение на "
-                + Percent(0.25f) + "."
-                : "Slight resistance to slash damage: " + Percent(0.25f) + " reduction.");
+                + Percent(AwakenedBalance.ScorchedEnduranceCloak.SlashReduction) + "."
+                : "Slight resistance to slash damage: " + Percent(AwakenedBalance.ScorchedEnduranceCloak.SlashReduction) + " reduction.");
             text[Key(Artifact.WoundedBeastCloak)] = heading + (ru
-                ? "При ношении: +" + Number(30f) + " максимального здоровья и +"
-                + Number(30f) + " к навыку безоружного боя (не выше "
-                + Number(100f) + ")."
-                : "While equipped: +" + Number(30f) + " maximum health and +"
-                + Number(30f) + " Unarmed skill (capped at " + Number(100f) + ").");
+                ? "При ношении: +" + Number(AwakenedBalance.WoundedBeastCloak.Health) + " максимального здоровья и +"
+                + Number(AwakenedBalance.WoundedBeastCloak.Unarmed) + " к навыку безоружного боя (не выше "
+                + Number(AwakenedBalance.SkillCap) + ")."
+                : "While equipped: +" + Number(AwakenedBalance.WoundedBeastCloak.Health) + " maximum health and +"
+                + Number(AwakenedBalance.WoundedBeastCloak.Unarmed) + " Unarmed skill (capped at " + Number(AwakenedBalance.SkillCap) + ").");
             text[Key(Artifact.HelheimPelt)] = heading + (ru
-                ? "При ношении: +" + Number(80f) + " максимальной выносливости. Урон от падения снижен на "
-                + Percent(0.8f) + "."
-                : "While equipped: +" + Number(80f) + " maximum stamina. Fall damage reduced by "
-                + Percent(0.8f) + ".");
+                ? "При ношении: +" + Number(AwakenedBalance.HelheimPelt.Stamina) + " максимальной выносливости. Урон от падения снижен на "
+                + Percent(AwakenedBalance.HelheimPelt.FallDamageReduction) + "."
+                : "While equipped: +" + Number(AwakenedBalance.HelheimPelt.Stamina) + " maximum stamina. Fall damage reduced by "
+                + Percent(AwakenedBalance.HelheimPelt.FallDamageReduction) + ".");
             text[Key(Artifact.PitKingChest)] = heading + (ru
                 ? "[Стальное Сердце]: бонус сета заменяется на +" + Percent(1f)
                 : "[Steel Heart]: replaces the set's bonus with +" + Percent(1f));
             text[Key(Artifact.BerserkerAxe)] = heading + (ru
                 ? "Кровавая жатва. Каждое убийство обычной или альтернативной атакой даёт "
-                + Number(30f) + " кровавого долга."
+                + Number(AwakenedBalance.BerserkerAxe.DebtOnKill) + " кровавого долга."
                 : "Bloody Harvest. Each kill with a normal or alternate attack grants "
-                + Number(30f) + " Blood Debt.");
+                + Number(AwakenedBalance.BerserkerAxe.DebtOnKill) + " Blood Debt.");
             text[Key(Artifact.BoneCrushers)] = heading + (ru
                 ? "Удары восстанавливают здоровье в размере "
-                + Percent(0.03f) + " фактически снятого здоровья врага. Не действует на Возмездие."
-                : "Attacks restore health equal to " + Percent(0.03f)
+                + Percent(AwakenedBalance.BoneCrushers.LifeSteal) + " фактически снятого здоровья врага. Не действует на Возмездие."
+                : "Attacks restore health equal to " + Percent(AwakenedBalance.BoneCrushers.LifeSteal)
                 + " of the enemy health actually lost. Does not apply to the Retribution.");
             // The percentages and seconds in this long text are still built through Percent and
             // Number, so both languages print them in the same format.
@@ -179,20 +178,20 @@ namespace HaldorExpansion.Features.Awakened
                 + " s. One by one, the fallen return to her halls - one soul every "
                 + Number(10f)
                 + " s. Should Hel's Oath leave its bearer's hands, the ghosts dissolve into the cold mist once more, their souls continuing to fade at the same pace.\n\n<color=#A9B8BA><i>The arrows of the fallen do not replenish the power of Hel's Oath.</i></color>");
-            // The stated cap of 100 matches the Mathf.Min limit in AwakenedStats.Skill, which
-            // holds for both skills.
+            // The stated cap is the Mathf.Min limit in AwakenedStats.Skill, which holds for both
+            // skills.
             text[Key(Artifact.ShadowCrossbow)] = heading + (ru
-                ? "Пока арбалет экипирован: +" + Number(60f)
-                + " к скрытности и +" + Number(30f)
-                + " к арбалетам (каждый навык не выше " + Number(100f) + ")."
-                : "While equipped: +" + Number(60f) + " Sneak and +"
-                + Number(30f) + " Crossbows (each skill capped at "
-                + Number(100f) + ").");
+                ? "Пока арбалет экипирован: +" + Number(AwakenedBalance.ShadowCrossbow.Sneak)
+                + " к скрытности и +" + Number(AwakenedBalance.ShadowCrossbow.Crossbows)
+                + " к арбалетам (каждый навык не выше " + Number(AwakenedBalance.SkillCap) + ")."
+                : "While equipped: +" + Number(AwakenedBalance.ShadowCrossbow.Sneak) + " Sneak and +"
+                + Number(AwakenedBalance.ShadowCrossbow.Crossbows) + " Crossbows (each skill capped at "
+                + Number(AwakenedBalance.SkillCap) + ").");
             text[Key(Artifact.Brisingamen)] = heading + (ru
                 ? "Благословение отвергнутой богини. При ношении: +"
-                + Percent(0.4f) + " к восстановлению выносливости."
+                + Percent(AwakenedBalance.Brisingamen.StaminaRegenBonus) + " к восстановлению выносливости."
                 : "Blessing of the Rejected Goddess. While equipped: +"
-                + Percent(0.4f) + " stamina regeneration.");
+                + Percent(AwakenedBalance.Brisingamen.StaminaRegenBonus) + " stamina regeneration.");
         }
     }
 }

@@ -33,11 +33,11 @@ namespace HaldorExpansion.Features.Awakened
         {
             if (AwakenedEquipment.Has(player, Artifact.WoundedBeastCloak))
             {
-                hp += 30f;
+                hp += AwakenedBalance.WoundedBeastCloak.Health;
             }
             if (AwakenedEquipment.Has(player, Artifact.HelheimPelt))
             {
-                stamina += 80f;
+                stamina += AwakenedBalance.HelheimPelt.Stamina;
             }
         }
 
@@ -50,23 +50,23 @@ namespace HaldorExpansion.Features.Awakened
             if (skill == Skills.SkillType.Unarmed
                 && AwakenedEquipment.Has(player, Artifact.WoundedBeastCloak))
             {
-                bonus = 30f;
+                bonus = AwakenedBalance.WoundedBeastCloak.Unarmed;
             }
             if (AwakenedEquipment.Has(player, Artifact.ShadowCrossbow))
             {
                 if (skill == Skills.SkillType.Sneak)
                 {
-                    bonus += 60f;
+                    bonus += AwakenedBalance.ShadowCrossbow.Sneak;
                 }
                 if (skill == Skills.SkillType.Crossbows)
                 {
-                    bonus += 30f;
+                    bonus += AwakenedBalance.ShadowCrossbow.Crossbows;
                 }
             }
             if (bonus > 0f)
             {
                 level = UnityEngine.Mathf.Min(
-                    100f, level + bonus);
+                    AwakenedBalance.SkillCap, level + bonus);
             }
         }
 
@@ -79,7 +79,7 @@ namespace HaldorExpansion.Features.Awakened
                 new HitData.DamageModPair
                 {
                     m_type = HitData.DamageType.Slash,
-                    m_modifier = HitData.DamageModifier.SlightlyResistant
+                    m_modifier = AwakenedBalance.ScorchedEnduranceCloak.SlashResistance
                 }
             };
 
@@ -98,7 +98,7 @@ namespace HaldorExpansion.Features.Awakened
             if (AwakenedEquipment.Has(player, Artifact.HelheimPelt))
             {
                 // Keeps 20% of the incoming damage, e.g. 50 becomes 10.
-                damage *= 1f - 0.8f;
+                damage *= 1f - AwakenedBalance.HelheimPelt.FallDamageReduction;
             }
         }
 

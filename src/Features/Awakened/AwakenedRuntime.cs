@@ -127,7 +127,7 @@ internal static class AwakenedConfiguration
             acceptableValues: new BepInEx.Configuration.AcceptableValueRange<int>(MinimumQualityThreshold, MaximumQualityThreshold));
     }
 
-    internal static int QualityThresholdValue => Math.Max(1, Math.Min(MaximumQualityThreshold, QualityThreshold?.Value ?? DefaultQualityThreshold));
+    internal static int QualityThresholdValue => Math.Max(MinimumQualityThreshold, Math.Min(MaximumQualityThreshold, QualityThreshold?.Value ?? DefaultQualityThreshold));
 }
 
 /// <summary>Routes qualifying melee hits through a tokened RPC so the target's owner reports the health loss back to the attacker.</summary>
@@ -143,7 +143,7 @@ internal static class AwakenedCombat
     private static readonly MethodInfo? NativeDamage = AccessTools.Method(typeof(Character), "RPC_Damage");
     private static readonly Dictionary<long, Pending> PendingHits = new();
     private static readonly Dictionary<string, float> Resolved = new();
-    private static readonly List<long> Remove = new();
+    private static readonly List<long> ExpiredTokens = new();
     private static readonly List<string> StaleReplays = new();
     private static long nextToken;
     [ThreadStatic]
@@ -189,16 +189,16 @@ internal static class AwakenedCombat
             return 0;
         Artifact item = AwakenedEquipment.Identify(weapon);
         bool axe = item == Artifact.BerserkerAxe, bone = item == Artifact.BoneCrushers && !secondary && AwakenedEquipment.IsAwakened(weapon);
-        bool aw = axe && AwakenedEquipment.IsAwakened(weapon);
+        bool awakenedAxe = axe && AwakenedEquipment.IsAwakened(weapon);
         bool feast = axe && AwakenedEquipment.Has(player, Artifact.BerserkerHelmet) && Berserker.BerserkerRuntime.EffectiveWrathStage(player) >= 1;
-        if (!aw && !feast && !bone) return 0;
+        if (!awakenedAxe && !feast && !bone) return 0;
         ZNetView? view = View(target); if (view == null || !view.IsValid() || view.GetZDO() == null) return 0;
         targets ??= new(); if (!targets.Add(target)) return 0;
         ItemDrop.ItemData? helmet = null;
         if (feast) foreach (ItemDrop.ItemData candidate in player.GetInventory().GetAllItems())
                 if (candidate != null && candidate.m_equipped && AwakenedEquipment.IsAwakened(candidate) && AwakenedEquipment.Identify(candidate) == Artifact.BerserkerHelmet) { helmet = candidate; break; }
         long token = ++nextToken;
-        PendingHits[token] = new Pending { Player = player, Weapon = weapon, Owner = view.GetZDO().GetOwner(), Expires = Time.time + ReceiptLifetime, Axe = aw, Feast = feast, Bone = bone, Helmet = helmet };
+        PendingHits[token] = new Pending { Player = player, Weapon = weapon, Owner = view.GetZDO().GetOwner(), Expires = Time.time + ReceiptLifetime, Axe = awakenedAxe, Feast = feast, Bone = bone, Helmet = helmet };
         return token;
     }
 
@@ -290,14 +290,14 @@ internal static class AwakenedCombat
     internal static void Update(Player p)
     {
         if (p == null || p != Player.m_localPlayer) return;
-        Remove.Clear();
+        ExpiredTokens.Clear();
         foreach (KeyValuePair<long, Pending> kv in PendingHits)
         {
             Pending pending = kv.Value;
             if (pending.Player != p || p.IsDead() || pending.Expires < Time.time || p.GetCurrentWeapon() != pending.Weapon)
-                { Remove.Add(kv.Key); continue; }
+                { ExpiredTokens.Add(kv.Key); continue; }
             if (!pending.Received) continue;
-            Remove.Add(kv.Key);
+            ExpiredTokens.Add(kv.Key);
             if (pending.Killed && pending.Axe && AwakenedEquipment.IsAwakened(pending.Weapon))
                 Berserker.BerserkerRuntime.GrantAwakenedKillDebt(p);
             float heal = 0f;
@@ -308,7 +308,7 @@ internal static class AwakenedCombat
                 heal += Mathf.Max(0f, p.GetMaxHealth() - p.GetHealth()) * AwakenedBalance.BerserkerHelmet.MissingHealthOnKill;
             if (heal > 0f) p.Heal(Mathf.Min(heal, Mathf.Max(0f, p.GetMaxHealth() - p.GetHealth())), true);
         }
-        foreach (long token in Remove) PendingHits.Remove(token);
+        foreach (long token in ExpiredTokens) PendingHits.Remove(token);
     }
 
     private sealed class Pending { internal Player Player = null!; internal ItemDrop.ItemData Weapon = null!; internal ItemDrop.ItemData? Helmet; internal long Owner; internal float Expires; internal bool Axe, Feast, Bone, Received, Killed; internal float Loss; }

@@ -285,7 +285,7 @@ namespace HaldorExpansion.Features.Upgrades
 
     internal static class ItemUpgradeBalance
     {
-        internal static float CarryWeight(int quality) => 150f + Math.Max(0, quality - 1) * 15f;
+        internal static float CarryWeight(int quality) => Brisingamen.BaseCarryWeight + Math.Max(0, quality - 1) * Brisingamen.CarryWeightPerLevel;
         internal static class BerserkerAxe { internal const float BaseDurability = 550f; internal const float SlashPerLevel = 10f; internal const float DurabilityPerLevel = 120f; }
         internal static class BerserkerCloak { internal const float BaseDurability = 1000f; internal const float ArmorPerLevel = 2f; internal const float DurabilityPerLevel = 120f; }
         internal static class BerserkerHelmet { internal const float BaseDurability = 1000f; internal const float DurabilityPerLevel = 200f; internal const float ArmorPerLevel = 2f; }
