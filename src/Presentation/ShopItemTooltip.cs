@@ -64,10 +64,10 @@ internal static class ShopItemTooltip
             string text = lore != null && Localization.instance != null
                 ? Localization.instance.Localize(lore)
                 : data.GetTooltip(trade.m_stack);
-            if (lore != null && Localization.instance != null && data.m_shared.m_name == "$item_brisingamen")
+            if (lore != null && Localization.instance != null && data.m_shared.m_name == Features.Brisingamen.BrisingamenIds.ItemKey)
             {
                 text += "\n\n" + string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                    Localization.instance.Localize("$se_brisingamen_carry_desc"),
+                    Localization.instance.Localize(Features.Brisingamen.BrisingamenIds.EffectDescriptionKey),
                     Features.Upgrades.ItemUpgradeBalance.CarryWeight(data.m_quality));
             }
 

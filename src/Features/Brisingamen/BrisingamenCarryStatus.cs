@@ -60,7 +60,7 @@ namespace HaldorExpansion.Features.Brisingamen
             // The localized text must hold a {0} placeholder, and InvariantCulture fixes the
             // number format.
             return string.Format(CultureInfo.InvariantCulture,
-                Localization.instance.Localize("$se_brisingamen_carry_desc"), CarryBonus());
+                Localization.instance.Localize(BrisingamenIds.EffectDescriptionKey), CarryBonus());
         }
     }
 }

@@ -11,8 +11,7 @@ namespace HaldorExpansion.Features.Upgrades
         private static void Postfix(InventoryGui __instance, TMPro.TMP_Text ___m_itemCraftType)
         {
             if (__instance == null || ___m_itemCraftType == null || RecipeProperty == null) return;
-            object selected = SelectedRecipe.GetValue(__instance);
-            if (AdamantineRefinement.IsAlternative(RecipeProperty.GetValue(selected, null) as Recipe)) ___m_itemCraftType.text = global::Localization.instance.Localize("$he_adamantine_forge_warning");
+            if (AdamantineRefinement.IsAlternative(RecipeProperty.GetValue(SelectedRecipe.GetValue(__instance), null) as Recipe)) ___m_itemCraftType.text = global::Localization.instance.Localize(AdamantineIdolRegistration.ForgeWarningKey);
         }
     }
 }

@@ -165,7 +165,7 @@ namespace HaldorExpansion.Features.Upgrades
             var row = ___m_recipeListRoot.GetChild(___m_recipeListRoot.childCount - 1);
             var text = row.Find("name")?.GetComponent<TMPro.TMP_Text>();
             if (text != null)
-                text.text = "<color=#30D8E6>" + Localization.instance.Localize("$he_adamantine_forge_label") +
+                text.text = "<color=#30D8E6>" + Localization.instance.Localize(AdamantineIdolRegistration.ForgeLabelKey) +
                             "</color> " + text.text;
         }
     }

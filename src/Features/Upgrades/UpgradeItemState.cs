@@ -36,10 +36,10 @@ namespace HaldorExpansion.Features.Upgrades
         internal static void Normalize(ItemDrop.ItemData item)
         {
             if (!UpgradeRecipes.IsSupported(item) || item.m_dropPrefab.name == "BrisingamenRing") return;
-            var prefab = item.m_dropPrefab.GetComponent<ItemDrop>()?.m_itemData;
-            if (prefab == null) return;
+            var prefabItem = item.m_dropPrefab.GetComponent<ItemDrop>()?.m_itemData;
+            if (prefabItem == null) return;
             item.m_quality = Math.Max(1, item.m_quality);
-            var max = prefab.GetMaxDurability(item.m_quality);
+            var max = prefabItem.GetMaxDurability(item.m_quality);
             if (float.IsNaN(max) || float.IsInfinity(max) || max <= 0f) return;
             item.m_durability = float.IsNaN(item.m_durability) ? 0f
                 : Math.Max(0f, Math.Min(item.m_durability, max));
