@@ -135,19 +135,19 @@ namespace HaldorExpansion.Presentation
                     continue;
                 }
 
-                var shared2 = renderer.sharedMaterials;
+                var materials = renderer.sharedMaterials;
                 var changed = false;
-                for (var i = 0; i < shared2.Length; i++)
+                for (var i = 0; i < materials.Length; i++)
                 {
-                    var replacement = MakeMaterial(shared2[i], style);
+                    var replacement = MakeMaterial(materials[i], style);
                     // MakeMaterial returns the same instance for null and for materials that are
                     // already recoloured, so running Apply twice changes nothing.
-                    if (replacement == shared2[i])
+                    if (replacement == materials[i])
                     {
                         continue;
                     }
 
-                    shared2[i] = replacement;
+                    materials[i] = replacement;
                     changed = true;
                 }
 
@@ -155,7 +155,7 @@ namespace HaldorExpansion.Presentation
                 {
                     // The sharedMaterials getter returns a copy of the array, so edits take effect
                     // only when the array is assigned back.
-                    renderer.sharedMaterials = shared2;
+                    renderer.sharedMaterials = materials;
                 }
             }
         }
@@ -283,9 +283,9 @@ namespace HaldorExpansion.Presentation
                 var styleIndex = (int)style;
                 for (var i = 0; i < pixels.Length; i++)
                 {
-                    var source8 = pixels[i];
+                    var pixel = pixels[i];
                     // Rec. 709 luma, then map into that garment's colour ramp.
-                    var luma = Mathf.Clamp01(source8.r * 0.2126f + source8.g * 0.7152f + source8.b * 0.0722f);
+                    var luma = Mathf.Clamp01(pixel.r * 0.2126f + pixel.g * 0.7152f + pixel.b * 0.0722f);
                     Color paintedColor;
                     if (style == Style.ScorchedEndurance)
                     {
@@ -325,7 +325,7 @@ namespace HaldorExpansion.Presentation
                             : Color.Lerp(Midtones[styleIndex], Highlights[styleIndex], (luma - 0.5f) * 2f);
                     }
 
-                    paintedColor.a = source8.a;
+                    paintedColor.a = pixel.a;
                     pixels[i] = paintedColor;
                 }
                 texture.SetPixels(pixels);

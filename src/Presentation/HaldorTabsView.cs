@@ -292,10 +292,10 @@ namespace HaldorExpansion.Presentation
                 background.GetComponent<Image>());
             // The font comes from the list element's name label if present, else from any text
             // inside the sell button, else from CreateText's defaults.
-            var source = Gui.m_listElement != null ? Gui.m_listElement.transform.Find("name") : null;
-            var font = (source != null ? source.GetComponent<TMP_Text>() : null) ??
+            var nameLabel = Gui.m_listElement != null ? Gui.m_listElement.transform.Find("name") : null;
+            var textSource = (nameLabel != null ? nameLabel.GetComponent<TMP_Text>() : null) ??
                 nativeSell.GetComponentInChildren<TMP_Text>(true);
-            CreateText(background_rect, font, "Text");
+            CreateText(background_rect, textSource, "Text");
             return prefab;
         }
 
@@ -357,7 +357,7 @@ namespace HaldorExpansion.Presentation
         }
 
         /// <summary>
-        /// Places the enabled holders in stacks of up to columns cells running downward, with each
+        /// Places the enabled holders in stacks of up to cellsPerColumn cells running downward, with each
         /// further stack added to the left. The block starts level with the native sell frame and
         /// is shifted to stay inside the screen margins. It can be called repeatedly, since
         /// unchanged rect values aren't rewritten.
@@ -378,11 +378,11 @@ namespace HaldorExpansion.Presentation
             // The frame has no real size yet, for example before the first layout pass, so the
             // tabs are left where they are.
             if (width <= 1f || height <= 1f) return;
-            // stripBottom is how far the native frame hangs below the panel, and the strip's top
+            // frameOverhang is how far the native frame hangs below the panel, and the strip's top
             // is raised by the same amount above the panel's top edge. For example, with panel
             // yMin at -300 and the frame bottom at -340, the strip starts 40 units above yMax.
-            var stripBottom = Mathf.Max(0f, panel.rect.yMin - bottom);
-            var stripTop = panel.rect.yMax + stripBottom;
+            var frameOverhang = Mathf.Max(0f, panel.rect.yMin - bottom);
+            var stripTop = panel.rect.yMax + frameOverhang;
             var enabled = 0;
             // Hidden categories are deactivated here and skipped below, so enabled counts only
             // visible tabs.
@@ -402,27 +402,27 @@ namespace HaldorExpansion.Presentation
             var screenBottom = RectTransformUtility.WorldToScreenPoint(camera, panel.TransformPoint(new Vector3(left + width, stripTop - height, 0f)));
             var cellHeight = Mathf.Max(1f, Mathf.Abs(screenTop.y - screenBottom.y));
             var cellWidth = Mathf.Max(1f, Mathf.Abs(screenBottom.x - screenTop.x));
-            // columns is how many cells stack vertically before a new stack starts to the left.
+            // cellsPerColumn is how many cells stack vertically before a new stack starts to the left.
             // For example, with 5 tabs enabled on a 1080 px screen, 100 px cells fit 10, so
-            // columns is 5 and rows is 1. With 250 px cells only 4 fit, so columns is 4 and rows
+            // cellsPerColumn is 5 and columnCount is 1. With 250 px cells only 4 fit, so cellsPerColumn is 4 and columnCount
             // is (5+3)/4 = 2.
-            var columns = Mathf.Max(1, Mathf.Min(enabled,
+            var cellsPerColumn = Mathf.Max(1, Mathf.Min(enabled,
                 Mathf.FloorToInt((Screen.height - (2f * ScreenMargin)) / cellHeight)));
-            var rows = (enabled + columns - 1) / columns;
+            var columnCount = (enabled + cellsPerColumn - 1) / cellsPerColumn;
             // This is the screen y of the block's lower edge; if it falls below the margin, the
             // block moves up by the shortfall. It is then pulled back down so its top stays under
             // the upper margin, and that limit wins when both can't hold. For example, with the
             // top at 400 px and 5 cells of 100 px, the lower edge is -100, so the block moves up
             // 105.
-            var overflowAbove = screenTop.y - (columns * cellHeight);
-            var upwardAdjust = Mathf.Max(0f, ScreenMargin - overflowAbove);
+            var blockBottomY = screenTop.y - (cellsPerColumn * cellHeight);
+            var upwardAdjust = Mathf.Max(0f, ScreenMargin - blockBottomY);
             upwardAdjust -= Mathf.Max(0f, screenTop.y + upwardAdjust -
                 (Screen.height - ScreenMargin));
             // The same clamp applied horizontally: the leftmost stack must clear the left margin,
             // and the first stack's right edge must stay within the right margin, which takes
             // precedence.
-            var overflowRight = screenTop.x - ((rows - 1) * cellWidth);
-            var rightAdjust = Mathf.Max(0f, ScreenMargin - overflowRight);
+            var blockLeftX = screenTop.x - ((columnCount - 1) * cellWidth);
+            var rightAdjust = Mathf.Max(0f, ScreenMargin - blockLeftX);
             rightAdjust -= Mathf.Max(0f, screenTop.x + cellWidth + rightAdjust -
                 (Screen.width - ScreenMargin));
             // The pixel shifts are converted back to panel units with the cell's units-per-pixel
@@ -445,11 +445,11 @@ namespace HaldorExpansion.Presentation
             {
                 if (!TradingUiConfiguration.IsCategoryEnabled((ShopCategory)i)) continue;
                 var target = holderRects[i];
-                // visibleIndex % columns steps down within a stack, and visibleIndex / columns
+                // visibleIndex % cellsPerColumn steps down within a stack, and visibleIndex / cellsPerColumn
                 // steps one width left for each extra stack, so the first visible tab sits at the
                 // origin.
-                var anchored = new Vector2(origin.x - ((visibleIndex / columns) * width),
-                    origin.y - ((visibleIndex % columns) * height));
+                var anchored = new Vector2(origin.x - ((visibleIndex / cellsPerColumn) * width),
+                    origin.y - ((visibleIndex % cellsPerColumn) * height));
                 visibleIndex++;
                 // Values are written only when they change, so the rect isn't touched on every
                 // call.

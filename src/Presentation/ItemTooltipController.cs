@@ -294,7 +294,7 @@ namespace HaldorExpansion.Presentation
       lastTitle = originalTitle.text;
       body.text = lastBody;
       title.text = lastTitle;
-      hint.text = Localization.instance.Localize("$he_tooltip_scroll");
+      hint.text = Localization.instance.Localize(UiTextIds.TooltipScroll);
       screenWidth = Screen.width;
       screenHeight = Screen.height;
       var scale = root.lossyScale;
@@ -303,10 +303,10 @@ namespace HaldorExpansion.Presentation
       if (scaleX <= 0.001f || scaleY <= 0.001f) return false;
       width = TooltipLayoutMath.Width(screenWidth, scaleX,
           OriginalPanel.rect.width);
-      var contentX = 14f;
+      var contentX = TooltipLayoutMath.Padding;
       // Leaves room for the scroll track; for example, a width of 400 gives 400 - 28 - 10 = 362
       // units for text.
-      var textWidth = Mathf.Max(1, width - contentX * 2 - 10);
+      var textWidth = Mathf.Max(1, width - contentX * 2 - TooltipLayoutMath.ScrollGutter);
       var titleHeight = title.GetPreferredValues(title.text, textWidth,
           float.PositiveInfinity).y;
       var bodyHeight = body.GetPreferredValues(body.text, textWidth,
@@ -316,13 +316,13 @@ namespace HaldorExpansion.Presentation
       layout = TooltipLayoutMath.Measure(screenHeight, scaleY, titleHeight,
           bodyHeight, hintHeight);
       panel.sizeDelta = new Vector2(width, layout.Height);
-      SetRect(title.rectTransform, contentX, 14f, textWidth, layout.HeaderHeight);
-      var viewportTop = 14f + layout.HeaderHeight + 8;
+      SetRect(title.rectTransform, contentX, TooltipLayoutMath.Padding, textWidth, layout.HeaderHeight);
+      var viewportTop = TooltipLayoutMath.Padding + layout.HeaderHeight + TooltipLayoutMath.Gap;
       SetRect(viewport, contentX, viewportTop, textWidth, layout.BodyHeight);
       // The body keeps its full preferred height inside the viewport; scrolling moves it rather
       // than resizing it.
       body.rectTransform.sizeDelta = new Vector2(textWidth, bodyHeight);
-      var footerTop = viewportTop + layout.BodyHeight + 8;
+      var footerTop = viewportTop + layout.BodyHeight + TooltipLayoutMath.Gap;
       SetRect(hint.rectTransform, contentX, footerTop, textWidth,
           layout.FooterHeight);
       hint.gameObject.SetActive(layout.MaxScroll > 0);
