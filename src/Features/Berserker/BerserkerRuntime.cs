@@ -1,495 +1,1049 @@
 using HaldorExpansion.Compatibility;
-using Jotunn.Managers;
+using HaldorExpansion.Features.Awakened;
+using HaldorExpansion.Features.StaminaCape;
 using System;
+using System.Collections.Generic;
+using System.Reflection;
+using HarmonyLib;
+using Jotunn.Managers;
 using UnityEngine;
-using HaldorExpansion.Features.Cestus;
-using HaldorExpansion.Features.DelayedDoom;
 
 namespace HaldorExpansion.Features.Berserker
 {
-    internal sealed class BerserkerState
+    internal static class BerserkerAttackScope
     {
-        internal const int MaxWrathStage = 5;
+        private static readonly FieldInfo AttackCharacterField =
+            AccessTools.Field(typeof(Attack), "m_character");
 
-        private bool decayArmed;
-        private float nextDecayAt;
+        private static readonly FieldInfo AttackWeaponField =
+            AccessTools.Field(typeof(Attack), "m_weapon");
 
-        internal int WrathStage { get; private set; }
-        internal float HitProgress { get; private set; }
-        internal bool Frenzy => WrathStage >= MaxWrathStage;
+        [ThreadStatic] private static int depth;
+        [ThreadStatic] private static Attack activeAttack;
+        [ThreadStatic] private static Player activePlayer;
+        [ThreadStatic] private static ItemDrop.ItemData activeWeapon;
+        [ThreadStatic] private static HashSet<Character> creditedTargets;
+        [ThreadStatic] private static bool activeSecondary;
+        [ThreadStatic] private static bool reckoningUsedThisAttack;
+        [ThreadStatic] private static Player markedSecondaryPlayer;
+        [ThreadStatic] private static Attack markedSecondaryAttack;
 
-        internal void RegisterHit(float now, float credit, float hitsPerStage,
-            float decayInterval)
+        internal static void MarkSecondaryAttack(Player player, Attack attack)
         {
-            hitsPerStage = NormalizePositive(hitsPerStage, 2f);
-            decayInterval = NormalizePositive(decayInterval, 10f);
-            if (!Finite(now) || !Finite(credit) || credit <= 0f) return;
-
-            if (WrathStage < MaxWrathStage)
-            {
-                HitProgress += credit;
-                while (WrathStage < MaxWrathStage && HitProgress + 0.0001f >= hitsPerStage)
-                {
-                    HitProgress -= hitsPerStage;
-                    if (HitProgress < 0f)
-                        HitProgress = 0f;
-                    WrathStage++;
-                }
-                if (WrathStage >= MaxWrathStage)
-                    HitProgress = 0f;
-            }
-
-            decayArmed = WrathStage > 0;
-            nextDecayAt = now + decayInterval;
-        }
-
-        internal void Tick(float now, float decayInterval)
-        {
-            decayInterval = NormalizePositive(decayInterval, 10f);
-            if (!Finite(now) || WrathStage <= 0 || !decayArmed) return;
-
-            while (WrathStage > 0 && now + 0.0001f >= nextDecayAt)
-            {
-                WrathStage--;
-                HitProgress = 0f;
-                if (WrathStage <= 0)
-                {
-                    decayArmed = false;
-                    nextDecayAt = 0f;
-                    break;
-                }
-                nextDecayAt += decayInterval;
-            }
-        }
-
-        internal void Reset()
-        {
-            WrathStage = 0;
-            HitProgress = 0f;
-            decayArmed = false;
-            nextDecayAt = 0f;
-        }
-
-        private static float NormalizePositive(float value, float fallback) =>
-            Finite(value) && value > 0f ? value : fallback;
-
-        private static bool Finite(float value) =>
-            !float.IsNaN(value) && !float.IsInfinity(value);
-    }
-
-    internal sealed class BerserkerDebtState
-    {
-        private float lastIncomingAt;
-        private float lastOutgoingAt;
-        private float lastTickAt;
-        private bool hasIncomingActivity;
-        private bool hasOutgoingActivity;
-        private bool clockInitialized;
-
-        internal double Amount { get; private set; }
-
-        internal void AddEnemyDamage(float now, float actualHpLost, float maxHealth,
-            float debtPerFullHealthBar)
-        {
-            if (!Finite(now) || !Finite(actualHpLost) || actualHpLost <= 0f ||
-                !Finite(maxHealth) || maxHealth <= 0f ||
-                !Finite(debtPerFullHealthBar) || debtPerFullHealthBar <= 0f)
+            if (player == null || player != Player.m_localPlayer || attack == null || !BerserkerEquipment.Equipped(player))
             {
                 return;
             }
-            double ratio = (double)actualHpLost / maxHealth;
-            Add(ratio * debtPerFullHealthBar);
-            lastIncomingAt = now;
-            lastTickAt = now;
-            hasIncomingActivity = true;
-            clockInitialized = true;
+
+            markedSecondaryPlayer = player;
+            markedSecondaryAttack = attack;
         }
 
-        internal void RegisterAxeHit(float now, float debtGain)
+        internal static void Enter(Attack attack)
         {
-            if (!Finite(now)) return;
-            if (Finite(debtGain) && debtGain > 0f)
-                Add(debtGain);
-            lastOutgoingAt = now;
-            lastTickAt = now;
-            hasOutgoingActivity = true;
-            clockInitialized = true;
-        }
-
-        internal void Tick(float now, float decayPercentPerSecond, float incomingGrace,
-            float outgoingGrace)
-        {
-            if (!Finite(now)) return;
-            if (!clockInitialized)
-            {
-                lastTickAt = now;
-                clockInitialized = true;
-                return;
-            }
-
-            float decayStart = float.NegativeInfinity;
-            if (hasIncomingActivity)
-                decayStart = Math.Max(decayStart, lastIncomingAt + NonNegative(
-                    incomingGrace, 10f));
-            if (hasOutgoingActivity)
-                decayStart = Math.Max(decayStart, lastOutgoingAt + NonNegative(
-                    outgoingGrace, 5f));
-            float effectiveStart = Math.Max(lastTickAt, decayStart);
-            lastTickAt = now;
-            if (Amount <= 0d || now <= effectiveStart || !Finite(decayPercentPerSecond)) return;
-
-            double ratePerSecond = Math.Max(0d, decayPercentPerSecond) * 0.01;
-            if (ratePerSecond <= 0d) return;
-            Amount *= Math.Exp(-ratePerSecond * (now - effectiveStart));
-            if (Amount < 0.01)
-                Amount = 0d;
-        }
-
-        internal double Spend(double amount)
-        {
-            if (double.IsNaN(amount) || double.IsInfinity(amount) || amount <= 0d || Amount <= 0d)
-                return 0d;
-            double spent = Math.Min(Amount, amount);
-            Amount -= spent;
-            if (Amount < 1e-06)
-                Amount = 0d;
-            return spent;
-        }
-
-        internal double ConsumeAll()
-        {
-            double consumed = Amount;
-            Amount = 0d;
-            ClearClock();
-            return consumed;
-        }
-
-        internal void Reset()
-        {
-            Amount = 0d;
-            ClearClock();
-        }
-
-        private void Add(double addition)
-        {
-            if (double.IsNaN(addition) || double.IsInfinity(addition) || addition <= 0d)
-                return;
-            double next = Amount + addition;
-            if (!double.IsInfinity(next))
-                Amount = next;
-        }
-
-        private void ClearClock()
-        {
-            lastIncomingAt = 0f;
-            lastOutgoingAt = 0f;
-            lastTickAt = 0f;
-            hasIncomingActivity = false;
-            hasOutgoingActivity = false;
-            clockInitialized = false;
-        }
-
-        private static float NonNegative(float value, float fallback) =>
-            Finite(value) && value >= 0f ? value : fallback;
-
-        private static bool Finite(float value) =>
-            !float.IsNaN(value) && !float.IsInfinity(value);
-    }
-
-    [HarmonyLib.HarmonyPatch(typeof(Character), "ApplyDamage")]
-    internal static class BerserkerBloodDebtDamagePatch
-    {
-        [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)]
-        private static void Prefix(Character __instance, HitData __0, out Observation __state)
-        {
-            __state = new Observation();
-            Player player = __instance as Player;
-            if (player == null || player != Player.m_localPlayer || player.IsDead() ||
-                __0 == null || !BerserkerEquipment.Equipped(player))
+            AwakenedCombat.Enter(attack);
+            depth++;
+            if (depth != 1)
             {
                 return;
             }
-            __state.Player = player;
-            __state.BeforeHp = player.GetHealth();
-            if (DelayedDoomRuntime.IsDelayedDoomInternalDamage(player))
-                return;
-            if (NornThread.NornThreadRuntime.IsGraceActive(player))
-                return;
 
-            Character attacker = __0.GetAttacker();
-            if (attacker == null || attacker == player || attacker.IsPlayer())
-                return;
-            if (!BaseAI.IsEnemy(player, attacker))
-                return;
-            __state.Eligible = __state.BeforeHp > 0f;
-        }
-
-        [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.Last)]
-        private static void Postfix(Observation __state)
-        {
-            Player player = __state.Player;
-            if (player == null) return;
-            float after = player.GetHealth();
-            float actualHpLost = __state.BeforeHp - after;
-            if (actualHpLost <= 0.001f) return;
-            if (!__state.Eligible || player.IsDead() || after <= 0f ||
-                NornThread.NornThreadRuntime.IsGraceActive(player))
+            ClearActive();
+            if (attack == null || AttackCharacterField == null || AttackWeaponField == null)
             {
                 return;
             }
-            BerserkerRuntime.NotifyEnemyDamage(player, actualHpLost);
+
+            Player player = AttackCharacterField.GetValue(attack) as Player;
+            ItemDrop.ItemData weapon = AttackWeaponField.GetValue(attack) as ItemDrop.ItemData;
+            if (player == null || player != Player.m_localPlayer)
+            {
+                return;
+            }
+
+            if (!BerserkerEquipment.IsAxe(weapon))
+            {
+                return;
+            }
+
+            activeAttack = attack;
+            activePlayer = player;
+            activeWeapon = weapon;
+            creditedTargets = new HashSet<Character>();
+            reckoningUsedThisAttack = false;
+            activeSecondary = markedSecondaryPlayer == player && markedSecondaryAttack == attack;
         }
 
-        private struct Observation
+        internal static void Exit()
         {
-            internal Player Player;
-            internal float BeforeHp;
-            internal bool Eligible;
+            AwakenedCombat.Exit();
+            if (depth <= 0)
+            {
+                depth = 0;
+                ClearActive();
+                return;
+            }
+
+            depth--;
+            if (depth != 0)
+            {
+                return;
+            }
+
+            Attack completed = activeAttack;
+            ClearActive();
+            if (markedSecondaryAttack == completed)
+            {
+                markedSecondaryAttack = null;
+                markedSecondaryPlayer = null;
+            }
+        }
+
+        internal static bool TryCredit(Character target, HitData hit)
+        {
+            Player player = activePlayer;
+            ItemDrop.ItemData weapon = activeWeapon;
+
+            if (!ValidEnemyHit(player, weapon, target, hit))
+            {
+                return false;
+            }
+
+            if (creditedTargets != null && !creditedTargets.Add(target))
+            {
+                return false;
+            }
+
+            BerserkerRuntime.NotifyAxeHit(player, 1f);
+            return true;
+        }
+
+        internal static void FinishDebtCredit(bool credited)
+        {
+            if (!credited)
+            {
+                return;
+            }
+
+            Player player = activePlayer;
+            if (player == null)
+            {
+                return;
+            }
+
+            BerserkerRuntime.NotifyAxeDebtHit(player, activeSecondary, !reckoningUsedThisAttack);
+        }
+
+        internal static bool TryInterceptReckoning(Character target, HitData hit)
+        {
+            if (!activeSecondary || reckoningUsedThisAttack)
+            {
+                return false;
+            }
+
+            Player player = activePlayer;
+            ItemDrop.ItemData weapon = activeWeapon;
+
+            if (!ValidEnemyHit(player, weapon, target, hit))
+            {
+                return false;
+            }
+
+            bool used = BerserkerReckoningNetwork.TryIntercept(player, target, hit);
+            if (used)
+            {
+                reckoningUsedThisAttack = true;
+            }
+
+            return used;
+        }
+
+        private static bool ValidEnemyHit(Player player, ItemDrop.ItemData weapon, Character target, HitData hit)
+        {
+            if (player == null || weapon == null || target == null || hit == null)
+            {
+                return false;
+            }
+
+            if (player != Player.m_localPlayer || player.IsDead())
+            {
+                return false;
+            }
+
+            if (!BerserkerEquipment.IsAxe(weapon))
+            {
+                return false;
+            }
+
+            if (target.IsPlayer() || target.IsDead())
+            {
+                return false;
+            }
+
+            if (!BaseAI.IsEnemy(player, target))
+            {
+                return false;
+            }
+
+            return hit.GetTotalDamage() > 0f;
+        }
+
+        private static void ClearActive()
+        {
+            activeAttack = null;
+            activePlayer = null;
+            activeWeapon = null;
+            creditedTargets = null;
+            activeSecondary = false;
+            reckoningUsedThisAttack = false;
         }
     }
 
-    internal static class BerserkerDebtHudView
+    internal static class BerserkerRuntime
     {
-        private static Hud attachedHud;
-        private static RectTransform healthReference;
-        private static RectTransform trackRect;
-        private static UnityEngine.UI.Image fillImage;
-        private static UnityEngine.UI.Text numberText;
-        private static Sprite fallbackSprite;
-        private static bool warnedMissingHealthBar;
-        private static float nextGeometryCheckAt;
-        private static long displayedCycles = long.MinValue;
-        private static readonly Vector3[] HealthCorners = new Vector3[4];
-        private const float GeometryCheckInterval = 0.2f;
-        private const float DebtPerVisualCycle = 100f;
+        internal const int ReckoningMinimumWrathStage = 2;
 
-        internal static void Update(Hud hud, Player player)
+        internal static readonly BerserkerState State = new BerserkerState();
+        internal static readonly BerserkerDebtState Debt = new BerserkerDebtState();
+
+        private static Player owner;
+        private static int lastSyncedStage = -1;
+
+        internal static int EffectiveWrathStage(Player player)
         {
-            if (hud == null) return;
-            if (!BerserkerConfiguration.BloodDebtHudVisible)
-            {
-                SetVisible(false);
-                return;
-            }
             if (player == null || player != Player.m_localPlayer || player.IsDead())
             {
-                SetVisible(false);
-                return;
+                return 0;
             }
-            bool debtActive = BerserkerEquipment.Equipped(player) ||
-                BerserkerRuntime.Debt.Amount >= 0.01;
-            if (!debtActive)
-            {
-                SetVisible(false);
-                return;
-            }
-            Ensure(hud);
-            if (trackRect == null || healthReference == null || fillImage == null || numberText == null)
-                return;
-            SetVisible(true);
-            UpdateGeometryIfDue();
 
-            double amount = BerserkerRuntime.Debt.Amount;
-            long cycles = amount <= 0d
-                ? 0L
-                : (long)Math.Floor(amount / DebtPerVisualCycle);
-            double fractional = amount <= 0d
-                ? 0d
-                : (amount - (double)cycles * DebtPerVisualCycle) / DebtPerVisualCycle;
-            float fill = (float)Math.Max(0d, Math.Min(1d, fractional));
-            if (fillImage.fillAmount != fill)
-                fillImage.fillAmount = fill;
-            if (displayedCycles != cycles)
+            if (!BerserkerEquipment.Equipped(player))
             {
-                numberText.text = "x" + cycles.ToString();
-                displayedCycles = cycles;
+                return 0;
+            }
+
+            return Mathf.Clamp(State.WrathStage, 0, BerserkerState.MaxWrathStage);
+        }
+
+        internal static float WrathAttackSpeedMultiplier(Player player)
+        {
+            float bonus = BerserkerConfiguration.WrathAttackSpeedBonusFraction(EffectiveWrathStage(player));
+            float penalty = BerserkerRagnarokExhaustion.IsActive(player)
+                ? BerserkerConfiguration.RagnarokExhaustionAttackPenaltyFraction
+                : 0f;
+            return Mathf.Max(0.1f, 1f + bonus - penalty);
+        }
+
+        internal static float WrathStaminaMultiplier(Player player)
+        {
+            return 1f - BerserkerConfiguration.WrathStaminaReductionFraction(EffectiveWrathStage(player));
+        }
+
+        internal static void Update(Player player)
+        {
+            if (player == null || player != Player.m_localPlayer)
+            {
+                return;
+            }
+
+            EnsureOwner(player);
+            if (player.IsDead())
+            {
+                Reset(player);
+                return;
+            }
+
+            BerserkerRagnarokRuntime.Update(player);
+            if (BerserkerRagnarokRuntime.IsInputLocked(player))
+            {
+                return;
+            }
+
+            int previousWrath = State.WrathStage;
+            State.Tick(Time.time, BerserkerConfiguration.DecayIntervalValue);
+            if (State.WrathStage != previousWrath)
+            {
+                SyncStatus(player);
+            }
+
+            Debt.Tick(
+                Time.time,
+                BerserkerConfiguration.DebtDecayRateValue,
+                BerserkerConfiguration.DebtIncomingGraceValue,
+                BerserkerConfiguration.DebtOutgoingGraceValue);
+        }
+
+        internal static void NotifyAxeHit(Player player, float credit)
+        {
+            if (player == null || player != Player.m_localPlayer || player.IsDead())
+            {
+                return;
+            }
+
+            EnsureOwner(player);
+            int previousWrath = State.WrathStage;
+            State.RegisterHit(
+                Time.time,
+                credit,
+                BerserkerConfiguration.HitsPerStageValue,
+                BerserkerConfiguration.DecayIntervalValue);
+
+            if (State.WrathStage != previousWrath)
+            {
+                SyncStatus(player);
             }
         }
 
-        private static void Ensure(Hud hud)
+        internal static void NotifyAxeDebtHit(Player player, bool secondary, bool grantsDebt)
         {
-            if (attachedHud == hud && trackRect != null && healthReference != null &&
-                trackRect.parent == healthReference.parent && fillImage != null &&
-                numberText != null)
+            if (player == null || player != Player.m_localPlayer || player.IsDead())
             {
                 return;
             }
-            if (trackRect != null)
-                UnityEngine.Object.Destroy(trackRect.gameObject);
 
-            attachedHud = hud;
-            healthReference = null;
-            trackRect = null;
-            fillImage = null;
-            numberText = null;
-
-            Component referenceComponent = CestusHudView.FindReferenceHealthBarComponent(hud);
-            RectTransform reference = referenceComponent != null
-                ? referenceComponent.GetComponent<RectTransform>() : null;
-            if (reference == null || reference.parent == null)
+            EnsureOwner(player);
+            float debtGain = 0f;
+            if (grantsDebt)
             {
-                if (!warnedMissingHealthBar)
+                debtGain = secondary
+                    ? BerserkerConfiguration.SecondaryDebtGainValue
+                    : BerserkerConfiguration.PrimaryDebtGainValue;
+                debtGain *= BerserkerCloakRuntime.DebtMultiplier(player);
+            }
+
+            Debt.RegisterAxeHit(Time.time, debtGain);
+        }
+
+        internal static void GrantAwakenedKillDebt(Player player)
+        {
+            if (player == null || player != Player.m_localPlayer || player.IsDead())
+            {
+                return;
+            }
+
+            EnsureOwner(player);
+            Debt.RegisterAxeHit(Time.time, 30f);
+        }
+
+        internal static void NotifyEnemyDamage(Player player, float actualHpLost)
+        {
+            if (player == null || player != Player.m_localPlayer || player.IsDead())
+            {
+                return;
+            }
+
+            EnsureOwner(player);
+            float maxHealth = Mathf.Max(0f, player.GetMaxHealth());
+            if (maxHealth <= 0f)
+            {
+                return;
+            }
+
+            Debt.AddEnemyDamage(
+                Time.time,
+                actualHpLost,
+                maxHealth,
+                BerserkerConfiguration.DebtPerFullHealthBarValue
+                    * BerserkerCloakRuntime.DebtMultiplier(player));
+        }
+
+        internal static bool TryGetReckoningPayload(Player player, out double debt, out float bonus)
+        {
+            debt = 0.0;
+            bonus = 0f;
+
+            if (player == null || player != Player.m_localPlayer || player.IsDead())
+            {
+                return false;
+            }
+
+            EnsureOwner(player);
+            if (State.WrathStage < ReckoningMinimumWrathStage || !BerserkerEquipment.Equipped(player))
+            {
+                return false;
+            }
+
+            double available = Debt.Amount;
+            if (available + 0.0001 < BerserkerConfiguration.ReckoningMinimumDebtValue)
+            {
+                return false;
+            }
+
+            debt = available * BerserkerConfiguration.ReckoningSpendFraction;
+            if (debt <= 0.0)
+            {
+                return false;
+            }
+
+            bonus = BerserkerReckoningMath.BonusDamage(debt);
+            return bonus > 0f;
+        }
+
+        internal static void GrantTestWrathV(Player player)
+        {
+            if (player == null || player != Player.m_localPlayer || player.IsDead())
+            {
+                return;
+            }
+
+            EnsureOwner(player);
+            State.RegisterHit(
+                Time.time,
+                BerserkerConfiguration.HitsPerStageValue * 5f,
+                BerserkerConfiguration.HitsPerStageValue,
+                BerserkerConfiguration.DecayIntervalValue);
+            SyncStatus(player);
+        }
+
+        internal static void GrantTestDebt(Player player, double points)
+        {
+            if (player == null || player != Player.m_localPlayer || player.IsDead())
+            {
+                return;
+            }
+
+            if (double.IsNaN(points) || double.IsInfinity(points) || points <= 0.0)
+            {
+                return;
+            }
+
+            EnsureOwner(player);
+            Debt.RegisterAxeHit(Time.time, (float)points);
+        }
+
+        internal static void ConsumeWrathForRagnarok(Player player)
+        {
+            if (player == null || player != Player.m_localPlayer || player.IsDead())
+            {
+                return;
+            }
+
+            EnsureOwner(player);
+            if (AwakenedEquipment.Has(player, Artifact.BerserkerCloak))
+            {
+                return;
+            }
+
+            State.Reset();
+            SyncStatus(player);
+        }
+
+        internal static void CommitReckoning(Player player, double spentDebt)
+        {
+            if (player == null || player != Player.m_localPlayer)
+            {
+                return;
+            }
+
+            Debt.Spend(spentDebt);
+        }
+
+        internal static float ApplyReckoningHeal(Player player, float finalDamage)
+        {
+            if (player == null || player != Player.m_localPlayer || player.IsDead())
+            {
+                return 0f;
+            }
+
+            if (float.IsNaN(finalDamage) || float.IsInfinity(finalDamage) || finalDamage <= 0f)
+            {
+                return 0f;
+            }
+
+            float maxHealth = Mathf.Max(0f, player.GetMaxHealth());
+            float currentHealth = Mathf.Max(0f, player.GetHealth());
+            float heal = BerserkerReckoningMath.HealAmount(finalDamage, BerserkerConfiguration.ReckoningLifeStealFraction);
+            heal = Mathf.Min(heal, Mathf.Max(0f, maxHealth - currentHealth));
+            if (heal <= 0f)
+            {
+                return 0f;
+            }
+
+            player.Heal(heal, true);
+            return heal;
+        }
+
+        internal static void Reset(Player player)
+        {
+            BerserkerRagnarokRuntime.Reset(player);
+            State.Reset();
+            Debt.Reset();
+            if (player == Player.m_localPlayer)
+            {
+                lastSyncedStage = -1;
+                BerserkerWrathStatus.Sync(player, 0);
+                BerserkerWrathEffects.Sync(player, 0);
+                lastSyncedStage = 0;
+            }
+        }
+
+        private static void EnsureOwner(Player player)
+        {
+            if (owner == player)
+            {
+                return;
+            }
+
+            owner = player;
+            BerserkerRagnarokRuntime.Reset(player);
+            State.Reset();
+            Debt.Reset();
+            lastSyncedStage = -1;
+            SyncStatus(player);
+        }
+
+        private static void SyncStatus(Player player)
+        {
+            int stage = State.WrathStage;
+            if (stage == lastSyncedStage)
+            {
+                return;
+            }
+
+            BerserkerWrathStatus.Sync(player, stage);
+            BerserkerWrathEffects.Sync(player, stage);
+            lastSyncedStage = stage;
+        }
+    }
+
+    internal static class BerserkerWrathStatus
+    {
+        private static SE_Stats prototype;
+        private static StatusEffect active;
+        private static int activeStage;
+        private static ObjectDB registeredDb;
+
+        internal static void EnsureRegistered()
+        {
+            if (ObjectDB.instance == null || ObjectDB.instance.m_StatusEffects == null)
+            {
+                return;
+            }
+
+            if (registeredDb != ObjectDB.instance)
+            {
+                registeredDb = ObjectDB.instance;
+                prototype = null;
+                active = null;
+                activeStage = 0;
+            }
+
+            foreach (StatusEffect existing in ObjectDB.instance.m_StatusEffects)
+            {
+                if (existing != null && existing.name == "valrator_he_berserker_wrath")
                 {
-                    warnedMissingHealthBar = true;
-                    HaldorExpansionPlugin.Log?.LogWarning("[Berserker] Blood Debt HUD: health GuiBar not found.");
-                }
-                return;
-            }
-            healthReference = reference;
-
-            GameObject root = new GameObject("HaldorExpansion_BloodDebtBar",
-                typeof(RectTransform));
-            trackRect = root.GetComponent<RectTransform>();
-            trackRect.SetParent(reference.parent, false);
-            trackRect.SetSiblingIndex(reference.GetSiblingIndex() + 1);
-            var vanillaImage = referenceComponent.GetComponent<UnityEngine.UI.Image>();
-            if (vanillaImage == null)
-                vanillaImage = referenceComponent.GetComponentInChildren<UnityEngine.UI.Image>(true);
-            var track = root.AddComponent<UnityEngine.UI.Image>();
-            ApplyVanillaBarStyle(track, vanillaImage);
-            track.color = new Color(0.12f, 0.11f, 0.13f, 0.82f);
-            track.raycastTarget = false;
-
-            GameObject fill = new GameObject("BloodDebt_Fill", typeof(RectTransform));
-            RectTransform fillRect = fill.GetComponent<RectTransform>();
-            fillRect.SetParent(trackRect, false);
-            fillRect.anchorMin = Vector2.zero;
-            fillRect.anchorMax = Vector2.one;
-            fillRect.pivot = new Vector2(0.5f, 0.5f);
-            fillRect.offsetMin = Vector2.zero;
-            fillRect.offsetMax = Vector2.zero;
-            fillRect.localScale = Vector3.one;
-            fillImage = fill.AddComponent<UnityEngine.UI.Image>();
-            ApplyVanillaBarStyle(fillImage, vanillaImage);
-            fillImage.type = UnityEngine.UI.Image.Type.Filled;
-            fillImage.fillMethod = UnityEngine.UI.Image.FillMethod.Horizontal;
-            fillImage.fillOrigin = (int)UnityEngine.UI.Image.OriginHorizontal.Left;
-            fillImage.fillAmount = 0f;
-            fillImage.color = new Color(0.62f, 0.29f, 0.35f, 0.72f);
-            fillImage.raycastTarget = false;
-
-            GameObject numberObject = new GameObject("BloodDebt_Number",
-                typeof(RectTransform));
-            RectTransform numberRect = numberObject.GetComponent<RectTransform>();
-            numberRect.SetParent(trackRect, false);
-            numberRect.anchorMin = new Vector2(0.5f, 0.5f);
-            numberRect.anchorMax = new Vector2(0.5f, 0.5f);
-            numberRect.pivot = new Vector2(0.5f, 0.5f);
-            numberRect.sizeDelta = new Vector2(64f, 20f);
-            numberRect.anchoredPosition = Vector2.zero;
-            numberRect.localScale = Vector3.one;
-            numberText = numberObject.AddComponent<UnityEngine.UI.Text>();
-            numberText.raycastTarget = false;
-            numberText.alignment = TextAnchor.MiddleCenter;
-            numberText.horizontalOverflow = HorizontalWrapMode.Overflow;
-            numberText.verticalOverflow = VerticalWrapMode.Overflow;
-            numberText.fontSize = 13;
-            numberText.fontStyle = FontStyle.Bold;
-            numberText.color = new Color(0.95f, 0.91f, 0.91f, 1f);
-            numberText.text = "x0";
-            displayedCycles = 0L;
-            var vanillaText = referenceComponent.GetComponent<UnityEngine.UI.Text>();
-            if (vanillaText == null)
-                vanillaText = referenceComponent.GetComponentInChildren<UnityEngine.UI.Text>(true);
-            numberText.font = vanillaText != null && vanillaText.font != null
-                ? vanillaText.font
-                : Resources.GetBuiltinResource<Font>("Arial.ttf");
-            var outline = numberObject.AddComponent<UnityEngine.UI.Outline>();
-            outline.effectColor = new Color(0f, 0f, 0f, 0.9f);
-            outline.effectDistance = new Vector2(1f, -1f);
-
-            PositionBesideHealth();
-            nextGeometryCheckAt = Time.unscaledTime + GeometryCheckInterval;
-            warnedMissingHealthBar = false;
-        }
-
-        private static void UpdateGeometryIfDue()
-        {
-            float now = Time.unscaledTime;
-            if (now + 0.0001f < nextGeometryCheckAt) return;
-            nextGeometryCheckAt = now + GeometryCheckInterval;
-            PositionBesideHealth();
-        }
-
-        private static void PositionBesideHealth()
-        {
-            if (trackRect == null || healthReference == null) return;
-            RectTransform parent = trackRect.parent as RectTransform;
-            if (parent == null) return;
-            healthReference.GetWorldCorners(HealthCorners);
-            float minX = HealthCorners[0].x, maxX = HealthCorners[0].x;
-            float minY = HealthCorners[0].y, maxY = HealthCorners[0].y;
-            for (int index = 1; index < HealthCorners.Length; index++)
-            {
-                if (HealthCorners[index].x < minX) minX = HealthCorners[index].x;
-                if (HealthCorners[index].x > maxX) maxX = HealthCorners[index].x;
-                if (HealthCorners[index].y < minY) minY = HealthCorners[index].y;
-                if (HealthCorners[index].y > maxY) maxY = HealthCorners[index].y;
-            }
-            trackRect.anchorMin = Vector2.zero;
-            trackRect.anchorMax = Vector2.zero;
-            trackRect.pivot = Vector2.zero;
-            trackRect.localScale = Vector3.one;
-            trackRect.rotation = Quaternion.identity;
-            if (BerserkerConfiguration.BloodDebtHudAutoSize)
-            {
-                float worldWidth = maxX - minX;
-                float worldHeight = maxY - minY;
-                float sizeCompensationX = Mathf.Abs(trackRect.TransformVector(Vector3.right).x);
-                float sizeCompensationY = Mathf.Abs(trackRect.TransformVector(Vector3.up).y);
-                if (float.IsNaN(worldWidth) || float.IsInfinity(worldWidth) ||
-                    float.IsNaN(worldHeight) || float.IsInfinity(worldHeight) ||
-                    worldWidth < 0.001f || worldHeight < 0.001f ||
-                    float.IsNaN(sizeCompensationX) || float.IsInfinity(sizeCompensationX) ||
-                    float.IsNaN(sizeCompensationY) || float.IsInfinity(sizeCompensationY) ||
-                    sizeCompensationX < 0.0001f || sizeCompensationY < 0.0001f)
-                {
+                    prototype = existing as SE_Stats;
                     return;
                 }
-                trackRect.sizeDelta = new Vector2(
-                    worldWidth / sizeCompensationX,
-                    worldHeight / sizeCompensationY);
             }
-            else
+
+            SE_Stats status = ScriptableObject.CreateInstance<SE_Stats>();
+            status.name = "valrator_he_berserker_wrath";
+            Configure(status, 1);
+            Sprite icon = GetAxeIcon();
+            if (icon != null)
             {
-                trackRect.sizeDelta = new Vector2(
-                    BerserkerConfiguration.BloodDebtHudWidth,
-                    BerserkerConfiguration.BloodDebtHudHeight);
+                ReflectionAccess.SetFieldIfExists(status, "m_icon", icon);
             }
-            // The bar is anchored in its parent's coordinate space. Apply user
-            // scale after sizing, then offset in that parent's actual scaled
-            // unit using its X basis as a uniform approximation.
-            trackRect.localScale = Vector3.one *
-                BerserkerConfiguration.BloodDebtHudScaleValue;
-            float parentWorldScale = parent.TransformVector(Vector3.right).magnitude;
-            if (parentWorldScale < 0.0001f) parentWorldScale = 1f;
-            trackRect.position = new Vector3(
-                minX + BerserkerConfiguration.BloodDebtHudX * parentWorldScale,
-                minY + BerserkerConfiguration.BloodDebtHudY * parentWorldScale,
-                HealthCorners[0].z);
+
+            ObjectDB.instance.m_StatusEffects.Add(status);
+            prototype = status;
         }
 
-        private static void ApplyVanillaBarStyle(UnityEngine.UI.Image dest, UnityEngine.UI.Image source)
+        internal static void Sync(Player player, int stage)
         {
-            dest.sprite = source != null && source.sprite != null
-                ? source.sprite
-                : SolidSprite();
-            if (source != null) dest.material = source.material;
-            dest.preserveAspect = false;
+            if (player == null || player != Player.m_localPlayer)
+            {
+                return;
+            }
+
+            stage = Mathf.Clamp(stage, 0, BerserkerState.MaxWrathStage);
+            if (stage == activeStage && ((stage == 0 && active == null) || (stage > 0 && active != null)))
+            {
+                return;
+            }
+
+            EnsureRegistered();
+            if (prototype == null)
+            {
+                return;
+            }
+
+            RemoveCurrent(player);
+            activeStage = 0;
+            if (stage <= 0)
+            {
+                return;
+            }
+
+            Configure(prototype, stage);
+            StatusEffect applied = Add(player, prototype);
+            if (applied == null)
+            {
+                return;
+            }
+
+            active = applied;
+            activeStage = stage;
+            Configure(active, stage);
         }
 
-        private static Sprite SolidSprite()
+        private static void Configure(StatusEffect effect, int stage)
         {
-            if (fallbackSprite == null)
-                fallbackSprite = Sprite.Create(Texture2D.whiteTexture,
-                    new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
-            return fallbackSprite;
+            if (effect == null)
+            {
+                return;
+            }
+
+            stage = Mathf.Clamp(stage, 1, BerserkerState.MaxWrathStage);
+            ReflectionAccess.SetFieldIfExists(
+                effect,
+                "m_name",
+                "$se_valrator_he_berserker_wrath_" + stage);
+            ReflectionAccess.SetFieldIfExists(
+                effect,
+                "m_tooltip",
+                "$se_valrator_he_berserker_wrath_" + stage + "_desc");
+            ReflectionAccess.SetFieldIfExists(effect, "m_ttl", 0f);
         }
 
-        private static void SetVisible(bool visible)
+        private static Sprite GetAxeIcon()
         {
-            if (trackRect != null && trackRect.gameObject.activeSelf != visible)
-                trackRect.gameObject.SetActive(visible);
+            Sprite[] icons = BerserkerItemRegistration.ItemDrop?.m_itemData?.m_shared?.m_icons;
+            if (icons == null || icons.Length == 0)
+            {
+                return null;
+            }
+
+            return icons[0];
+        }
+
+        private static StatusEffect Add(Player player, StatusEffect effect)
+        {
+            object seman = GetSEMan(player);
+            if (seman == null || effect == null)
+            {
+                return null;
+            }
+
+            MethodInfo[] methods = typeof(SEMan).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            for (int pass = 0; pass < 2; pass++)
+            {
+                foreach (MethodInfo method in methods)
+                {
+                    if (method.Name != "AddStatusEffect")
+                    {
+                        continue;
+                    }
+
+                    ParameterInfo[] parameters = method.GetParameters();
+                    if (parameters.Length == 0)
+                    {
+                        continue;
+                    }
+
+                    bool preferEffect = typeof(StatusEffect).IsAssignableFrom(parameters[0].ParameterType);
+                    if ((pass == 0) != preferEffect)
+                    {
+                        continue;
+                    }
+
+                    object first;
+                    if (preferEffect)
+                    {
+                        first = effect;
+                    }
+                    else if (parameters[0].ParameterType == typeof(int))
+                    {
+                        first = StableHash(effect.name);
+                    }
+                    else
+                    {
+                        continue;
+                    }
+
+                    try
+                    {
+                        StatusEffect added = method.Invoke(seman, BuildArgs(parameters, first)) as StatusEffect;
+                        if ((object)added != null)
+                        {
+                            return added;
+                        }
+
+                        StatusEffect found = FindActive(seman, effect.name);
+                        if (found != null)
+                        {
+                            return found;
+                        }
+                    }
+                    catch (TargetInvocationException)
+                    {
+                    }
+                    catch (ArgumentException)
+                    {
+                    }
+                }
+            }
+
+            HaldorExpansionPlugin.Log?.LogWarning(
+                "[Berserker] Could not apply Wrath status effect with the current SEMan API.");
+            return null;
+        }
+
+        private static void RemoveCurrent(Player player)
+        {
+            if (active == null && activeStage == 0)
+            {
+                return;
+            }
+
+            object seman = GetSEMan(player);
+            if (seman != null)
+            {
+                MethodInfo[] methods = typeof(SEMan).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                foreach (MethodInfo method in methods)
+                {
+                    if (method.Name != "RemoveStatusEffect")
+                    {
+                        continue;
+                    }
+
+                    ParameterInfo[] parameters = method.GetParameters();
+                    if (parameters.Length == 0)
+                    {
+                        continue;
+                    }
+
+                    object first;
+                    if (parameters[0].ParameterType == typeof(int))
+                    {
+                        first = StableHash("valrator_he_berserker_wrath");
+                    }
+                    else if (typeof(StatusEffect).IsAssignableFrom(parameters[0].ParameterType))
+                    {
+                        first = active ?? prototype;
+                    }
+                    else
+                    {
+                        continue;
+                    }
+
+                    try
+                    {
+                        method.Invoke(seman, BuildArgs(parameters, first));
+                    }
+                    catch (TargetInvocationException)
+                    {
+                        continue;
+                    }
+                    catch (ArgumentException)
+                    {
+                        continue;
+                    }
+
+                    break;
+                }
+            }
+
+            active = null;
+            activeStage = 0;
+        }
+
+        private static object GetSEMan(Player player)
+        {
+            FieldInfo seManField = AccessTools.Field(typeof(Character), "m_seman") ??
+                                   AccessTools.Field(typeof(Player), "m_seman");
+            if (seManField != null)
+            {
+                return seManField.GetValue(player);
+            }
+
+            MethodInfo seManMethod = AccessTools.Method(typeof(Character), "GetSEMan") ??
+                                     AccessTools.Method(typeof(Player), "GetSEMan");
+            return seManMethod == null ? null : seManMethod.Invoke(player, null);
+        }
+
+        private static StatusEffect FindActive(object seman, string objectName)
+        {
+            if (seman == null)
+            {
+                return null;
+            }
+
+            foreach (FieldInfo field in typeof(SEMan).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                if (!(field.GetValue(seman) is IEnumerable<StatusEffect> values))
+                {
+                    continue;
+                }
+
+                foreach (StatusEffect effect in values)
+                {
+                    if (effect != null && effect.name != null &&
+                        effect.name.StartsWith(objectName, StringComparison.Ordinal))
+                    {
+                        return effect;
+                    }
+                }
+            }
+
+            return null;
+        }
+
+        private static object[] BuildArgs(ParameterInfo[] parameters, object first)
+        {
+            object[] args = new object[parameters.Length];
+            args[0] = first;
+            for (int i = 1; i < parameters.Length; i++)
+            {
+                ParameterInfo parameter = parameters[i];
+                if (parameter.HasDefaultValue)
+                {
+                    args[i] = parameter.DefaultValue;
+                }
+                else if (parameter.ParameterType == typeof(bool))
+                {
+                    args[i] = false;
+                }
+                else if (parameter.ParameterType == typeof(int))
+                {
+                    args[i] = 0;
+                }
+                else if (parameter.ParameterType == typeof(float))
+                {
+                    args[i] = 0f;
+                }
+                else if (parameter.ParameterType.IsValueType)
+                {
+                    args[i] = Activator.CreateInstance(parameter.ParameterType);
+                }
+                else
+                {
+                    args[i] = null;
+                }
+            }
+
+            return args;
+        }
+
+        private static int StableHash(string text)
+        {
+            int hash1 = 5381;
+            int hash2 = hash1;
+            for (int i = 0; i < text.Length && text[i] != '\0'; i += 2)
+            {
+                hash1 = ((hash1 << 5) + hash1) ^ text[i];
+                if (i == text.Length - 1 || text[i + 1] == '\0')
+                {
+                    break;
+                }
+
+                hash2 = ((hash2 << 5) + hash2) ^ text[i + 1];
+            }
+
+            return hash1 + hash2 * 1566083941;
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Character), "Awake")]
+    internal static class BerserkerReckoningNetworkPatch
+    {
+        private static void Postfix(Character __instance)
+        {
+            BerserkerReckoningNetwork.Register(__instance);
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Player), "Update")]
+    internal static class BerserkerPlayerUpdatePatch
+    {
+        private static void Postfix(Player __instance)
+        {
+            BerserkerRuntime.Update(__instance);
+            AwakenedCombat.Update(__instance);
+            BerserkerWrathEffects.UpdatePlayer(__instance);
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Player), "Update")]
+    internal static class BerserkerWrathAttackSpeedPatch
+    {
+        private static readonly FieldInfo AnimatorField = AccessTools.Field(typeof(Character), "m_animator");
+
+        private static void Postfix(Player __instance)
+        {
+            Animator animator = AnimatorField?.GetValue(__instance) as Animator;
+            if (__instance != Player.m_localPlayer || animator == null)
+            {
+                return;
+            }
+
+            Combat.AttackAnimationSpeedRuntime.Apply(animator,
+                __instance.InAttack() ? BerserkerRuntime.WrathAttackSpeedMultiplier(__instance) : 1f);
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Humanoid), "StartAttack", new Type[] { typeof(Character), typeof(bool) })]
+    internal static class BerserkerSecondaryAttackIntentPatch
+    {
+        private static readonly FieldInfo CurrentAttackField =
+            AccessTools.Field(typeof(Humanoid), "m_currentAttack");
+
+        private static void Postfix(Humanoid __instance, bool __1, bool __result)
+        {
+            if (!__result || CurrentAttackField == null)
+            {
+                return;
+            }
+
+            AwakenedCombat.MarkAttack(
+                __instance as Player,
+                CurrentAttackField.GetValue(__instance) as Attack,
+                __1);
+
+            if (!__1)
+            {
+                return;
+            }
+
+            Player player = __instance as Player;
+            if (player == null || player != Player.m_localPlayer || !BerserkerEquipment.Equipped(player))
+            {
+                return;
+            }
+
+            Attack attack = CurrentAttackField.GetValue(__instance) as Attack;
+            if (attack == null)
+            {
+                return;
+            }
+
+            BerserkerAttackScope.MarkSecondaryAttack(player, attack);
+            if (BerserkerRuntime.TryGetReckoningPayload(player, out double debt, out _))
+            {
+                BerserkerEffects.BroadcastReckoningSwing(player, debt);
+            }
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Attack), "DoMeleeAttack")]
+    internal static class BerserkerMeleeAttackScopePatch
+    {
+        private static void Prefix(Attack __instance)
+        {
+            BerserkerAttackScope.Enter(__instance);
+        }
+
+        private static Exception Finalizer(Exception __exception)
+        {
+            BerserkerAttackScope.Exit();
+            return __exception;
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Attack), "DoAreaAttack")]
+    internal static class BerserkerAreaAttackScopePatch
+    {
+        private static void Prefix(Attack __instance)
+        {
+            BerserkerAttackScope.Enter(__instance);
+        }
+
+        private static Exception Finalizer(Exception __exception)
+        {
+            BerserkerAttackScope.Exit();
+            return __exception;
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Character), "Damage")]
+    internal static class BerserkerAxeHitPatch
+    {
+        private static bool Prefix(Character __instance, HitData hit)
+        {
+            bool creditedDebt = BerserkerAttackScope.TryCredit(__instance, hit);
+            bool interceptedReckoning = BerserkerAttackScope.TryInterceptReckoning(__instance, hit);
+            BerserkerAttackScope.FinishDebtCredit(creditedDebt);
+            return !interceptedReckoning
+                && !AwakenedCombat.TryRoute(__instance, hit);
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Hud), "Update")]
+    internal static class BerserkerDebtHudPatch
+    {
+        private static void Postfix(Hud __instance)
+        {
+            BerserkerDebtHudView.Update(__instance, Player.m_localPlayer);
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Player), nameof(Player.UseStamina))]
+    internal static class BerserkerWrathStaminaPatch
+    {
+        [HarmonyLib.HarmonyPriority(0)]
+        private static void Prefix(Player __instance, ref float __0)
+        {
+            if (__0 <= 0f || StaminaCapeRuntime.IsForcedStaminaSpend)
+            {
+                return;
+            }
+
+            __0 = __0 * BerserkerRuntime.WrathStaminaMultiplier(__instance);
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Player), nameof(Player.SetControls))]
+    internal static class BerserkerRagnarokCastInputLockPatch
+    {
+        private static void Prefix(
+            Player __instance,
+            ref Vector3 movedir,
+            ref bool attack,
+            ref bool secondaryAttack,
+            ref bool block,
+            ref bool blockHold,
+            ref bool jump,
+            ref bool crouch)
+        {
+            if (__instance == null || __instance != Player.m_localPlayer)
+            {
+                return;
+            }
+
+            if (!BerserkerRagnarokRuntime.IsInputLocked(__instance))
+            {
+                return;
+            }
+
+            movedir = Vector3.zero;
+            attack = false;
+            secondaryAttack = false;
+            block = false;
+            blockHold = false;
+            jump = false;
+            crouch = false;
+        }
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack))]
+    internal static class BerserkerRagnarokAttackBlockDuringCastPatch
+    {
+        private static bool Prefix(Humanoid __instance, ref bool __result)
+        {
+            if (!(__instance is Player player) || player != Player.m_localPlayer)
+            {
+                return true;
+            }
+
+            if (!BerserkerRagnarokRuntime.IsInputLocked(player))
+            {
+                return true;
+            }
+
+            BerserkerRagnarokRuntime.ClearHumanoidAttackState(player);
+            BerserkerRagnarokRuntime.ClearHumanoidBlockState(player);
+            __result = false;
+            return false;
         }
     }
 }
