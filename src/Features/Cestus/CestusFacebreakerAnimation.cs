@@ -128,7 +128,7 @@ namespace HaldorExpansion.Features.Cestus
 
             try
             {
-                Broadcast(player, CastVisualRpc, 0.7916667f);
+                Broadcast(player, CastVisualRpc, CestusFacebreaker.CastAnimationDurationSeconds);
                 player.StartEmote(EmoteName, oneshot: true);
                 return true;
             }
@@ -279,9 +279,8 @@ namespace HaldorExpansion.Features.Cestus
                 return;
             }
 
-            int restoreRevision = state.Revision;
             state.PendingRestore = HaldorExpansionPlugin.Instance.StartCoroutine(
-                WaitForEmoteExit(player, state, restoreRevision));
+                WaitForEmoteExit(player, state, state.Revision));
         }
 
         private static IEnumerator WaitForEmoteExit(

@@ -156,7 +156,7 @@ namespace HaldorExpansion.Features.Cestus
             }
             if (!local && Player.m_localPlayer != null &&
                 Vector3.Distance(Player.m_localPlayer.transform.position,
-                    player.transform.position) > 50f)
+                    player.transform.position) > MaxViewDistance)
             {
                 return;
             }
@@ -203,8 +203,8 @@ namespace HaldorExpansion.Features.Cestus
         private float startedAt;
         private bool clash;
         private bool initialized;
-        private static float PullStart => 0.54f;
-        private static float PullEnd => 0.96000004f;
+        private static float PullStart => CestusFacebreaker.PullTriggerDelaySeconds;
+        private static float PullEnd => CestusFacebreaker.PullTriggerDelaySeconds + CestusFacebreaker.PullDurationSeconds;
 
         internal void Initialize(Player player, Vector3 lockedAxis)
         {
@@ -283,7 +283,7 @@ namespace HaldorExpansion.Features.Cestus
             }
             else
             {
-                float t = Mathf.Clamp01((elapsed - PullStart) / 0.42f);
+                float t = Mathf.Clamp01((elapsed - PullStart) / CestusFacebreaker.PullDurationSeconds);
                 extent = Mathf.Lerp(CestusFacebreakerFx.MaximumReach, 0.55f,
                     Mathf.SmoothStep(0f, 1f, t));
                 alpha = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - 0.7f) / 0.3f));

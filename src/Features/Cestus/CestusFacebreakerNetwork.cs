@@ -98,13 +98,13 @@ namespace HaldorExpansion.Features.Cestus
                 Vector3 offset = target.transform.position - origin;
                 offset.y = 0f;
                 // sideOffset runs along the axis and lateralOffset across it. With target radius
-                // 0.5, side is 1.5, so the target may be 7.5 units along and 3.0 across, and its
+                // 0.5, margin is 1.5, so the target may be 7.5 units along and 3.0 across, and its
                 // sign must match frontSide; exactly zero counts as the back side.
                 float sideOffset = Vector3.Dot(offset, axis);
                 float lateralOffset = Mathf.Abs(Vector3.Dot(offset,
                     Vector3.Cross(Vector3.up, axis)));
-                float side = Mathf.Max(0f, target.GetRadius()) + 1f;
-                if (Mathf.Abs(sideOffset) > 6f + side || lateralOffset > 1.5f + side ||
+                float margin = Mathf.Max(0f, target.GetRadius()) + 1f;
+                if (Mathf.Abs(sideOffset) > CestusFacebreaker.FullLength / 2f + margin || lateralOffset > CestusFacebreaker.Width / 2f + margin ||
                     sideOffset > 0f != frontSide) return;
                 Rigidbody body = target.GetComponent<Rigidbody>();
                 if (body == null || body.isKinematic) return;
@@ -122,16 +122,16 @@ namespace HaldorExpansion.Features.Cestus
                 Vector3 targetOffset = body.position - origin;
                 targetOffset.y = 0f;
                 float currentDistance = targetOffset.magnitude;
-                float standoff = clash ? 0f : 0.15f;
+                float standoff = clash ? CestusFacebreaker.ClashContactClearance : CestusFacebreaker.PullBodyClearance;
                 // Example: caster radius 0.5, target radius 0.6, no clash, so standoff 0.15 gives
                 // a stop distance of 1.25; a target 5 units away gets PullDistance 3.75.
-                float stopDistance = Mathf.Max(0.20f, Mathf.Max(0f, caster.GetRadius()) +
+                float stopDistance = Mathf.Max(CestusFacebreaker.FinalDistanceFromPlayer, Mathf.Max(0f, caster.GetRadius()) +
                     Mathf.Max(0f, target.GetRadius()) + standoff);
                 // A target sitting on the origin gets no pull direction, and its rebound falls
                 // back to the axis signed by frontSide.
                 state.PullDirection = currentDistance > 0.001f ? -targetOffset / currentDistance : Vector3.zero;
                 state.PullDistance = Mathf.Max(0f, currentDistance - stopDistance);
-                state.ReachedStop = state.PullDistance <= 0.15f;
+                state.ReachedStop = state.PullDistance <= CestusFacebreaker.PullStopTolerance;
                 state.ReboundDirection = currentDistance > 0.001f
                     ? targetOffset / currentDistance : axis * (frontSide ? 1f : -1f);
                 state.ReboundStarted = false;
@@ -160,7 +160,7 @@ namespace HaldorExpansion.Features.Cestus
                 return;
             }
             float elapsed = Time.fixedTime - state.StartedAtFixedTime;
-            if (elapsed >= 0.42f)
+            if (elapsed >= CestusFacebreaker.PullDurationSeconds)
             {
                 if (!state.Clash)
                 {
@@ -176,7 +176,7 @@ namespace HaldorExpansion.Features.Cestus
                     CestusFacebreakerSlow.Apply(target);
                     target.Stagger(state.ReboundDirection);
                 }
-                if (elapsed >= 0.56f)
+                if (elapsed >= CestusFacebreaker.PullDurationSeconds + CestusFacebreaker.ClashReboundDurationSeconds)
                 {
                     FinishPull(target, body, state);
                     return;
@@ -188,11 +188,11 @@ namespace HaldorExpansion.Features.Cestus
                 }
                 // Progress is measured along the rebound direction, and the push stops after 0.50
                 // units.
-                Vector3 reflected = body.position - state.ReboundStartPosition;
-                reflected.y = 0f;
-                float movedReflection = Vector3.Dot(reflected, state.ReboundDirection);
-                float reflectionRemaining = 0.50f - movedReflection;
-                if (reflectionRemaining <= 0.02f)
+                Vector3 reboundOffset = body.position - state.ReboundStartPosition;
+                reboundOffset.y = 0f;
+                float movedReflection = Vector3.Dot(reboundOffset, state.ReboundDirection);
+                float reflectionRemaining = CestusFacebreaker.ClashReboundDistance - movedReflection;
+                if (reflectionRemaining <= CestusFacebreaker.ClashReboundStopTolerance)
                 {
                     state.ReboundReachedStop = true;
                     StopHorizontal(body);
@@ -200,11 +200,11 @@ namespace HaldorExpansion.Features.Cestus
                 }
                 // Example: 0.3 units left with a 0.02 s step gives 15, capped to 5; the
                 // remaining/dt term keeps the last step from overshooting.
-                float reflectionSpeed = Mathf.Min(5f,
+                float reflectionSpeed = Mathf.Min(CestusFacebreaker.ClashReboundSpeed,
                     reflectionRemaining / Mathf.Max(0.01f, Time.fixedDeltaTime));
                 Vector3 reflectVelocity = state.ReboundDirection * reflectionSpeed;
-                Vector3 reflecting = body.linearVelocity;
-                body.linearVelocity = new Vector3(reflectVelocity.x, reflecting.y, reflectVelocity.z);
+                Vector3 velocity = body.linearVelocity;
+                body.linearVelocity = new Vector3(reflectVelocity.x, velocity.y, reflectVelocity.z);
                 return;
             }
 
@@ -220,7 +220,7 @@ namespace HaldorExpansion.Features.Cestus
             offset.y = 0f;
             float moved = Vector3.Dot(offset, state.PullDirection);
             float remaining = state.PullDistance - moved;
-            if (remaining <= 0.15f)
+            if (remaining <= CestusFacebreaker.PullStopTolerance)
             {
                 state.ReachedStop = true;
                 Vector3 velocity = body.linearVelocity;
@@ -231,10 +231,10 @@ namespace HaldorExpansion.Features.Cestus
             // Example: remaining 3.75 at elapsed 0 with dt 0.02 gives shaped 3.75 / 0.42 × 1.15 ≈
             // 10.3, timeless √562.5 ≈ 23.7 and per-step 187.5, so the pull speed is 10.3. As
             // remaining shrinks, the square-root term slows the body near the stop.
-            float timeRemaining = Mathf.Max(Time.fixedDeltaTime, 0.42f - elapsed);
-            float shapedSpeed = remaining / timeRemaining * 1.15f;
-            float timelessSpeed = Mathf.Sqrt(2f * 75f * Mathf.Max(0f, remaining));
-            float pullSpeed = Mathf.Min(Mathf.Min(26f, shapedSpeed),
+            float timeRemaining = Mathf.Max(Time.fixedDeltaTime, CestusFacebreaker.PullDurationSeconds - elapsed);
+            float shapedSpeed = remaining / timeRemaining * CestusFacebreaker.PullSpeedBoost;
+            float timelessSpeed = Mathf.Sqrt(2f * CestusFacebreaker.PullBrakingAcceleration * Mathf.Max(0f, remaining));
+            float pullSpeed = Mathf.Min(Mathf.Min(CestusFacebreaker.PullMaxSpeed, shapedSpeed),
                 Mathf.Min(timelessSpeed, remaining / Mathf.Max(0.01f, Time.fixedDeltaTime)));
             Vector3 current = body.linearVelocity;
             Vector3 pull = state.PullDirection * pullSpeed;

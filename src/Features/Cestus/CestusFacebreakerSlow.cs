@@ -14,7 +14,7 @@ namespace HaldorExpansion.Features.Cestus
         private const string EffectId = "valrator_he_cestus_facebreaker_clash";
         internal const string NameKey = "$se_he_facebreaker_clash";
         internal const string DescriptionKey = "$se_he_facebreaker_clash_desc";
-        private static readonly MethodInfo[] AddMethods =
+        private static readonly MethodInfo[] SeManMethods =
             typeof(SEMan).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         private static ObjectDB registeredDb;
         private static SE_Stats prototype;
@@ -43,8 +43,8 @@ namespace HaldorExpansion.Features.Cestus
             prototype.name = EffectId;
             ReflectionAccess.SetFieldIfExists(prototype, "m_name", NameKey);
             ReflectionAccess.SetFieldIfExists(prototype, "m_tooltip", DescriptionKey);
-            ReflectionAccess.SetFieldIfExists(prototype, "m_ttl", 4f);
-            ReflectionAccess.SetFieldIfExists(prototype, "m_speedModifier", -0.6f);
+            ReflectionAccess.SetFieldIfExists(prototype, "m_ttl", CestusFacebreaker.SlowDurationSeconds);
+            ReflectionAccess.SetFieldIfExists(prototype, "m_speedModifier", -CestusFacebreaker.SlowFraction);
             ObjectDB.instance.m_StatusEffects.Add(prototype);
         }
 
@@ -70,7 +70,7 @@ namespace HaldorExpansion.Features.Cestus
                 existing.ResetTime();
                 return;
             }
-            foreach (MethodInfo method in AddMethods)
+            foreach (MethodInfo method in SeManMethods)
             {
                 if (method.Name != "AddStatusEffect")
                 {
