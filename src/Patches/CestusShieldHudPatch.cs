@@ -22,7 +22,6 @@ internal static class CestusShieldHudPatch
         }
 
         // The local player is passed even when absent, leaving that case to the view.
-        var player = Player.m_localPlayer;
-        CestusHudView.UpdateCestusShieldOverlay(__instance, player);
+        CestusHudView.UpdateCestusShieldOverlay(__instance, Player.m_localPlayer);
     }
 }

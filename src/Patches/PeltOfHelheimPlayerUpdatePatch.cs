@@ -25,11 +25,11 @@ internal static class PeltOfHelheimPlayerUpdatePatch
             return;
         }
 
-        int playerId = __instance.GetInstanceID();
-        if (!ProcessedPlayers.Contains(playerId))
+        int instanceId = __instance.GetInstanceID();
+        if (!ProcessedPlayers.Contains(instanceId))
         {
             PeltOfHelheimInventoryRebind.FixItemsInInventory(__instance);
-            ProcessedPlayers.Add(playerId);
+            ProcessedPlayers.Add(instanceId);
         }
 
         PeltOfHelheimRuntime.Update(__instance);

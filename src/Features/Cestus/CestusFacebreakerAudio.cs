@@ -137,25 +137,25 @@ namespace HaldorExpansion.Features.Cestus
                 if (normalClip == null)
                 {
                     normalClip = MakeClip("HE_Facebreaker_NoStagger_ExtraClean",
-                        CestusFacebreakerAudioData.NoStaggerGzip, 71040);
+                        CestusFacebreakerAudioData.NoStaggerGzip, CestusFacebreakerAudioData.NoStaggerFrames);
                 }
 
                 if (staggerClip == null)
                 {
                     staggerClip = MakeClip("HE_Facebreaker_WithStagger_ExtraClean",
-                        CestusFacebreakerAudioData.WithStaggerGzip, 89760);
+                        CestusFacebreakerAudioData.WithStaggerGzip, CestusFacebreakerAudioData.WithStaggerFrames);
                 }
 
-                Playback previous = PlaybackByPlayer.GetValue(player, _ => new Playback());
-                if (previous.Transition != null && HaldorExpansionPlugin.Instance != null)
+                Playback playback = PlaybackByPlayer.GetValue(player, _ => new Playback());
+                if (playback.Transition != null && HaldorExpansionPlugin.Instance != null)
                 {
-                    HaldorExpansionPlugin.Instance.StopCoroutine(previous.Transition);
+                    HaldorExpansionPlugin.Instance.StopCoroutine(playback.Transition);
                 }
 
-                previous.Transition = null;
-                if (previous.Root != null)
+                playback.Transition = null;
+                if (playback.Root != null)
                 {
-                    UnityEngine.Object.Destroy(previous.Root);
+                    UnityEngine.Object.Destroy(playback.Root);
                 }
 
                 GameObject root = new GameObject("HE_Facebreaker_EmbeddedAudio");
@@ -163,15 +163,15 @@ namespace HaldorExpansion.Features.Cestus
                 root.transform.position = player.GetCenterPoint();
                 float volume = SoundVolume * AudioMan.GetSFXVolume();
 
-                previous.Root = root;
-                previous.Volume = volume;
-                previous.StaggerSelected = false;
-                previous.Normal = MakeSource(root, normalClip, local, volume);
-                previous.Stagger = MakeSource(root, staggerClip, local, 0f);
+                playback.Root = root;
+                playback.Volume = volume;
+                playback.StaggerSelected = false;
+                playback.Normal = MakeSource(root, normalClip, local, volume);
+                playback.Stagger = MakeSource(root, staggerClip, local, 0f);
 
                 double start = AudioSettings.dspTime + Math.Max(0.02f, SoundStartDelaySeconds);
-                previous.Normal.PlayScheduled(start);
-                previous.Stagger.PlayScheduled(start);
+                playback.Normal.PlayScheduled(start);
+                playback.Stagger.PlayScheduled(start);
 
                 UnityEngine.Object.Destroy(root, SoundStartDelaySeconds + staggerClip.length + 0.5f);
             }
@@ -246,7 +246,7 @@ namespace HaldorExpansion.Features.Cestus
 
         private static AudioClip MakeClip(string name, string[] gzipChunks, int frameCount)
         {
-            int byteCount = frameCount * 2 * 2;
+            int byteCount = frameCount * CestusFacebreakerAudioData.Channels * 2;
             byte[] pcm = new byte[byteCount];
             using (MemoryStream encoded = new MemoryStream(Convert.FromBase64String(string.Concat(gzipChunks)), false))
             using (System.IO.Compression.GZipStream gzip =
@@ -277,7 +277,7 @@ namespace HaldorExpansion.Features.Cestus
                 samples[i] = value / 32768f;
             }
 
-            AudioClip clip = AudioClip.Create(name, frameCount, 2, 48000, false);
+            AudioClip clip = AudioClip.Create(name, frameCount, CestusFacebreakerAudioData.Channels, CestusFacebreakerAudioData.SampleRate, false);
             if (SetClipData == null)
             {
                 throw new MissingMethodException("AudioClip.SetData(float[], int) was not found");

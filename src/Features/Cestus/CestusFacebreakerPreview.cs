@@ -124,7 +124,7 @@ namespace HaldorExpansion.Features.Cestus
                 {
                     int alongStep = FromCentre(z, SegmentsAlong / 2);
                     int acrossStep = FromCentre(x, SegmentsAcross / 2);
-                    float zNorm = alongStep / SurfaceDepth - 0.5f;
+                    float zNorm = alongStep / (float)SegmentsAlong - 0.5f;
                     float xNorm = acrossStep / (float)SegmentsAcross - 0.5f;
                     Vector3 point = centre + axis * (zNorm * length) + across * (xNorm * width);
                     int index = alongStep * (SegmentsAcross + 1) + acrossStep;
