@@ -537,7 +537,7 @@ namespace HaldorExpansion.Features.Berserker
         {
             combined = new Bounds(Vector3.zero, new Vector3(0.3f, 1.6f, 0.3f));
             furthest = Vector3.up * 0.8f;
-            bool first = false;
+            bool hasBounds = false;
             float best = -1f;
             Renderer[] renderers = weapon.GetComponentsInChildren<Renderer>();
             for (int index = 0; index < renderers.Length; index++)
@@ -552,10 +552,10 @@ namespace HaldorExpansion.Features.Berserker
                         (corner & 2) == 0 ? -1f : 1f,
                         (corner & 4) == 0 ? -1f : 1f);
                     Vector3 point = weapon.InverseTransformPoint(child.transform.TransformPoint(bounds.center + Vector3.Scale(bounds.extents, local)));
-                    if (!first)
+                    if (!hasBounds)
                     {
                         combined = new Bounds(point, Vector3.zero);
-                        first = true;
+                        hasBounds = true;
                     }
                     else combined.Encapsulate(point);
 

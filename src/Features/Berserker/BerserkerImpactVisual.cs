@@ -74,7 +74,7 @@ internal sealed class BerserkerImpactVisual : MonoBehaviour
             float radius = visualRange * (0.35f + eased * (2.3f + ringIndex * 0.55f));
             Color color = ringIndex == 0
                 ? new Color(1f, 0.055f, 0.018f, alpha * 0.88f)
-                : new Color(0.08f, 0.002f, 0.005f, alpha * Lifetime);
+                : new Color(0.08f, 0.002f, 0.005f, alpha * 0.72f);
             line.startColor = line.endColor = color;
             for (int i = 0; i < line.positionCount; i++)
             {
@@ -88,7 +88,7 @@ internal sealed class BerserkerImpactVisual : MonoBehaviour
             if (spokes[i] == null) continue;
             Color color = i % 2 == 0
                 ? new Color(0.95f, 0.04f, 0.015f, alpha * 0.82f)
-                : new Color(0.09f, 0.002f, 0.005f, alpha * Lifetime);
+                : new Color(0.09f, 0.002f, 0.005f, alpha * 0.72f);
             spokes[i].startColor = spokes[i].endColor = color;
             spokes[i].transform.localScale = Vector3.one * (0.58f + eased * 0.85f);
         }

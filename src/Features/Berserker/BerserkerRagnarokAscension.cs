@@ -20,7 +20,7 @@ namespace HaldorExpansion.Features.Berserker{
    for(int i=0;i<emitters.Count;i++){var ps=emitters[i];if(!ps)continue;var e=ps.emission;e.rateOverTime=rates[i]*multiplier;}
   }
   void SetConvergence(float amount){
-   for(int i=0;i<emitters.Count;i++){var ps=emitters[i];if(!ps)continue;var origin=origins[i];float radial=Mathf.Lerp(1,.22f,amount);ps.transform.localPosition=new Vector3(origin.x*radial,origin.y+amount*.13f,origin.z*radial);var shape=ps.shape;shape.radius=radii[i]*Mathf.Lerp(1,.38f,amount);var velocity=base.transform.position;var offset=ps.transform.position-velocity;var v=ps.velocityOverLifetime;v.enabled=true;v.space=ParticleSystemSimulationSpace.World;float x=-offset.x*amount*.32f,z=-offset.z*amount*.32f;v.x=new ParticleSystem.MinMaxCurve(x,x);v.z=new ParticleSystem.MinMaxCurve(z,z);}
+   for(int i=0;i<emitters.Count;i++){var ps=emitters[i];if(!ps)continue;var origin=origins[i];float radial=Mathf.Lerp(1,.22f,amount);ps.transform.localPosition=new Vector3(origin.x*radial,origin.y+amount*.13f,origin.z*radial);var shape=ps.shape;shape.radius=radii[i]*Mathf.Lerp(1,.38f,amount);var center=base.transform.position;var offset=ps.transform.position-center;var v=ps.velocityOverLifetime;v.enabled=true;v.space=ParticleSystemSimulationSpace.World;float x=-offset.x*amount*.32f,z=-offset.z*amount*.32f;v.x=new ParticleSystem.MinMaxCurve(x,x);v.z=new ParticleSystem.MinMaxCurve(z,z);}
   }
  }
 }

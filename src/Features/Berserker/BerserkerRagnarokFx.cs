@@ -106,7 +106,7 @@ namespace HaldorExpansion.Features.Berserker
                 0.04f,
                 0.10f,
                 0.35f,
-                CastBellDelaySeconds,
+                1.3f,
                 190);
             ParticleSystem.MainModule sparkMain = sparks.main;
             sparkMain.startColor = palette.Evaluate(0.12f);
@@ -202,7 +202,7 @@ namespace HaldorExpansion.Features.Berserker
             noise.enabled = true;
             noise.strength = new ParticleSystem.MinMaxCurve(0.08f, 0.19f);
             noise.frequency = 0.48f;
-            noise.scrollSpeed = SkywardAuraStartDelaySeconds;
+            noise.scrollSpeed = 0.3f;
             ParticleSystem.EmissionModule emission = system.emission;
             emission.enabled = true;
             emission.rateOverTime = 0f;
@@ -217,16 +217,16 @@ namespace HaldorExpansion.Features.Berserker
                 return;
             }
 
-            Vector3[] globalOrigins =
+            Vector3[] lightningOrigins =
             {
                 new Vector3(-0.34f, -0.54f, 0.10f), new Vector3(0.34f, -0.54f, -0.10f),
                 new Vector3(0f, 0.04f, 0.24f), new Vector3(0f, 0.26f, -0.24f)
             };
             int burst = Mathf.RoundToInt(7f * Mathf.Clamp(intensity, 1f, 2f));
 
-            for (int i = 0; i < globalOrigins.Length; i++)
+            for (int i = 0; i < lightningOrigins.Length; i++)
             {
-                ParticleSystem lightning = CreateThunderbloodLightning(parent, globalOrigins[i], true);
+                ParticleSystem lightning = CreateThunderbloodLightning(parent, lightningOrigins[i], true);
                 if (lightning == null)
                 {
                     continue;
@@ -380,12 +380,12 @@ namespace HaldorExpansion.Features.Berserker
 
                     if (castAudio == null)
                     {
-                        AudioSource[] cast = prefab.GetComponentsInChildren<AudioSource>(true);
-                        for (int i = 0; i < cast.Length; i++)
+                        AudioSource[] audioSources = prefab.GetComponentsInChildren<AudioSource>(true);
+                        for (int i = 0; i < audioSources.Length; i++)
                         {
-                            if (cast[i] != null && cast[i].clip != null)
+                            if (audioSources[i] != null && audioSources[i].clip != null)
                             {
-                                castAudio = cast[i].clip;
+                                castAudio = audioSources[i].clip;
                                 break;
                             }
                         }
@@ -419,7 +419,7 @@ namespace HaldorExpansion.Features.Berserker
             source.pitch = 1f;
             source.volume = (localPlayer ? 0.82f : 0.62f) * AudioMan.GetSFXVolume();
             source.Play();
-            UnityEngine.Object.Destroy(audioObject, (castAudio.length / source.pitch) + SkywardAuraStartDelaySeconds);
+            UnityEngine.Object.Destroy(audioObject, (castAudio.length / source.pitch) + 0.3f);
         }
 
         private static ParticleSystem MakeCloud(
@@ -519,7 +519,7 @@ namespace HaldorExpansion.Features.Berserker
             }
 
             float thunderbloodScale = Mathf.Lerp(
-                ThunderbloodLightningHeightOffset,
+                0.85f,
                 1.25f,
                 Mathf.Clamp01(strength));
 
@@ -596,7 +596,7 @@ namespace HaldorExpansion.Features.Berserker
             ParticleSystem.MainModule main = system.main;
             main.loop = true;
             main.startLifetime = new ParticleSystem.MinMaxCurve(2.20f, 3.0f);
-            main.startSize = new ParticleSystem.MinMaxCurve(0.58f, SkywardAuraEmissionSeconds);
+            main.startSize = new ParticleSystem.MinMaxCurve(0.58f, 1.1f);
             main.startSpeed = 0f;
             main.gravityModifier = 0f;
             main.simulationSpeed = 1f;

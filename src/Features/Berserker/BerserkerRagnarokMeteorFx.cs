@@ -341,7 +341,7 @@ namespace HaldorExpansion.Features.Berserker
                 flame
                     ? new AnimationCurve(new Keyframe(0f, 0.65f), new Keyframe(0.18f, 1f),
                         new Keyframe(1f, 0.12f))
-                    : new AnimationCurve(new Keyframe(0f, 0.65f), new Keyframe(0.5f, MeteorImpactSmokeScale),
+                    : new AnimationCurve(new Keyframe(0f, 0.65f), new Keyframe(0.5f, 1.15f),
                         new Keyframe(1f, 1.75f)));
 
             ParticleSystemRenderer renderer = particles.GetComponent<ParticleSystemRenderer>();

@@ -207,18 +207,18 @@ namespace HaldorExpansion.Features.Berserker
                 return;
             Vector2 flatTarget = UnityEngine.Random.insideUnitCircle * impactRadius;
             Vector3 target = center + new Vector3(flatTarget.x, 0f, flatTarget.y);
-            Vector3 far = player.GetLookDir();
-            far.y = 0f;
-            if (far.sqrMagnitude <= 0.0001f)
+            Vector3 flatForward = player.GetLookDir();
+            flatForward.y = 0f;
+            if (flatForward.sqrMagnitude <= 0.0001f)
             {
-                far = player.transform.forward;
-                far.y = 0f;
+                flatForward = player.transform.forward;
+                flatForward.y = 0f;
             }
-            far.Normalize();
-            Vector3 lateral = Vector3.Cross(Vector3.up, far).normalized;
+            flatForward.Normalize();
+            Vector3 lateral = Vector3.Cross(Vector3.up, flatForward).normalized;
             float distance = UnityEngine.Random.Range(MeteorHorizontalDistanceMin, MeteorHorizontalDistanceMax);
             float jitter = UnityEngine.Random.Range(-MeteorLateralJitter, MeteorLateralJitter);
-            Vector3 origin = target - far * distance + lateral * jitter + Vector3.up * MeteorSpawnHeight;
+            Vector3 origin = target - flatForward * distance + lateral * jitter + Vector3.up * MeteorSpawnHeight;
             Vector3 velocity = (target - origin).normalized * MeteorVelocity;
             GameObject meteor = UnityEngine.Object.Instantiate(prefab, origin, Quaternion.LookRotation(velocity));
             Projectile projectile = meteor != null ? meteor.GetComponent<Projectile>() : null;

@@ -113,7 +113,7 @@ namespace HaldorExpansion.Features.Berserker
             // Without a local player or environment manager, all storms are dropped and darkness
             // is zeroed.
             if (!BerserkerEffects.CanRender || Player.m_localPlayer == null || EnvMan.instance == null) { Reset(); return; }
-            Vector3 player = Player.m_localPlayer.transform.position;
+            Vector3 playerPosition = Player.m_localPlayer.transform.position;
             float target = 0.0f, time = Time.time;
             Expired.Clear();
             foreach (KeyValuePair<Player, Storm> pair in Storms)
@@ -125,25 +125,25 @@ namespace HaldorExpansion.Features.Berserker
                     || (storm.StoppedAt >= 0.0f && time - storm.StoppedAt >= LateImpactGraceSeconds))
                     BeginRecovery(storm);
                 // Fade-in over 2 s: at 1 s the ratio is 0.5 and SmoothStep gives 0.5.
-                float start = Mathf.SmoothStep(0.0f, 1.0f, Mathf.Clamp01((time - storm.StartedAt) / DarkenSeconds));
+                float strength = Mathf.SmoothStep(0.0f, 1.0f, Mathf.Clamp01((time - storm.StartedAt) / DarkenSeconds));
                 if (storm.FadeStartedAt >= 0.0f)
                 {
                     float fade = Mathf.Clamp01((time - storm.FadeStartedAt) / RecoverSeconds);
-                    start *= 1.0f - Mathf.SmoothStep(0.0f, 1.0f, fade);
+                    strength *= 1.0f - Mathf.SmoothStep(0.0f, 1.0f, fade);
                     // After 2.5 s of fading this storm adds nothing, so it is queued for removal.
                     if (fade >= 1.0f) { Expired.Add(pair.Key); continue; }
                 }
                 // Before release the area follows the caster; afterwards it stays at the center
                 // given to Release.
                 Vector3 center = storm.Released || storm.Caster == null ? storm.Center : storm.Caster.transform.position;
-                float dx = center.x - player.x, dz = center.z - player.z;
+                float dx = center.x - playerPosition.x, dz = center.z - playerPosition.z;
                 float distance = Mathf.Sqrt(dx * dx + dz * dz);
                 // Example: at distance 64, (64 - 58) / 12 = 0.5, SmoothStep gives 0.5, and falloff
                 // is 0.5; at 58 or less it is 1, and at 70 or more it is 0.
                 float falloff = 1.0f - Mathf.SmoothStep(0.0f, 1.0f,
                     Mathf.Clamp01((distance - (WeatherRadius - EdgeBlendWidth)) / EdgeBlendWidth));
                 // Overlapping storms don't add up; the strongest one wins.
-                target = Mathf.Max(target, start * falloff);
+                target = Mathf.Max(target, strength * falloff);
             }
             foreach (Player caster in Expired) Storms.Remove(caster);
             // Moves by at most deltaTime / 0.65 per frame, so a full swing from 0 to 1 takes 0.65

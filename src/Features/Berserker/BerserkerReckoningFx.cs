@@ -254,18 +254,18 @@ internal static class BerserkerReckoningFx
         int n = Mathf.RoundToInt(22050f * duration);
         float[] data = new float[n];
         System.Random rng = new System.Random(seed);
-        double low = 0, band = 0, lp = 0; bool blade = seed == 0x2c7; bool siphon = seed == 719;
+        double low = 0, band = 0, lp = 0; bool heavyHit = seed == 0x2c7; bool siphon = seed == 719;
         for (int i = 0; i < n; i++)
         {
             double t = i / 22050.0, p = t / duration;
             double noise = rng.NextDouble() * 2.0 - 1.0;
             low += (noise - low) * .04; band += ((noise - low) - band) * .4;
-            double env = blade ? Math.Exp(-t * 11.0) : siphon ? Math.Min(1.0, t / .09) * Math.Pow(1.0 - p, 1.3) : Math.Pow(p, 1.4) * Math.Min(1.0, (duration - t) / .09);
-            double freq = blade ? 108 - 80 * p : siphon ? 145 + 255 * p : 65 + 320 * p * p;
+            double env = heavyHit ? Math.Exp(-t * 11.0) : siphon ? Math.Min(1.0, t / .09) * Math.Pow(1.0 - p, 1.3) : Math.Pow(p, 1.4) * Math.Min(1.0, (duration - t) / .09);
+            double freq = heavyHit ? 108 - 80 * p : siphon ? 145 + 255 * p : 65 + 320 * p * p;
             lp += 2 * Math.PI * freq / 22050.0;
             double tone = Math.Sin(lp) + .32 * Math.Sin(lp * .5);
-            double click = blade ? band * Math.Exp(-t * 55.0) : band * (siphon ? .10 : .08);
-            double sample = (tone * (blade ? .60 : .38) + low * 1.55 + click * .75) * env;
+            double click = heavyHit ? band * Math.Exp(-t * 55.0) : band * (siphon ? .10 : .08);
+            double sample = (tone * (heavyHit ? .60 : .38) + low * 1.55 + click * .75) * env;
             data[i] = (float)Math.Max(-.94, Math.Min(.94, sample));
         }
         try
