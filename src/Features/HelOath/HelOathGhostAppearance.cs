@@ -105,10 +105,10 @@ namespace HaldorExpansion.Features.HelOath
             {
                 Texture overlay = source.GetTexture(propertyName);
                 if (overlay == null) continue;
-                Color[] lower = ReadPixels(overlay, width, height);
+                Color[] overlayPixels = ReadPixels(overlay, width, height);
                 for (int i = 0; i < output.Length; i++)
                 {
-                    Color c = Color.Lerp(output[i], lower[i], lower[i].a);
+                    Color c = Color.Lerp(output[i], overlayPixels[i], overlayPixels[i].a);
                     c.a = 1f;
                     output[i] = c;
                 }

@@ -66,9 +66,9 @@ namespace HaldorExpansion.Features.HelOath
         internal void BeginSwapAura(int selected, string token)
         {
             if (selected < 0 || selected >= ghosts.Length) return;
-            HelOathGhostVisual athlete = ghosts[selected];
-            if (athlete != null && athlete.Token == token && !athlete.Retiring)
-                HelOathSoulSwapEffects.PlayGhostAura(athlete);
+            HelOathGhostVisual ghost = ghosts[selected];
+            if (ghost != null && ghost.Token == token && !ghost.Retiring)
+                HelOathSoulSwapEffects.PlayGhostAura(ghost);
         }
 
         internal bool TryResolveSwap(int selected, string token, out Vector3 landing)

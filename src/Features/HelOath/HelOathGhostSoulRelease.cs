@@ -35,9 +35,9 @@ namespace HaldorExpansion.Features.HelOath
 
             float fadeDelay = Mathf.Clamp(0.35f, 0f, 0.95f);
             float effectAlpha = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - fadeDelay) / (1f - fadeDelay)));
-            float residentFade = Mathf.Clamp(0.45f, 0.01f, 1f);
-            float residentAlpha = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / residentFade));
-            aura.UpdateRelease(effectAlpha, residentAlpha);
+            float emissionFade = Mathf.Clamp(0.45f, 0.01f, 1f);
+            float emissionAmount = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / emissionFade));
+            aura.UpdateRelease(effectAlpha, emissionAmount);
             if (t >= 1f)
                 aura.DestroyResources();
         }

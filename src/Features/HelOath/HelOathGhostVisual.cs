@@ -101,7 +101,7 @@ namespace HaldorExpansion.Features.HelOath
                 Vector3 dir=Quaternion.Euler(0,UnityEngine.Random.Range(0f,360f),0)*facing; if(Vector3.Dot(dir,facing)>.45f&&UnityEngine.Random.value<.75f) continue;
                 float distance=initial?UnityEngine.Random.Range(3.2f,4.8f):UnityEngine.Random.Range(3.8f,8f); p=center+dir*distance; if(!TryGround(p,center.y,out float y)||Mathf.Abs(y-center.y)>2.5f) continue; p.y=y;
                 if(!Room(p,true)||!BodyClear(p)||!RouteClear(initial?center:previous,p)) continue;
-                if(initial) return p; Vector3 step=p-previous; step.y=0; if(step.sqrMagnitude<3.5f*3.5f) continue; Vector3 owt=center-previous; owt.y=0; float n=Mathf.Clamp01(Vector3.Dot(owt,step)/step.sqrMagnitude); if((owt-step*n).sqrMagnitude<1.5f*1.5f) continue; return p;
+                if(initial) return p; Vector3 step=p-previous; step.y=0; if(step.sqrMagnitude<3.5f*3.5f) continue; Vector3 toOwner=center-previous; toOwner.y=0; float n=Mathf.Clamp01(Vector3.Dot(toOwner,step)/step.sqrMagnitude); if((toOwner-step*n).sqrMagnitude<1.5f*1.5f) continue; return p;
             }
             if(initial) for(int wide=0;wide<24;wide++) { float radius=3*(1+wide/8); p=center+Quaternion.Euler(0,index*120+wide%8*45,0)*Vector3.forward*radius; if(TryGround(p,center.y,out float y)&&Mathf.Abs(y-center.y)<=2.5f){p.y=y;if(Room(p,true)&&BodyClear(p)&&RouteClear(center,p))return p;} }
             return initial? center : previous;
@@ -149,11 +149,11 @@ namespace HaldorExpansion.Features.HelOath
             if(!wanted) { if(!departure.Fading) model.CancelActions(); departure.BeginFade(releaseSoul); opacity=Mathf.MoveTowards(opacity,0,dt/FadeOutSeconds); Vector3 stop=Move(owner,root.transform.position,true,false,dt); model.Animate(root.transform.InverseTransformDirection(stop),false,dt,true); appearance.SetFade(BodyFade(opacity),Time.time,index,departure.Retiring,opacity); return opacity>0; }
             departure.Reappear();
             Vector3 goal=departure.Retiring?root.transform.position:Target(owner,formation);
-            Vector3 owt=owner.transform.position-root.transform.position; owt.y=0;
+            Vector3 toOwner=owner.transform.position-root.transform.position; toOwner.y=0;
             if(!departure.Retiring&&!recalling) {
                 if(Mathf.Abs(owner.transform.position.y-Position.y)>2.8f&&TryLevelGround(owner.transform.position,owner.transform.position.y,out float _)) floorMismatchSeconds+=dt; else floorMismatchSeconds=0;
                 if(floorMismatchSeconds>=.8f) { floorRecall=true; recalling=true; }
-                else if(owt.sqrMagnitude>(IsGuardian?33:14)*(IsGuardian?33:14)||(blockedSeconds>(IsGuardian?3:1.5f)&&owt.sqrMagnitude>(IsGuardian?10:7.5f)*(IsGuardian?10:7.5f))) { floorRecall=!OnOwnerLevel(owner.transform.position); recalling=true; }
+                else if(toOwner.sqrMagnitude>(IsGuardian?33:14)*(IsGuardian?33:14)||(blockedSeconds>(IsGuardian?3:1.5f)&&toOwner.sqrMagnitude>(IsGuardian?10:7.5f)*(IsGuardian?10:7.5f))) { floorRecall=!OnOwnerLevel(owner.transform.position); recalling=true; }
             }
             if(recalling) { opacity=Mathf.MoveTowards(opacity,0,dt/.25f); if(opacity<=0) FinishRecall(owner,formation); appearance.SetFade(BodyFade(opacity),Time.time,index,false,opacity);return true; }
             opacity=Mathf.MoveTowards(opacity,1,dt/FadeInSeconds); bool materializing=initialMaterializing&&opacity<.95f; if(!materializing) initialMaterializing=false;
@@ -184,7 +184,7 @@ namespace HaldorExpansion.Features.HelOath
             if(shotFacing) { speed=HelOathGhostMotion.FacingSpeed(speed,0,1,dt,followStyle,true);blockedSeconds=0;return Vector3.zero; }
             Vector3 forward=root.transform.forward;forward.y=0;forward.Normalize();
             float facing=moving?Mathf.Clamp(Vector3.Dot(forward,step),-1,1):1;
-            Vector3 owt=owner.transform.position-previous;owt.y=0; float maxSpeed=!IsGuardian&&followStyle&&owt.sqrMagnitude>8*8?16:14;float desired=!moving?0:followStyle&&ownerVelocity.sqrMagnitude>.6f*.6f?HelOathGhostMotion.PursuitSpeed(distance,distance>.01f?Vector3.Dot(ownerVelocity,toGoal/distance):0,maxSpeed):HelOathGhostMotion.DesiredSpeed(distance,followStyle?maxSpeed:1.8f); speed=HelOathGhostMotion.FacingSpeed(speed,desired,facing,dt,followStyle,!moving);
+            Vector3 toOwner=owner.transform.position-previous;toOwner.y=0; float maxSpeed=!IsGuardian&&followStyle&&toOwner.sqrMagnitude>8*8?16:14;float desired=!moving?0:followStyle&&ownerVelocity.sqrMagnitude>.6f*.6f?HelOathGhostMotion.PursuitSpeed(distance,distance>.01f?Vector3.Dot(ownerVelocity,toGoal/distance):0,maxSpeed):HelOathGhostMotion.DesiredSpeed(distance,followStyle?maxSpeed:1.8f); speed=HelOathGhostMotion.FacingSpeed(speed,desired,facing,dt,followStyle,!moving);
             Vector3 next=previous+forward*(speed*Mathf.Max(0,dt));
             if(TryGround(next,previous.y,out float support)&&support-previous.y<=.65f&&previous.y-support<1.5f) { next.y=HelOathGhostMotion.GroundY(previous.y,support,dt); if(!BodyClear(next)||!RouteClear(previous,next)||!PeerStep(previous,next)) { next=previous;speed=0; } }
             else { next=previous;speed=0; }
@@ -233,9 +233,9 @@ namespace HaldorExpansion.Features.HelOath
         }
         private bool TryGround(Vector3 position,float referenceY,out float support) {
             support=float.NegativeInfinity; const float clearance=.28f;
-            for(int s=0;s<5;s++) { Vector3 visual=position; if(s==1)visual.x+=clearance; else if(s==2)visual.x-=clearance; else if(s==3)visual.z+=clearance; else if(s==4)visual.z-=clearance; float terrain=float.NegativeInfinity;if(ZoneSystem.instance==null||!ZoneSystem.instance.GetGroundHeight(visual,out terrain))terrain=float.NegativeInfinity;
+            for(int s=0;s<5;s++) { Vector3 sample=position; if(s==1)sample.x+=clearance; else if(s==2)sample.x-=clearance; else if(s==3)sample.z+=clearance; else if(s==4)sample.z-=clearance; float terrain=float.NegativeInfinity;if(ZoneSystem.instance==null||!ZoneSystem.instance.GetGroundHeight(sample,out terrain))terrain=float.NegativeInfinity;
                 float ceiling=Mathf.Max(referenceY+1.5f,terrain+1.5f);
-                int hits=Physics.RaycastNonAlloc(new Vector3(visual.x,ceiling,visual.z),Vector3.down,groundHits,32,GroundMask,QueryTriggerInteraction.Ignore);float nearest=float.PositiveInfinity,floor=terrain;
+                int hits=Physics.RaycastNonAlloc(new Vector3(sample.x,ceiling,sample.z),Vector3.down,groundHits,32,GroundMask,QueryTriggerInteraction.Ignore);float nearest=float.PositiveInfinity,floor=terrain;
                 for(int h=0;h<hits;h++) { RaycastHit hit=groundHits[h]; if(hit.normal.y<.25f||hit.point.y<terrain-.05f)continue;float d=Mathf.Abs(hit.point.y-referenceY);if(d<nearest){nearest=d;floor=hit.point.y;}}
                 if(!float.IsNegativeInfinity(floor)) support=Mathf.Max(support,floor+.1f);
             }
