@@ -46,7 +46,7 @@ namespace HaldorExpansion.Features.HelOath
                 float flightDuration = packet.ReadSingle();
                 if (bodyToken == null || bodyToken.Length != 32 || !System.Guid.TryParseExact(bodyToken, "N", out _))
                     return;
-                if (ghostIndex < 0 || ghostIndex >= 3)
+                if (ghostIndex < 0 || ghostIndex >= HelOathGhostRules.Limit)
                     return;
                 if (!Finite(position) || !Finite(speed) || !Finite(fall) || speed.sqrMagnitude > 1000000f || fall < 0f || fall > 100f)
                     return;

@@ -7,7 +7,7 @@ namespace HaldorExpansion.Features.HelOath
     internal sealed class HelOathGhostCompanions : MonoBehaviour
     {
         private const float RemoteReleaseGrace = 0.9f;
-        private readonly HelOathGhostVisual[] ghosts = new HelOathGhostVisual[3];
+        private readonly HelOathGhostVisual[] ghosts = new HelOathGhostVisual[HelOathGhostRules.Limit];
         private readonly List<HelOathGhostVisual> retiring = new List<HelOathGhostVisual>();
         private readonly List<PendingShot> pending = new List<PendingShot>();
         private readonly List<RemotePending> remotePending = new List<RemotePending>();
@@ -152,18 +152,18 @@ namespace HaldorExpansion.Features.HelOath
             return i < ghosts.Length ? ghosts[i] : retiring[i - ghosts.Length];
         }
 
-        internal bool HasRoom(HelOathGhostVisual self, Vector3 point, bool reservations, float clearance = 3f)
+        internal bool HasRoom(HelOathGhostVisual self, Vector3 point, bool reservations, float clearance = HelOathGhostSpacing.Preferred)
         {
             for (int i = 0; i < PeerCount; i++)
             {
                 HelOathGhostVisual peer = Peer(i);
                 if (peer == null || peer == self || !peer.ReservesSpace) continue;
                 Vector3 body = point - peer.Position;
-                if (Mathf.Abs(body.y) < 1.5f &&
+                if (Mathf.Abs(body.y) < HelOathGhostSpacing.HeightTolerance &&
                     body.x * body.x + body.z * body.z < clearance * clearance) return false;
                 if (!reservations || !peer.HasReservedTarget) continue;
                 Vector3 reservation = point - peer.ReservedTarget;
-                if (Mathf.Abs(reservation.y) < 1.5f &&
+                if (Mathf.Abs(reservation.y) < HelOathGhostSpacing.HeightTolerance &&
                     reservation.x * reservation.x + reservation.z * reservation.z < clearance * clearance) return false;
             }
             return true;
@@ -176,7 +176,7 @@ namespace HaldorExpansion.Features.HelOath
                 HelOathGhostVisual peer = Peer(i);
                 if (peer == null || peer == self || !peer.ReservesSpace) continue;
                 Vector3 other = peer.Position;
-                if (Mathf.Min(Mathf.Abs(from.y - other.y), Mathf.Abs(to.y - other.y)) >= 1.5f) continue;
+                if (Mathf.Min(Mathf.Abs(from.y - other.y), Mathf.Abs(to.y - other.y)) >= HelOathGhostSpacing.HeightTolerance) continue;
                 if (!HelOathGhostSpacing.CanMove(from.x, from.z, to.x, to.z, other.x, other.z)) return false;
             }
             return true;
@@ -190,7 +190,7 @@ namespace HaldorExpansion.Features.HelOath
                 HelOathGhostVisual peer = Peer(i);
                 if (peer == null || peer == self || !peer.ReservesSpace) continue;
                 Vector3 delta = self.Position - peer.Position;
-                if (Mathf.Abs(delta.y) >= 1.5f) continue;
+                if (Mathf.Abs(delta.y) >= HelOathGhostSpacing.HeightTolerance) continue;
                 delta.y = 0f;
                 float distance = delta.magnitude;
                 if (distance >= 2.58f) continue;

@@ -7,7 +7,7 @@ namespace HaldorExpansion.Features.HelOath
         private float focusUntil, followUntil;
         internal bool Following { get; private set; }
         internal bool Focused(float now) { return now < focusUntil; }
-        internal void Focus(float now) { focusUntil = Math.Max(focusUntil, now + 2.2f); }
+        internal void Focus(float now) { focusUntil = Math.Max(focusUntil, now + HelOathGhostMotion.CombatHoldSeconds); }
 
         internal void Update(float now, float ownerSpeed, float ownerDistance, bool aiming)
         {
@@ -23,9 +23,9 @@ namespace HaldorExpansion.Features.HelOath
         internal void UpdateEscort(float now, float ownerSpeed, float ownerDistance, bool aiming)
         {
             if (aiming) Focus(now);
-            if (ownerSpeed > 0.55f || ownerDistance > 6.7f)
-            { Following = true; followUntil = now + 0.65f; }
-            else if (now >= followUntil && ownerDistance <= 5.9f)
+            if (ownerSpeed > HelOathGhostMotion.EscortMoveThreshold || ownerDistance > HelOathGhostMotion.EscortRejoinDistance)
+            { Following = true; followUntil = now + HelOathGhostMotion.EscortFollowReleaseSeconds; }
+            else if (now >= followUntil && ownerDistance <= HelOathGhostMotion.EscortHoldMaxRadius)
                 Following = false;
         }
     }

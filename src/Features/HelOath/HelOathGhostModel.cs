@@ -31,7 +31,7 @@ namespace HaldorExpansion.Features.HelOath
         private bool[] drawParameters;
         private int drawHash;
         private bool hasDraw;
-        internal float ReactionDelay { get; private set; } = .15f;
+        internal float ReactionDelay { get; private set; } = HelOathGhostRules.ReactionMin;
         private const float ReleasePlaybackRate = 1.5f;
         private const float FallbackReleaseClipSeconds = .8f;
         private const float ReleaseBlendAllowance = .06f;
@@ -71,8 +71,8 @@ namespace HaldorExpansion.Features.HelOath
         internal bool HasQueuedShots => queuedDraws.Count > 0;
         internal bool ReleasingShot => bowCycle.Releasing(UnityEngine.Time.time);
         internal bool ShouldFaceShot => ReleasingShot
-            ? UnityEngine.Time.time - releaseStartedAt < .18f
-            : queuedDraws.Count > 0 && UnityEngine.Time.time >= queuedDraws[0].Due && bowCycle.DrawProgress >= .3f;
+            ? UnityEngine.Time.time - releaseStartedAt < HelOathGhostMotion.ShotFacingAfterFire
+            : queuedDraws.Count > 0 && UnityEngine.Time.time >= queuedDraws[0].Due && bowCycle.DrawProgress >= HelOathGhostMotion.ShotFacingDrawFraction;
         internal int QueueShot(float due, Vector3 aim)
         {
             var pose = lastDrawing;
@@ -252,7 +252,7 @@ namespace HaldorExpansion.Features.HelOath
                 resting.Rotations[i] = bowBones[i].Value.localRotation;
                 resting.Scales[i] = bowBones[i].Value.localScale;
             }
-            ReactionDelay = UnityEngine.Random.Range(.15f, .4f);
+            ReactionDelay = UnityEngine.Random.Range(HelOathGhostRules.ReactionMin, HelOathGhostRules.ReactionMax);
             bowCycle.RequiredDraw = UnityEngine.Random.Range(.3f, .38f);
             Capture();
             Apply(snapshots[0], Vector3.zero, 0f);
@@ -511,7 +511,7 @@ namespace HaldorExpansion.Features.HelOath
             {
                 animator.SetLayerWeight(releaseStateLayer, Mathf.Max(releaseStateWeight, animator.GetLayerWeight(releaseStateLayer)));
                 animator.Play(releaseStateHash, releaseStateLayer,
-                    Mathf.Min(.99f, (now - releaseStartedAt) / Mathf.Max(.12f, ReleaseDuration)));
+                    Mathf.Min(.99f, (now - releaseStartedAt) / Mathf.Max(HelOathGhostBowCycle.MinimumRelease, ReleaseDuration)));
                 resolved = true;
             }
             if (resolved) animator.Update(0f);

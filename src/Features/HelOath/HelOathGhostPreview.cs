@@ -9,7 +9,7 @@ namespace HaldorExpansion.Features.HelOath
         private const string CountKey = "he_hel_ghost_count_v2";
         private const string VisibleKey = "he_hel_ghost_visible_v3";
         private static readonly HelOathGhostState State = new HelOathGhostState();
-        private static readonly HelOathGhostRoster Roster = new HelOathGhostRoster(3);
+        private static readonly HelOathGhostRoster Roster = new HelOathGhostRoster(HelOathGhostRules.Limit);
         private static readonly string[] BodyKeys =
         {
             "he_hel_body_0_v1",
@@ -40,7 +40,7 @@ namespace HaldorExpansion.Features.HelOath
         {
             return player != null && !player.IsDead() && !player.IsTeleporting() &&
                 !player.InCutscene() && HelOathRuntime.Equipped(player) &&
-                player.GetCurrentWeapon().m_quality >= 10;
+                player.GetCurrentWeapon().m_quality >= HelOathGhostRules.RequiredQuality;
         }
 
         internal static void Register(Player player, ZNetView view)
@@ -117,7 +117,7 @@ namespace HaldorExpansion.Features.HelOath
             ZNetView networkView = HelOathNetwork.View(player);
             int count = networkView != null && networkView.IsValid() &&
                 !player.IsDead() && !player.IsTeleporting()
-                ? Mathf.Clamp(networkView.GetZDO().GetInt(CountKey, 0), 0, 3)
+                ? Mathf.Clamp(networkView.GetZDO().GetInt(CountKey, 0), 0, HelOathGhostRules.Limit)
                 : 0;
             var ghosts = player.GetComponent<HelOathGhostCompanions>();
             bool eligible = networkView != null && networkView.IsValid() &&

@@ -14,7 +14,7 @@ namespace HaldorExpansion.Features.HelOath
         private readonly HelOathGhostDeparture departure = new HelOathGhostDeparture();
         private readonly RaycastHit[] groundHits = new RaycastHit[32]; private GameObject root; private HelOathGhostCompanions companions; private float nextPeerTarget; private float nextGuardianChoice; private Vector3 guardianGoal; private bool hasGuardianGoal, guardianPositioning, initialMaterializing; private int index; private float opacity, speed; private Vector3 destination, followOffset, focusDirection, combatAim, ownerVelocity; private float nextAimCheck, blockedSeconds, detourSide, detourUntil, nextSteer; private bool repositioning; private Vector3 lastSteerGoal, steering; private float nextRoam, nextRetarget; private bool hasDestination, resting, finalShotStarted, recalling, floorRecall; private float floorMismatchSeconds, nextFloorRecallSearch;
         private const float FadeInSeconds = 1.25f, MistLeadFraction = 0.22f, SpawnLift = .14f, FadeOutSeconds = 2.4f;
-        private bool disposed; private bool IsGuardian => index==0;
+        private bool disposed; private bool IsGuardian => index==HelOathGhostMotion.GuardianIndex;
         internal bool Exists=>root!=null&&!disposed;
         internal Vector3 Position=>root.transform.position; internal Vector3 ReservedTarget=>destination; internal bool HasReservedTarget=>hasDestination&&!resting&&!departure.Retiring;
         internal bool ReservesSpace=>Exists&&(!recalling||opacity>.08f)&&(!departure.Fading||opacity>.08f);
@@ -22,7 +22,7 @@ namespace HaldorExpansion.Features.HelOath
         internal bool Recalling=>recalling;
         internal bool CanFire=>Exists&&!recalling&&departure.CanFire;
         internal bool CanKeepShot=>Exists&&departure.CanFire;
-        internal bool OnOwnerLevel(Vector3 ownerPosition) { return Exists&&Mathf.Abs(Position.y-ownerPosition.y)<=2.8f; }
+        internal bool OnOwnerLevel(Vector3 ownerPosition) { return Exists&&Mathf.Abs(Position.y-ownerPosition.y)<=HelOathGhostMotion.VerticalFloorGap; }
         internal float ReactionDelay=>model.ReactionDelay; internal bool HasQueuedShots=>model.HasQueuedShots;
         internal Vector3 ShotOrigin=>root.transform.position+Vector3.up*1.35f+root.transform.forward*.35f;
         internal bool TrySwapLanding(out Vector3 position) {
@@ -66,14 +66,14 @@ namespace HaldorExpansion.Features.HelOath
             }
             if(!sameFloor) {
                 if(!TryGuardianGoal(owner,formation,out target)) target=PickDestination(owner,formation,true);
-                if(!Room(target,true)||!BodyClear(target)||Mathf.Abs(target.y-owner.transform.position.y)>2.8f) if(TrySameFloorRecall(owner,formation,out Vector3 same)) target=same;
+                if(!Room(target,true)||!BodyClear(target)||Mathf.Abs(target.y-owner.transform.position.y)>HelOathGhostMotion.VerticalFloorGap) if(TrySameFloorRecall(owner,formation,out Vector3 same)) target=same;
             }
             if(!Room(target,true)||!BodyClear(target)) {
-                if(finalVolley&&(Position-owner.transform.position).sqrMagnitude<27*27&&(companions==null||companions.HasRoom(this,Position,false,2.5f))&&BodyClear(Position)&&TryGround(Position,Position.y,out float y)&&Mathf.Abs(y-Position.y)<.5f) { recalling=false; speed=0; opacity=Mathf.Max(opacity,.4f); }
+                if(finalVolley&&(Position-owner.transform.position).sqrMagnitude<27*27&&(companions==null||companions.HasRoom(this,Position,false,HelOathGhostSpacing.Minimum))&&BodyClear(Position)&&TryGround(Position,Position.y,out float y)&&Mathf.Abs(y-Position.y)<.5f) { recalling=false; speed=0; opacity=Mathf.Max(opacity,.4f); }
                 return;
             }
             if(sameFloor) root.transform.position=target;
-            else { if(!TryGround(target,owner.transform.position.y,out float y)) y=owner.transform.position.y+.1f; root.transform.position=new Vector3(target.x,y,target.z); }
+            else { if(!TryGround(target,owner.transform.position.y,out float y)) y=owner.transform.position.y+HelOathGhostMotion.GroundClearance; root.transform.position=new Vector3(target.x,y,target.z); }
             destination=root.transform.position; resting=false; repositioning=false; guardianPositioning=IsGuardian; hasGuardianGoal=false; nextGuardianChoice=0; floorRecall=false; floorMismatchSeconds=0; opacity=0; speed=0; blockedSeconds=0; nextSteer=0; recalling=false;
         }
         private bool TrySameFloorRecall(Player owner,Quaternion formation,out Vector3 result) {
@@ -91,17 +91,17 @@ namespace HaldorExpansion.Features.HelOath
             return false;
         }
         internal static HelOathGhostVisual Create(Player owner,int index,Quaternion formation,string token,HelOathGhostCompanions companions) {
-            HelOathGhostVisual v=new HelOathGhostVisual{index=index,Token=token,companions=companions}; try { v.root=new GameObject("HE_HelGhost_"+(index+1)); v.root.SetActive(false); v.destination=v.PickDestination(owner,formation,true); if(!v.Room(v.destination,true)||!BodyClear(v.destination)) { v.Dispose(); return null; } v.hasDestination=true; if(!v.TryGround(v.destination,owner.transform.position.y,out float y)) y=owner.transform.position.y+.1f; v.root.transform.position=new Vector3(v.destination.x,y,v.destination.z); v.root.transform.rotation=owner.transform.rotation; v.resting=true; v.nextRoam=Time.time+UnityEngine.Random.Range(1.5f,3.5f); v.model.Build(owner,v.root.transform,v.appearance); v.appearance.AddAura(v.root.transform,owner.transform); v.root.SetActive(true); v.initialMaterializing=v.IsGuardian; v.model.Start(); v.appearance.StartEffects(); return v; } catch { v.Dispose(); throw; }
+            HelOathGhostVisual v=new HelOathGhostVisual{index=index,Token=token,companions=companions}; try { v.root=new GameObject("HE_HelGhost_"+(index+1)); v.root.SetActive(false); v.destination=v.PickDestination(owner,formation,true); if(!v.Room(v.destination,true)||!BodyClear(v.destination)) { v.Dispose(); return null; } v.hasDestination=true; if(!v.TryGround(v.destination,owner.transform.position.y,out float y)) y=owner.transform.position.y+HelOathGhostMotion.GroundClearance; v.root.transform.position=new Vector3(v.destination.x,y,v.destination.z); v.root.transform.rotation=owner.transform.rotation; v.resting=true; v.nextRoam=Time.time+UnityEngine.Random.Range(HelOathGhostMotion.IdleMinSeconds,HelOathGhostMotion.IdleMaxSeconds); v.model.Build(owner,v.root.transform,v.appearance); v.appearance.AddAura(v.root.transform,owner.transform); v.root.SetActive(true); v.initialMaterializing=v.IsGuardian; v.model.Start(); v.appearance.StartEffects(); return v; } catch { v.Dispose(); throw; }
         }
         private Vector3 PickDestination(Player owner,Quaternion formation,bool initial) {
             Vector3 center=owner.transform.position; Vector3 facing=owner.GetLookDir(); facing.y=0; if(facing.sqrMagnitude<.01f) facing=formation*Vector3.forward; facing.Normalize();
             Vector3 previous=hasDestination?root.transform.position:center; Vector3 p=center;
-            if(initial) { Vector3 local=IsGuardian?new Vector3(0,0,-4):new Vector3(index==1?-4.5f:4.5f,0,-2.1f); for(int slot=0;slot<7;slot++) { p=center+Quaternion.Euler(0,((slot%2==0)?1:-1)*((slot+1)/2)*28,0)*(formation*local); if(!TryGround(p,center.y,out float py)||Mathf.Abs(py-center.y)>2.5f)continue; p.y=py; if(Room(p,true)&&BodyClear(p)&&RouteClear(center,p)) return p;} }
+            if(initial) { Vector3 local=IsGuardian?new Vector3(0,0,-HelOathGhostMotion.GuardianSpawnDistance):new Vector3(index==1?-HelOathGhostMotion.EscortSide:HelOathGhostMotion.EscortSide,0,-HelOathGhostMotion.EscortRear); for(int slot=0;slot<7;slot++) { p=center+Quaternion.Euler(0,((slot%2==0)?1:-1)*((slot+1)/2)*28,0)*(formation*local); if(!TryGround(p,center.y,out float py)||Mathf.Abs(py-center.y)>2.5f)continue; p.y=py; if(Room(p,true)&&BodyClear(p)&&RouteClear(center,p)) return p;} }
             for(int attempt=0;attempt<16;attempt++) {
                 Vector3 dir=Quaternion.Euler(0,UnityEngine.Random.Range(0f,360f),0)*facing; if(Vector3.Dot(dir,facing)>.45f&&UnityEngine.Random.value<.75f) continue;
-                float distance=initial?UnityEngine.Random.Range(3.2f,4.8f):UnityEngine.Random.Range(3.8f,8f); p=center+dir*distance; if(!TryGround(p,center.y,out float y)||Mathf.Abs(y-center.y)>2.5f) continue; p.y=y;
+                float distance=initial?UnityEngine.Random.Range(HelOathGhostMotion.SpawnFallbackMinRadius,HelOathGhostMotion.SpawnFallbackMaxRadius):UnityEngine.Random.Range(HelOathGhostMotion.PatrolMinRadius,HelOathGhostMotion.PatrolMaxRadius); p=center+dir*distance; if(!TryGround(p,center.y,out float y)||Mathf.Abs(y-center.y)>2.5f) continue; p.y=y;
                 if(!Room(p,true)||!BodyClear(p)||!RouteClear(initial?center:previous,p)) continue;
-                if(initial) return p; Vector3 step=p-previous; step.y=0; if(step.sqrMagnitude<3.5f*3.5f) continue; Vector3 toOwner=center-previous; toOwner.y=0; float n=Mathf.Clamp01(Vector3.Dot(toOwner,step)/step.sqrMagnitude); if((toOwner-step*n).sqrMagnitude<1.5f*1.5f) continue; return p;
+                if(initial) return p; Vector3 step=p-previous; step.y=0; if(step.sqrMagnitude<HelOathGhostMotion.MinPatrolLeg*HelOathGhostMotion.MinPatrolLeg) continue; Vector3 toOwner=center-previous; toOwner.y=0; float n=Mathf.Clamp01(Vector3.Dot(toOwner,step)/step.sqrMagnitude); if((toOwner-step*n).sqrMagnitude<1.5f*1.5f) continue; return p;
             }
             if(initial) for(int wide=0;wide<24;wide++) { float radius=3*(1+wide/8); p=center+Quaternion.Euler(0,index*120+wide%8*45,0)*Vector3.forward*radius; if(TryGround(p,center.y,out float y)&&Mathf.Abs(y-center.y)<=2.5f){p.y=y;if(Room(p,true)&&BodyClear(p)&&RouteClear(center,p))return p;} }
             return initial? center : previous;
@@ -109,18 +109,18 @@ namespace HaldorExpansion.Features.HelOath
         private bool TryGuardianGoal(Player owner,Quaternion formation,out Vector3 result) {
             result=Vector3.zero; if(!IsGuardian||companions==null) return false; bool threat=companions.HasThreat; Vector3 foot=owner.transform.position;
             Vector3 dir=threat?foot-companions.ThreatPosition:-(formation*Vector3.forward); dir.y=0; if(dir.sqrMagnitude<.01f) dir=Vector3.back; dir.Normalize();
-            float min=threat?18f:12f,max=threat?25f:16f;
-            if(hasGuardianGoal) { Vector3 kept=guardianGoal-foot;kept.y=0;float d=kept.magnitude;if(Mathf.Abs(guardianGoal.y-foot.y)<=2.1f&&d>=min-1.5f&&d<=max+2f&&BodyClear(guardianGoal)){result=guardianGoal;return true;}if(Mathf.Abs(guardianGoal.y-foot.y)<=2.1f&&Time.time<nextGuardianChoice&&d>9&&d<23){result=guardianGoal;return true;} }
+            float min=threat?HelOathGhostMotion.GuardianCombatNear:HelOathGhostMotion.GuardianTravelNear,max=threat?HelOathGhostMotion.GuardianCombatFar:HelOathGhostMotion.GuardianTravelFar;
+            if(hasGuardianGoal) { Vector3 kept=guardianGoal-foot;kept.y=0;float d=kept.magnitude;if(Mathf.Abs(guardianGoal.y-foot.y)<=HelOathGhostMotion.GuardianLevelTolerance&&d>=min-1.5f&&d<=max+2f&&BodyClear(guardianGoal)){result=guardianGoal;return true;}if(Mathf.Abs(guardianGoal.y-foot.y)<=HelOathGhostMotion.GuardianLevelTolerance&&Time.time<nextGuardianChoice&&d>9&&d<23){result=guardianGoal;return true;} }
             if(!hasGuardianGoal&&Time.time<nextGuardianChoice) return false; nextGuardianChoice=Time.time+.8f;
-            Vector3 current=Position-foot; current.y=0; float currentDistance=current.magnitude; if(Mathf.Abs(Position.y-foot.y)<=2.1f&&currentDistance>=min-1&&currentDistance<=max+1&&BodyClear(Position)&&Room(Position,false)) { guardianGoal=Position; hasGuardianGoal=true; result=guardianGoal; return true; }
+            Vector3 current=Position-foot; current.y=0; float currentDistance=current.magnitude; if(Mathf.Abs(Position.y-foot.y)<=HelOathGhostMotion.GuardianLevelTolerance&&currentDistance>=min-1&&currentDistance<=max+1&&BodyClear(Position)&&Room(Position,false)) { guardianGoal=Position; hasGuardianGoal=true; result=guardianGoal; return true; }
             float best=float.PositiveInfinity;Vector3 bestGoal=Vector3.zero;bool found=false;
             for(int a=0;a<GuardianAngles.Length;a++) for(int ring=0;ring<2;ring++) {
                 float radius=ring==0?max:min; Vector3 goal=foot+Quaternion.Euler(0,GuardianAngles[a],0)*dir*radius;
-                if(!TryGround(goal,foot.y,out float y)||Mathf.Abs(y-foot.y)>2.1f) continue; goal.y=y;
+                if(!TryGround(goal,foot.y,out float y)||Mathf.Abs(y-foot.y)>HelOathGhostMotion.GuardianLevelTolerance) continue; goal.y=y;
                 if(!Room(goal,true)||!BodyClear(goal)) continue; Vector3 to=goal-Position;to.y=0;if(to.sqrMagnitude>1&&!RouteClear(Position,goal)&&!StepRouteClear(Position,to.normalized,1.3f)) continue;
                 float score=(goal-Position).sqrMagnitude*.05f+(ring==0?0:7); if(score<best) { best=score;bestGoal=goal;found=true; }
             }
-            if(found) { guardianGoal=bestGoal;hasGuardianGoal=true; } else if(hasGuardianGoal) { Vector3 gp=guardianGoal-foot;gp.y=0;if(gp.sqrMagnitude>26*26||!BodyClear(guardianGoal)||Mathf.Abs(guardianGoal.y-foot.y)>2.1f) hasGuardianGoal=false; }
+            if(found) { guardianGoal=bestGoal;hasGuardianGoal=true; } else if(hasGuardianGoal) { Vector3 gp=guardianGoal-foot;gp.y=0;if(gp.sqrMagnitude>26*26||!BodyClear(guardianGoal)||Mathf.Abs(guardianGoal.y-foot.y)>HelOathGhostMotion.GuardianLevelTolerance) hasGuardianGoal=false; }
             if(!hasGuardianGoal) return false;
             result=guardianGoal; return true;
         }
@@ -128,13 +128,13 @@ namespace HaldorExpansion.Features.HelOath
             Vector3 gap=root.transform.position-owner.transform.position;gap.y=0; bool wasFollowing=intent.Following; if(IsGuardian) intent.Update(Time.time,ownerVelocity.magnitude,gap.magnitude,model.IsAiming); else intent.UpdateEscort(Time.time,ownerVelocity.magnitude,gap.magnitude,model.IsAiming);
             if(model.IsAiming) focusDirection=model.AimDirection;
             if(TryGuardianGoal(owner,formation,out Vector3 guarded)) {
-                Vector3 d=guarded-Position;d.y=0;repositioning=d.sqrMagnitude>.55f*.55f;resting=!repositioning;Vector3 toOwner=Position-owner.transform.position;toOwner.y=0; float max=companions.HasThreat?18f:12f;guardianPositioning=toOwner.sqrMagnitude<(max-.6f)*(max-.6f);return destination=guarded;
+                Vector3 d=guarded-Position;d.y=0;repositioning=d.sqrMagnitude>.55f*.55f;resting=!repositioning;Vector3 toOwner=Position-owner.transform.position;toOwner.y=0; float max=companions.HasThreat?HelOathGhostMotion.GuardianCombatNear:HelOathGhostMotion.GuardianTravelNear;guardianPositioning=toOwner.sqrMagnitude<(max-.6f)*(max-.6f);return destination=guarded;
             }
             guardianPositioning=false;
-            if(intent.Following) { if(ownerVelocity.sqrMagnitude<.6f*.6f&&gap.sqrMagnitude>=3.6f*3.6f&&gap.sqrMagnitude<5.9f*5.9f){resting=true;repositioning=false;return destination=root.transform.position;} if(!wasFollowing) followOffset=new Vector3(index==1?-4.5f:4.5f,0,-2.1f); resting=false;repositioning=false; Vector3 lead=Vector3.ClampMagnitude(ownerVelocity,12)*.16f;Vector3 defaultOffset=new Vector3(index==1?-4.5f:4.5f,0,-2.1f); Vector3 defaultGoal=owner.transform.position+formation*defaultOffset+lead; if(Room(defaultGoal,true)&&BodyClear(defaultGoal)&&TryGround(defaultGoal,Position.y,out float defaultY)&&Mathf.Abs(defaultY-Position.y)<1.5f) followOffset=defaultOffset; Vector3 goal=owner.transform.position+formation*followOffset+lead; if(!Room(goal,true)&&Time.time>=nextPeerTarget) { nextPeerTarget=Time.time+.4f; if(FindRoomNear(owner,goal,out Vector3 open)) { followOffset=Quaternion.Inverse(formation)*(open-owner.transform.position-lead);followOffset.y=0; goal=open; } } return destination=goal; }
-            if(wasFollowing) { destination=root.transform.position; resting=true; nextRoam=Time.time+UnityEngine.Random.Range(1.5f,3.5f); }
+            if(intent.Following) { if(ownerVelocity.sqrMagnitude<.6f*.6f&&gap.sqrMagnitude>=HelOathGhostMotion.EscortHoldMinRadius*HelOathGhostMotion.EscortHoldMinRadius&&gap.sqrMagnitude<HelOathGhostMotion.EscortHoldMaxRadius*HelOathGhostMotion.EscortHoldMaxRadius){resting=true;repositioning=false;return destination=root.transform.position;} if(!wasFollowing) followOffset=new Vector3(index==1?-HelOathGhostMotion.EscortSide:HelOathGhostMotion.EscortSide,0,-HelOathGhostMotion.EscortRear); resting=false;repositioning=false; Vector3 lead=Vector3.ClampMagnitude(ownerVelocity,HelOathGhostMotion.EscortMaxLeadSpeed)*HelOathGhostMotion.EscortLeadSeconds;Vector3 defaultOffset=new Vector3(index==1?-HelOathGhostMotion.EscortSide:HelOathGhostMotion.EscortSide,0,-HelOathGhostMotion.EscortRear); Vector3 defaultGoal=owner.transform.position+formation*defaultOffset+lead; if(Room(defaultGoal,true)&&BodyClear(defaultGoal)&&TryGround(defaultGoal,Position.y,out float defaultY)&&Mathf.Abs(defaultY-Position.y)<1.5f) followOffset=defaultOffset; Vector3 goal=owner.transform.position+formation*followOffset+lead; if(!Room(goal,true)&&Time.time>=nextPeerTarget) { nextPeerTarget=Time.time+.4f; if(FindRoomNear(owner,goal,out Vector3 open)) { followOffset=Quaternion.Inverse(formation)*(open-owner.transform.position-lead);followOffset.y=0; goal=open; } } return destination=goal; }
+            if(wasFollowing) { destination=root.transform.position; resting=true; nextRoam=Time.time+UnityEngine.Random.Range(HelOathGhostMotion.IdleMinSeconds,HelOathGhostMotion.IdleMaxSeconds); }
             if(intent.Focused(Time.time)) { if(!model.HasQueuedShots&&Time.time>=nextAimCheck){nextAimCheck=Time.time+.25f; combatAim=LookPoint(owner);} repositioning=false;destination=root.transform.position;resting=true;nextRoam=Time.time+1.5f;return destination; }
-            repositioning=false; Vector3 drift=destination-root.transform.position;drift.y=0;if(!resting&&drift.sqrMagnitude<.01f&&speed<.15f) { resting=true;nextRoam=Time.time+UnityEngine.Random.Range(1.5f,3.5f); }
+            repositioning=false; Vector3 drift=destination-root.transform.position;drift.y=0;if(!resting&&drift.sqrMagnitude<.01f&&speed<.15f) { resting=true;nextRoam=Time.time+UnityEngine.Random.Range(HelOathGhostMotion.IdleMinSeconds,HelOathGhostMotion.IdleMaxSeconds); }
             if(resting&&Time.time>=nextRoam&&Time.time>=nextRetarget) { destination=PickDestination(owner,formation,false);nextRetarget=Time.time+.8f;resting=false; }
             return destination;
         }
@@ -151,9 +151,9 @@ namespace HaldorExpansion.Features.HelOath
             Vector3 goal=departure.Retiring?root.transform.position:Target(owner,formation);
             Vector3 toOwner=owner.transform.position-root.transform.position; toOwner.y=0;
             if(!departure.Retiring&&!recalling) {
-                if(Mathf.Abs(owner.transform.position.y-Position.y)>2.8f&&TryLevelGround(owner.transform.position,owner.transform.position.y,out float _)) floorMismatchSeconds+=dt; else floorMismatchSeconds=0;
-                if(floorMismatchSeconds>=.8f) { floorRecall=true; recalling=true; }
-                else if(toOwner.sqrMagnitude>(IsGuardian?33:14)*(IsGuardian?33:14)||(blockedSeconds>(IsGuardian?3:1.5f)&&toOwner.sqrMagnitude>(IsGuardian?10:7.5f)*(IsGuardian?10:7.5f))) { floorRecall=!OnOwnerLevel(owner.transform.position); recalling=true; }
+                if(Mathf.Abs(owner.transform.position.y-Position.y)>HelOathGhostMotion.VerticalFloorGap&&TryLevelGround(owner.transform.position,owner.transform.position.y,out float _)) floorMismatchSeconds+=dt; else floorMismatchSeconds=0;
+                if(floorMismatchSeconds>=HelOathGhostMotion.VerticalRecallDelay) { floorRecall=true; recalling=true; }
+                else if(toOwner.sqrMagnitude>(IsGuardian?HelOathGhostMotion.RecallDistance:HelOathGhostMotion.EscortRecallDistance)*(IsGuardian?HelOathGhostMotion.RecallDistance:HelOathGhostMotion.EscortRecallDistance)||(blockedSeconds>(IsGuardian?3:HelOathGhostMotion.EscortBlockedRecallSeconds)&&toOwner.sqrMagnitude>(IsGuardian?10:HelOathGhostMotion.EscortBlockedRecallDistance)*(IsGuardian?10:HelOathGhostMotion.EscortBlockedRecallDistance))) { floorRecall=!OnOwnerLevel(owner.transform.position); recalling=true; }
             }
             if(recalling) { opacity=Mathf.MoveTowards(opacity,0,dt/.25f); if(opacity<=0) FinishRecall(owner,formation); appearance.SetFade(BodyFade(opacity),Time.time,index,false,opacity);return true; }
             opacity=Mathf.MoveTowards(opacity,1,dt/FadeInSeconds); bool materializing=initialMaterializing&&opacity<.95f; if(!materializing) initialMaterializing=false;
@@ -165,7 +165,7 @@ namespace HaldorExpansion.Features.HelOath
             appearance.SetFade(visibleFade,Time.time,index,false,opacity);
             return true;
         }
-        private bool Room(Vector3 point,bool reservations) { return companions==null || companions.HasRoom(this,point,reservations,3f); }
+        private bool Room(Vector3 point,bool reservations) { return companions==null || companions.HasRoom(this,point,reservations,HelOathGhostSpacing.Preferred); }
         private bool PeerStep(Vector3 from,Vector3 to) { return companions==null || companions.CanStep(this,from,to); }
         private bool FindRoomNear(Player owner,Vector3 goal,out Vector3 result) {
             result=goal;
@@ -180,11 +180,11 @@ namespace HaldorExpansion.Features.HelOath
             bool moving=!stop&&step.sqrMagnitude>.001f;
             bool followStyle=!departure.Retiring&&(intent.Following||IsGuardian&&guardianPositioning);
             Vector3 face=shotFacing?focusDirection:moving?step:speed>.2f?root.transform.forward:aiming?focusDirection:Vector3.zero;face.y=0;
-            if(face.sqrMagnitude>.001f) root.transform.rotation=Quaternion.RotateTowards(root.transform.rotation,Quaternion.LookRotation(face),(shotFacing?1080:moving?followStyle?420:240:180)*Mathf.Max(0,dt));
+            if(face.sqrMagnitude>.001f) root.transform.rotation=Quaternion.RotateTowards(root.transform.rotation,Quaternion.LookRotation(face),(shotFacing?HelOathGhostMotion.ShotTurnDegrees:moving?followStyle?HelOathGhostMotion.FollowTurnDegrees:HelOathGhostMotion.PatrolTurnDegrees:HelOathGhostMotion.AimTurnDegrees)*Mathf.Max(0,dt));
             if(shotFacing) { speed=HelOathGhostMotion.FacingSpeed(speed,0,1,dt,followStyle,true);blockedSeconds=0;return Vector3.zero; }
             Vector3 forward=root.transform.forward;forward.y=0;forward.Normalize();
             float facing=moving?Mathf.Clamp(Vector3.Dot(forward,step),-1,1):1;
-            Vector3 toOwner=owner.transform.position-previous;toOwner.y=0; float maxSpeed=!IsGuardian&&followStyle&&toOwner.sqrMagnitude>8*8?16:14;float desired=!moving?0:followStyle&&ownerVelocity.sqrMagnitude>.6f*.6f?HelOathGhostMotion.PursuitSpeed(distance,distance>.01f?Vector3.Dot(ownerVelocity,toGoal/distance):0,maxSpeed):HelOathGhostMotion.DesiredSpeed(distance,followStyle?maxSpeed:1.8f); speed=HelOathGhostMotion.FacingSpeed(speed,desired,facing,dt,followStyle,!moving);
+            Vector3 toOwner=owner.transform.position-previous;toOwner.y=0; float maxSpeed=!IsGuardian&&followStyle&&toOwner.sqrMagnitude>HelOathGhostMotion.EscortCatchUpDistance*HelOathGhostMotion.EscortCatchUpDistance?HelOathGhostMotion.EscortCatchUpMaxSpeed:HelOathGhostMotion.FollowSpeed;float desired=!moving?0:followStyle&&ownerVelocity.sqrMagnitude>.6f*.6f?HelOathGhostMotion.PursuitSpeed(distance,distance>.01f?Vector3.Dot(ownerVelocity,toGoal/distance):0,maxSpeed):HelOathGhostMotion.DesiredSpeed(distance,followStyle?maxSpeed:HelOathGhostMotion.WalkSpeed); speed=HelOathGhostMotion.FacingSpeed(speed,desired,facing,dt,followStyle,!moving);
             Vector3 next=previous+forward*(speed*Mathf.Max(0,dt));
             if(TryGround(next,previous.y,out float support)&&support-previous.y<=.65f&&previous.y-support<1.5f) { next.y=HelOathGhostMotion.GroundY(previous.y,support,dt); if(!BodyClear(next)||!RouteClear(previous,next)||!PeerStep(previous,next)) { next=previous;speed=0; } }
             else { next=previous;speed=0; }
@@ -209,13 +209,13 @@ namespace HaldorExpansion.Features.HelOath
         private static float BodyFade(float amount) { return Mathf.SmoothStep(0,1,Mathf.InverseLerp(MistLeadFraction,1,amount)); }
         private bool TrySwapGroundBelow(Vector3 airborne,out float support)
         {
-            support=float.NegativeInfinity; const float clearance=.28f;
+            support=float.NegativeInfinity;
             for(int i=0;i<5;i++)
             {
-                Vector3 sample=airborne; if(i==1)sample.x+=clearance; else if(i==2)sample.x-=clearance; else if(i==3)sample.z+=clearance; else if(i==4)sample.z-=clearance;
-                if(ZoneSystem.instance!=null&&ZoneSystem.instance.GetGroundHeight(sample,out float terrainY)&&terrainY<=airborne.y+.25f) support=Mathf.Max(support,terrainY+.1f);
+                Vector3 sample=airborne; if(i==1)sample.x+=HelOathGhostMotion.FootprintRadius; else if(i==2)sample.x-=HelOathGhostMotion.FootprintRadius; else if(i==3)sample.z+=HelOathGhostMotion.FootprintRadius; else if(i==4)sample.z-=HelOathGhostMotion.FootprintRadius;
+                if(ZoneSystem.instance!=null&&ZoneSystem.instance.GetGroundHeight(sample,out float terrainY)&&terrainY<=airborne.y+.25f) support=Mathf.Max(support,terrainY+HelOathGhostMotion.GroundClearance);
                 int hits=Physics.RaycastNonAlloc(new Vector3(sample.x,airborne.y+.4f,sample.z),Vector3.down,groundHits,256f,GroundMask,QueryTriggerInteraction.Ignore);
-                for(int h=0;h<hits;h++) { RaycastHit hit=groundHits[h]; if(hit.normal.y>=.25f&&hit.point.y<=airborne.y+.25f&&hit.collider.GetComponentInParent<Character>()==null) support=Mathf.Max(support,hit.point.y+.1f); }
+                for(int h=0;h<hits;h++) { RaycastHit hit=groundHits[h]; if(hit.normal.y>=.25f&&hit.point.y<=airborne.y+.25f&&hit.collider.GetComponentInParent<Character>()==null) support=Mathf.Max(support,hit.point.y+HelOathGhostMotion.GroundClearance); }
             }
             return !float.IsNegativeInfinity(support);
         }
@@ -225,19 +225,19 @@ namespace HaldorExpansion.Features.HelOath
             if(ZoneSystem.instance!=null&&ZoneSystem.instance.GetGroundHeight(sample,out float terrainY))
             {
                 float mismatch=Mathf.Abs(terrainY-ownerFootY);
-                if(mismatch<=1.35f) { bestMismatch=mismatch; support=terrainY+.1f; }
+                if(mismatch<=HelOathGhostMotion.LevelGroundTolerance) { bestMismatch=mismatch; support=terrainY+HelOathGhostMotion.GroundClearance; }
             }
             int hits=Physics.RaycastNonAlloc(new Vector3(sample.x,ownerFootY+1.65f,sample.z),Vector3.down,groundHits,4f,GroundMask,QueryTriggerInteraction.Ignore);
-            for(int i=0;i<hits;i++) { RaycastHit hit=groundHits[i]; if(hit.normal.y<.35f||hit.collider.GetComponentInParent<Character>()!=null) continue; float mismatch=Mathf.Abs(hit.point.y-ownerFootY);if(mismatch>1.35f||mismatch>=bestMismatch) continue; bestMismatch=mismatch; support=hit.point.y+.1f; }
+            for(int i=0;i<hits;i++) { RaycastHit hit=groundHits[i]; if(hit.normal.y<.35f||hit.collider.GetComponentInParent<Character>()!=null) continue; float mismatch=Mathf.Abs(hit.point.y-ownerFootY);if(mismatch>HelOathGhostMotion.LevelGroundTolerance||mismatch>=bestMismatch) continue; bestMismatch=mismatch; support=hit.point.y+HelOathGhostMotion.GroundClearance; }
             return bestMismatch<float.PositiveInfinity;
         }
         private bool TryGround(Vector3 position,float referenceY,out float support) {
-            support=float.NegativeInfinity; const float clearance=.28f;
-            for(int s=0;s<5;s++) { Vector3 sample=position; if(s==1)sample.x+=clearance; else if(s==2)sample.x-=clearance; else if(s==3)sample.z+=clearance; else if(s==4)sample.z-=clearance; float terrain=float.NegativeInfinity;if(ZoneSystem.instance==null||!ZoneSystem.instance.GetGroundHeight(sample,out terrain))terrain=float.NegativeInfinity;
+            support=float.NegativeInfinity;
+            for(int s=0;s<5;s++) { Vector3 sample=position; if(s==1)sample.x+=HelOathGhostMotion.FootprintRadius; else if(s==2)sample.x-=HelOathGhostMotion.FootprintRadius; else if(s==3)sample.z+=HelOathGhostMotion.FootprintRadius; else if(s==4)sample.z-=HelOathGhostMotion.FootprintRadius; float terrain=float.NegativeInfinity;if(ZoneSystem.instance==null||!ZoneSystem.instance.GetGroundHeight(sample,out terrain))terrain=float.NegativeInfinity;
                 float ceiling=Mathf.Max(referenceY+1.5f,terrain+1.5f);
                 int hits=Physics.RaycastNonAlloc(new Vector3(sample.x,ceiling,sample.z),Vector3.down,groundHits,32,GroundMask,QueryTriggerInteraction.Ignore);float nearest=float.PositiveInfinity,floor=terrain;
                 for(int h=0;h<hits;h++) { RaycastHit hit=groundHits[h]; if(hit.normal.y<.25f||hit.point.y<terrain-.05f)continue;float d=Mathf.Abs(hit.point.y-referenceY);if(d<nearest){nearest=d;floor=hit.point.y;}}
-                if(!float.IsNegativeInfinity(floor)) support=Mathf.Max(support,floor+.1f);
+                if(!float.IsNegativeInfinity(floor)) support=Mathf.Max(support,floor+HelOathGhostMotion.GroundClearance);
             }
             return !float.IsNegativeInfinity(support);
         }

@@ -14,8 +14,8 @@ namespace HaldorExpansion.Features.HelOath
         internal const float BodyGlowStrength = 0.5f;
         internal const float BodyPulseAmount = 0.025f;
         internal const float BodyPulseSpeed = 1.2f;
-        internal static readonly Color BodyTint = new Color(0.14f, 0.90f, 0.70f, 1f);
-        internal static readonly Color BodyEmission = BodyTint * 0.5f;
+        internal static readonly Color BodyTint = new Color(BodyRed, BodyGreen, BodyBlue, 1f);
+        internal static readonly Color BodyEmission = BodyTint * BodyGlowStrength;
         internal const float AuraOpacity = 0.17f;
         internal const float AuraBrightness = 0.65f;
         internal const float AuraRed = 0.16f;
@@ -24,8 +24,8 @@ namespace HaldorExpansion.Features.HelOath
         internal const float AuraTipRed = 0.1f;
         internal const float AuraTipGreen = 0.65f;
         internal const float AuraTipBlue = 0.56f;
-        internal static readonly Color AuraTint = new Color(0.16f, 0.95f, 0.64f, 1f);
-        internal static readonly Color AuraTipTint = new Color(0.10f, 0.65f, 0.56f, 1f);
+        internal static readonly Color AuraTint = new Color(AuraRed, AuraGreen, AuraBlue, 1f);
+        internal static readonly Color AuraTipTint = new Color(AuraTipRed, AuraTipGreen, AuraTipBlue, 1f);
         internal const float AuraRiseSpeed = 0.5f;
         internal const float AuraLifetime = 3.2f;
         internal const float AuraWidth = 0.9f;

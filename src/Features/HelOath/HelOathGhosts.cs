@@ -162,7 +162,7 @@ namespace HaldorExpansion.Features.HelOath
         private static Color FadeColor(float alpha)
         {
             float tint = Mathf.Clamp01(
-                0.65f);
+                HelOathGhostVisualSettings.AuraBrightness);
             return new Color(
                 tint,
                 tint,
@@ -186,7 +186,7 @@ namespace HaldorExpansion.Features.HelOath
                 false);
             layer.transform.localPosition =
                 Vector3.up *
-                (ground ? -0.15f : 0.85f);
+                (ground ? HelOathGhostVisualSettings.AuraGroundCenterY : HelOathGhostVisualSettings.AuraEmitterCenterY);
 
             ParticleSystem ps = layer
                 .AddComponent<
@@ -201,7 +201,7 @@ namespace HaldorExpansion.Features.HelOath
                 ps.main;
             float life = Mathf.Max(
                 0.1f,
-                3.2f) *
+                HelOathGhostVisualSettings.AuraLifetime) *
                     (veil ? 1.12f : 1f);
             main.loop = true;
             main.playOnAwake = false;
@@ -226,11 +226,11 @@ namespace HaldorExpansion.Features.HelOath
             main.startSize3D = true;
             float diameter = Mathf.Max(
                 0.01f,
-                0.9f) *
+                HelOathGhostVisualSettings.AuraWidth) *
                     (veil ? 1.75f : 1f);
             float height = Mathf.Max(
                 0.01f,
-                1f) *
+                HelOathGhostVisualSettings.AuraLength) *
                     (veil ? 1.2f : 1f);
             main.startSizeX =
                 new ParticleSystem
@@ -262,15 +262,15 @@ namespace HaldorExpansion.Features.HelOath
                 emission = ps.emission;
             rates[index] = Mathf.Max(
                 0f,
-                16f) *
+                HelOathGhostVisualSettings.AuraParticlesPerSecond) *
                     (ground
                         ? Mathf.Max(
                         0f,
-                        0.5f)
+                        HelOathGhostVisualSettings.AuraGroundRateMultiplier)
                         : veil
                             ? Mathf.Max(
                             0f,
-                            0.42f)
+                            HelOathGhostVisualSettings.AuraVeilRateMultiplier)
                             : 1f);
             emission.rateOverTime =
                 new ParticleSystem
@@ -287,12 +287,12 @@ namespace HaldorExpansion.Features.HelOath
                 .Box;
             float dome = Mathf.Max(
                 0.01f,
-                0.56f);
+                HelOathGhostVisualSettings.AuraEmitterRadius);
             float mistHeight = Mathf.Max(
                 0.01f,
                 ground
-                    ? 0.3f
-                    : 2.2f);
+                    ? HelOathGhostVisualSettings.AuraGroundHeight
+                    : HelOathGhostVisualSettings.AuraEmitterHeight);
             shape.scale = new Vector3(
                 dome * 2f,
                 mistHeight,
@@ -308,8 +308,8 @@ namespace HaldorExpansion.Features.HelOath
             float upward = Mathf.Max(
                 0f,
                 ground
-                    ? 0.18f
-                    : 0.5f) *
+                    ? HelOathGhostVisualSettings.AuraGroundRiseSpeed
+                    : HelOathGhostVisualSettings.AuraRiseSpeed) *
                         (veil ? 0.8f : 1f);
             velocity.x =
                 new ParticleSystem
@@ -331,14 +331,14 @@ namespace HaldorExpansion.Features.HelOath
             noise.strength =
                 Mathf.Max(
                     0f,
-                    0.12f);
+                    HelOathGhostVisualSettings.AuraNoiseStrength);
             noise.frequency = Mathf.Max(
                 0.01f,
-                0.35f);
+                HelOathGhostVisualSettings.AuraNoiseFrequency);
             noise.scrollSpeed =
                 Mathf.Max(
                     0f,
-                    0.12f);
+                    HelOathGhostVisualSettings.AuraNoiseScrollSpeed);
             noise.octaveCount = 1;
             noise.quality =
                 ParticleSystemNoiseQuality
@@ -347,11 +347,11 @@ namespace HaldorExpansion.Features.HelOath
 
             float baseOpacity =
                 Mathf.Clamp01(
-                    0.17f *
+                    HelOathGhostVisualSettings.AuraOpacity *
                     (ground
-                        ? 0.6f
+                        ? HelOathGhostVisualSettings.AuraGroundOpacityMultiplier
                         : veil
-                            ? 0.32f
+                            ? HelOathGhostVisualSettings.AuraVeilOpacityMultiplier
                             : 1f));
             baseOpacities[index] =
                 baseOpacity;
@@ -734,8 +734,8 @@ namespace HaldorExpansion.Features.HelOath
         private float lastUpdate;
         private bool hasClock;
         private float inactivityRemaining =
-            30f;
-        private float hiddenRemaining = 10f;
+            HelOathGhostRules.InactivitySeconds;
+        private float hiddenRemaining = HelOathGhostRules.SoulDecaySeconds;
         private bool equipped = true;
 
         internal int Count { get; private set; }
@@ -758,22 +758,22 @@ namespace HaldorExpansion.Features.HelOath
                 return;
             }
             Update(now, true);
-            inactivityRemaining = 30f;
-            hiddenRemaining = 10f;
-            if (Count == 3)
+            inactivityRemaining = HelOathGhostRules.InactivitySeconds;
+            hiddenRemaining = HelOathGhostRules.SoulDecaySeconds;
+            if (Count == HelOathGhostRules.Limit)
             {
                 Progress = 0f;
                 return;
             }
             Progress +=
                 damage /
-                (fullChargeCost * 0.33333334f);
+                (fullChargeCost * HelOathGhostRules.SoulCostFraction);
             int splits = (int)Math.Min(
-                3 - Count,
+                HelOathGhostRules.Limit - Count,
                 Math.Floor(
                     Progress + 0.000001f));
             Count += splits;
-            Progress = Count == 3
+            Progress = Count == HelOathGhostRules.Limit
                 ? 0f
                 : Math.Max(
                 0f,
@@ -824,8 +824,8 @@ namespace HaldorExpansion.Features.HelOath
                 inactivityRemaining = Math.Max(
                     inactivityRemaining -
                     next,
-                    10f);
-                hiddenRemaining = 10f;
+                    HelOathGhostRules.SoulDecaySeconds);
+                hiddenRemaining = HelOathGhostRules.SoulDecaySeconds;
             }
             equipped = isEquipped;
         }
@@ -860,8 +860,8 @@ namespace HaldorExpansion.Features.HelOath
             lastUpdate = 0f;
             hasClock = false;
             equipped = true;
-            inactivityRemaining = 30f;
-            hiddenRemaining = 10f;
+            inactivityRemaining = HelOathGhostRules.InactivitySeconds;
+            hiddenRemaining = HelOathGhostRules.SoulDecaySeconds;
         }
 
         private static bool Finite(float value)
@@ -911,8 +911,8 @@ namespace HaldorExpansion.Features.HelOath
                 source.Owner);
             float multiplier =
                 source.Special
-                    ? 0.50f
-                    : 0.33f;
+                    ? HelOathGhostRules.ActiveDamageMultiplier
+                    : HelOathGhostRules.NormalDamageMultiplier;
             HitData.DamageTypes damage =
                 projectile.m_damage;
             damage.Modify(multiplier);

@@ -126,11 +126,11 @@ namespace HaldorExpansion.Features.HelOath
             HelOathGhostCompanions companions = player.GetComponent<HelOathGhostCompanions>();
             if (companions == null || !companions.TrySelectSwap(out int selected, out string token, out Vector3 landing))
             {
-                player.Message(MessageHud.MessageType.Center, "$he_hel_soul_swap_unavailable"); return;
+                player.Message(MessageHud.MessageType.Center, HelOathIds.SoulSwapUnavailableKey); return;
             }
             if (!HasEnoughStamina(player))
             {
-                player.Message(MessageHud.MessageType.Center, "$he_hel_soul_swap_no_stamina"); return;
+                player.Message(MessageHud.MessageType.Center, HelOathIds.SoulSwapNoStaminaKey); return;
             }
             // Start in place; after the animation delay the already-selected token is resolved
             // again and either committed or dropped at the teleport instant.
@@ -158,7 +158,7 @@ namespace HaldorExpansion.Features.HelOath
                     companions.TryResolveSwap(selected, token, out Vector3 landing))
                 {
                     if (HasEnoughStamina(player)) Commit(player, companions, selected, token, landing, true);
-                    else player.Message(MessageHud.MessageType.Center, "$he_hel_soul_swap_no_stamina");
+                    else player.Message(MessageHud.MessageType.Center, HelOathIds.SoulSwapNoStaminaKey);
                 }
                 yield return new WaitForSeconds(Mathf.Max(0f,
                     HelOathSoulSwapAnimation.Duration - HelOathSoulSwapAnimation.TeleportDelay));
@@ -237,7 +237,7 @@ namespace HaldorExpansion.Features.HelOath
                sender == view.GetZDO().GetOwner() && SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null;
 
         private static bool ValidBody(int index, string token)
-            => index >= 0 && index < 3 && token != null && token.Length == 32 &&
+            => index >= 0 && index < HelOathGhostRules.Limit && token != null && token.Length == 32 &&
                Guid.TryParseExact(token, "N", out _);
 
         private static bool Finite(Vector3 point)

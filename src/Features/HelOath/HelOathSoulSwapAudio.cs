@@ -54,7 +54,7 @@ namespace HaldorExpansion.Features.HelOath
             if (player == null || Application.isBatchMode || SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return;
             bool local = player == Player.m_localPlayer;
             if (!local && Player.m_localPlayer != null &&
-                (destination - Player.m_localPlayer.transform.position).sqrMagnitude > 48f * 48f) return;
+                (destination - Player.m_localPlayer.transform.position).sqrMagnitude > MaxDistance * MaxDistance) return;
             if (!EnsureClip()) return;
 
             GameObject root = null;
@@ -115,7 +115,7 @@ namespace HaldorExpansion.Features.HelOath
                 short pcm = (short)(payload[source] | (payload[source + 1] << 8));
                 samples[i] = pcm / 32768f;
             }
-            AudioClip result = AudioClip.Create("HelOath_SoulSwap_Teleport", 73736, 2, 44100, false);
+            AudioClip result = AudioClip.Create("HelOath_SoulSwap_Teleport", HelOathSoulSwapAudioData.Frames, HelOathSoulSwapAudioData.Channels, HelOathSoulSwapAudioData.SampleRate, false);
             try
             {
                 if (SetClipData == null || !(bool)SetClipData.Invoke(result, new object[]{ samples, 0 }))
