@@ -357,10 +357,10 @@ namespace HaldorExpansion.Presentation
         }
 
         /// <summary>
-        /// Places the enabled holders in stacks of up to cellsPerColumn cells running downward, with each
-        /// further stack added to the left. The block starts level with the native sell frame and
-        /// is shifted to stay inside the screen margins. It can be called repeatedly, since
-        /// unchanged rect values aren't rewritten.
+        /// Places the enabled holders in stacks of up to cellsPerColumn cells running downward,
+        /// with each further stack added to the left. The block starts level with the native sell
+        /// frame and is shifted to stay inside the screen margins. It can be called repeatedly,
+        /// since unchanged rect values aren't rewritten.
         /// </summary>
         internal void UpdateLayout()
         {
@@ -402,10 +402,10 @@ namespace HaldorExpansion.Presentation
             var screenBottom = RectTransformUtility.WorldToScreenPoint(camera, panel.TransformPoint(new Vector3(left + width, stripTop - height, 0f)));
             var cellHeight = Mathf.Max(1f, Mathf.Abs(screenTop.y - screenBottom.y));
             var cellWidth = Mathf.Max(1f, Mathf.Abs(screenBottom.x - screenTop.x));
-            // cellsPerColumn is how many cells stack vertically before a new stack starts to the left.
-            // For example, with 5 tabs enabled on a 1080 px screen, 100 px cells fit 10, so
-            // cellsPerColumn is 5 and columnCount is 1. With 250 px cells only 4 fit, so cellsPerColumn is 4 and columnCount
-            // is (5+3)/4 = 2.
+            // cellsPerColumn is how many cells stack vertically before a new stack starts to the
+            // left. For example, with 5 tabs enabled on a 1080 px screen, 100 px cells fit 10, so
+            // cellsPerColumn is 5 and columnCount is 1. With 250 px cells only 4 fit, so
+            // cellsPerColumn is 4 and columnCount is (5+3)/4 = 2.
             var cellsPerColumn = Mathf.Max(1, Mathf.Min(enabled,
                 Mathf.FloorToInt((Screen.height - (2f * ScreenMargin)) / cellHeight)));
             var columnCount = (enabled + cellsPerColumn - 1) / cellsPerColumn;
@@ -445,9 +445,9 @@ namespace HaldorExpansion.Presentation
             {
                 if (!TradingUiConfiguration.IsCategoryEnabled((ShopCategory)i)) continue;
                 var target = holderRects[i];
-                // visibleIndex % cellsPerColumn steps down within a stack, and visibleIndex / cellsPerColumn
-                // steps one width left for each extra stack, so the first visible tab sits at the
-                // origin.
+                // visibleIndex % cellsPerColumn steps down within a stack, and
+                // visibleIndex / cellsPerColumn steps one width left for each extra stack, so the
+                // first visible tab sits at the origin.
                 var anchored = new Vector2(origin.x - ((visibleIndex / cellsPerColumn) * width),
                     origin.y - ((visibleIndex % cellsPerColumn) * height));
                 visibleIndex++;
